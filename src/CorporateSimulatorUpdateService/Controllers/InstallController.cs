@@ -1,0 +1,63 @@
+namespace LLEAPSimulatorUpdateService.Controllers
+{
+	using System.Net;
+	using System.Net.Http;
+	using System.Web.Http;
+	using System;
+	using System.IO;
+	using Swashbuckle.Swagger.Annotations;
+	using Lleap.Simulator.Update.Library;
+	using Lleap.Simulator.Update.Common;
+	using LLEAPSimulatorUpdateService.ServiceImplementation;
+
+#pragma warning disable 0618
+	[LogEndpoint]
+	[TotpValidationFilter]
+	public class InstallController : ApiController
+	{
+		private bool _enableServiceModeUpdates = false;
+
+		[HttpDelete]
+		public HttpResponseMessage ClearSchedule()
+		{
+			File.Delete(FolderManager.GetInstallationSchedulePath());
+			return Request.CreateResponse(HttpStatusCode.OK);
+		}
+
+		[HttpPost]
+		[SwaggerResponse(HttpStatusCode.OK)]
+		[SwaggerResponse(HttpStatusCode.Conflict)]
+
+		public HttpResponseMessage Prepare(int seconds)
+		{
+			try
+			{
+				InstallationManager.Prepare(seconds);
+				return Request.CreateResponse(HttpStatusCode.OK);
+			}
+			catch (Exception e)
+			{
+				Log.Error(e, "Error preparing for update");
+				return Request.CreateResponse(HttpStatusCode.Conflict);
+			}
+		}
+
+		[HttpPost]
+		[SwaggerResponse(HttpStatusCode.OK)]
+		[SwaggerResponse(HttpStatusCode.Forbidden)]
+		public HttpResponseMessage EnableServiceModeUpdates(bool executeWinUpdate = true)
+		{
+			try
+			{
+				_enableServiceModeUpdates = executeWinUpdate;
+				return Request.CreateResponse(HttpStatusCode.OK);
+			}
+			catch (Exception e)
+			{
+				Log.Error(e, "Error enabling service mode updates for update");
+				return Request.CreateResponse(HttpStatusCode.Forbidden);
+			}
+		}
+	}
+#pragma warning restore 0618
+}

@@ -1,0 +1,10 @@
+using NAudio.Wave;
+
+namespace LLEAPSimulatorUpdateService.UpdateService {
+    public interface IInputFileFormatPlugin {
+        string Name { get; }
+        string Extension { get; }
+
+        WaveStream CreateWaveStream(string fileName);
+    }
+}

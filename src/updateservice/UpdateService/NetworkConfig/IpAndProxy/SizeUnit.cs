@@ -1,0 +1,8 @@
+namespace LLEAPSimulatorUpdateService.UpdateService {
+    public enum SizeUnit {
+        B,
+        KB,
+        MB,
+        GB
+    }
+}
