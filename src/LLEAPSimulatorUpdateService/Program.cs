@@ -1,9 +1,7 @@
-using LaerdalNetConf;
 using Lleap.Common.Configs;
 using Lleap.Common.Configs.SharedConfigurations;
 using Lleap.Simulator.Update.Common;
 using Lleap.Simulator.Update.Library;
-using Lleap.Simulator.Update.Library.Helpers;
 using LLEAPSimulatorUpdateService.Firmware;
 using LLEAPSimulatorUpdateService.Framework;
 using LLEAPSimulatorUpdateService.UpdateService;
@@ -11,7 +9,6 @@ using LLEAPSimulatorUpdateService.UpdateService.NetworkConfig;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Config.Common;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -19,7 +16,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
-using static LLEAPSimulatorUpdateService.UpdateService.FolderManager;
+using static LLEAPSimulatorUpdateService.FolderManager;
 
 namespace LLEAPSimulatorUpdateService
 {

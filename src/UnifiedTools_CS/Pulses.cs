@@ -1,4 +1,4 @@
-namespace UpdateService
+namespace UnifiedTools_CS
 {
     /// <summary>
     /// Pulse messages IDs

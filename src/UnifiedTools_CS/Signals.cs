@@ -1,4 +1,4 @@
-namespace UpdateService
+namespace UnifiedTools_CS
 {
     public enum T_SIGNAL : int
     {

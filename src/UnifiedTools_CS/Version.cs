@@ -1,4 +1,4 @@
-namespace UpdateService
+namespace UnifiedTools_CS
 {
     public enum T_VERSION_TYPES : int
     {

@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net.NetworkInformation;
 using Lleap.Simulator.Update.Common;
-using Lleap.Simulator.Update.Common.Extensions;
 using Lleap.Simulator.Update.Library;
 using Newtonsoft.Json;
 using System.Web.Http;

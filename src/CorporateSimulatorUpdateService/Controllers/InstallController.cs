@@ -8,7 +8,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
 	using Swashbuckle.Swagger.Annotations;
 	using Lleap.Simulator.Update.Library;
 	using Lleap.Simulator.Update.Common;
-	using LLEAPSimulatorUpdateService.ServiceImplementation;
+	using static LLEAPSimulatorUpdateService.ServiceImplementation;
 
 #pragma warning disable 0618
 	[LogEndpoint]

@@ -8,7 +8,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
 	using System.Web.Http;
 	using Lleap.Simulator.Update.Library;
 	using LLEAPSimulatorUpdateService.UpdateService;
-	using LLEAPSimulatorUpdateService.ServiceImplementation;
+	using static LLEAPSimulatorUpdateService.ServiceImplementation;
 
 	using Lleap.Simulator.Update.Common;
 	using Swashbuckle.Swagger.Annotations;

@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.Net;
 using System.ServiceProcess;
 using System.Threading;
-using ServiceManager;
 using Lleap.Simulator.Update.Library;
 using UpdateServiceCommonLibrary;
 using ManikinUpdateClient;

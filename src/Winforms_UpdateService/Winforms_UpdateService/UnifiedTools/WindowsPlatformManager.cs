@@ -4,7 +4,7 @@ using Microsoft.Win32;
 using System.Management;
 using Lleap.Simulator.Update.Common;
 
-namespace UpdateService
+namespace LLEAPSimulatorUpdateService
 {
     public static class WindowsPlatformManager
     {
