@@ -50,7 +50,7 @@ namespace LLEAPSimulatorUpdateService
 
 				// Verify that we have internet before we even attempt this.
 				// Otherwise mstsc of remote desktop would frequently crash on start (due to calling winupdate)
-				var request = (HttpWebRequest)WebRequest.Create("https://www.simulator-vendor.example/");
+				var request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings.Get("InternetCheckUrl") ?? "https://www.simulator-vendor.example/");
 				request.KeepAlive = false;
 				request.Timeout = 6000;
 				Log.Info("Checking for windows updates...");

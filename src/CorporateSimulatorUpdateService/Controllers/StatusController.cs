@@ -147,7 +147,7 @@ namespace LLEAPSimulatorUpdateService.Controllers
 				{
 					try
 					{
-						System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://www.simulator-vendor.example/");
+						System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings.Get("InternetCheckUrl") ?? "https://www.simulator-vendor.example/");
 						request.KeepAlive = false;
 						request.Timeout = 3000;
 						using (var response = (System.Net.HttpWebResponse)request.GetResponse())

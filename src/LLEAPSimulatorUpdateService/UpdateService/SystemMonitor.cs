@@ -1,5 +1,7 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
+using Lleap.Simulator.Update.Common;
 
 namespace LLEAPSimulatorUpdateService.UpdateService
 {
@@ -8,6 +10,9 @@ namespace LLEAPSimulatorUpdateService.UpdateService
     /// </summary>
     public class SystemMonitor : INotifyPropertyChanged
     {
+        private const string ServerAppName = "ri_app";
+        private const string VoiceConferenceAppName = "VoiceConferenceApp";
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         public void WaitForShutDownSignal()
@@ -32,27 +37,45 @@ namespace LLEAPSimulatorUpdateService.UpdateService
 
         public static void RebootSOMStatic()
         {
-            throw new NotImplementedException("Comes with the [system] issue");
+            Log.Info("Rebooting SOM");
+            Process.Start("shutdown", "/r /f /t 0");
         }
 
         public static void ForceKillServerApp()
         {
-            throw new NotImplementedException("Comes with the [system] issue");
+            Kill(ServerAppName);
         }
 
         public static void ForceKillVCAStatic()
         {
-            throw new NotImplementedException("Comes with the [system] issue");
+            Kill(VoiceConferenceAppName);
         }
 
         public static void KillServerAppGently()
         {
-            throw new NotImplementedException("Comes with the [system] issue");
+            foreach (var process in Process.GetProcessesByName(ServerAppName))
+            {
+                Log.Info("Asking " + ServerAppName + " to close");
+                process.CloseMainWindow();
+                if (!process.WaitForExit(10 * 1000))
+                {
+                    process.Kill();
+                }
+            }
         }
 
         public static string GetPermanentSettingsFolder()
         {
             throw new NotImplementedException("Comes with the [system] issue");
+        }
+
+        private static void Kill(string processName)
+        {
+            foreach (var process in Process.GetProcessesByName(processName))
+            {
+                Log.Info("Killing " + processName);
+                process.Kill();
+            }
         }
     }
 }

@@ -3,41 +3,47 @@ using System.Threading;
 
 namespace LLEAPSimulatorUpdateService.Framework {
     /// <summary>
-    /// Runs an IWindowsService as a console program: Q stops it, P pauses, C continues, S shuts it down.
-    /// With no keyboard (input redirected), it runs until the input ends and Ctrl+C is pressed.
+    /// Runs an IWindowsService as a console program: Q (or Ctrl+C) stops it, P pauses, C continues, S shuts it down.
+    /// With the input redirected, the same commands are read a line each.
     /// </summary>
     public static class ConsoleHarness {
         public static void Run(string[] args, IWindowsService service) {
             string serviceName = service.GetType().Name;
-            bool isRunning = true;
+            var stopped = new ManualResetEvent(false);
+            bool shutdown = false;
 
             service.OnStart(args);
             WriteToConsole(ConsoleColor.Green, "{0} started, enter Q to stop", serviceName);
 
-            var cancel = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => {
                 e.Cancel = true;
-                cancel.Set();
+                stopped.Set();
             };
-
-            while (isRunning) {
-                string command = Console.IsInputRedirected ? Console.ReadLine() : Console.ReadKey(true).KeyChar.ToString();
-                if (command == null) {
-                    cancel.WaitOne();
-                    command = "q";
+            var input = new Thread(() => {
+                string command;
+                while ((command = Console.IsInputRedirected ? Console.ReadLine() : Console.ReadKey(true).KeyChar.ToString()) != null) {
+                    command = command.Trim().ToUpperInvariant();
+                    if (command == "Q" || (shutdown = command == "S")) {
+                        stopped.Set();
+                        return;
+                    }
+                    HandleConsoleInput(service, command);
                 }
-                isRunning = HandleConsoleInput(service, command.Trim());
-            }
+            }) { IsBackground = true };
+            input.Start();
+            stopped.WaitOne();
 
-            service.OnStop();
+            if (shutdown) {
+                service.OnShutdown();
+            } else {
+                service.OnStop();
+            }
             service.Dispose();
             WriteToConsole(ConsoleColor.Green, "{0} stopped", serviceName);
         }
 
-        private static bool HandleConsoleInput(IWindowsService service, string command) {
-            switch (command.ToUpperInvariant()) {
-                case "Q":
-                    return false;
+        private static void HandleConsoleInput(IWindowsService service, string command) {
+            switch (command) {
                 case "P":
                     service.OnPause();
                     WriteToConsole(ConsoleColor.Yellow, "Paused");
@@ -46,11 +52,7 @@ namespace LLEAPSimulatorUpdateService.Framework {
                     service.OnContinue();
                     WriteToConsole(ConsoleColor.Yellow, "Continued");
                     break;
-                case "S":
-                    service.OnShutdown();
-                    return false;
             }
-            return true;
         }
 
         public static void WriteToConsole(ConsoleColor foregroundColor, string format, params object[] formatArguments) {

@@ -1414,7 +1414,7 @@ namespace LLEAPSimulatorUpdateService
                 }
 
                 using (var client = new WebClient())
-                using (client.OpenRead("https://download.microsoft.com"))
+                using (client.OpenRead(System.Configuration.ConfigurationManager.AppSettings.Get("InternetCheckUrl") ?? "https://download.microsoft.com"))
                 {
                     return true;
                 }

@@ -1,0 +1,53 @@
+#!/usr/bin/env bash
+# Stand-in for the Windows host of the simulator's computer (the SOM). It sets up, in the folder $LLEAP_HOST
+# (default /tmp/lleap-host), what Windows and the simulator's other programs hold, then runs the exe under
+# mono with that host:
+#  - the registry (Mono keeps it in files under $MONO_REGISTRY_PATH): Windows' ProductName and .NET release,
+#    and under HKLM\Software\Zalrevel Medical\SimMan3G: RunningOnSOM (1 with LLEAP_PHYSICAL=1: a physical
+#    simulator with a baseboard; else 0: a virtual one) and TotpSecret (the provisioned TOTP secret, base32:
+#    $LLEAP_TOTP_SECRET, else a random one made once and kept in $LLEAP_HOST/totp_secret);
+#  - the common config with this machine's folders ($LLEAP_HOST/config, data, data/Logs);
+#  - the Windows programs that the service starts (stubs/host/bin first on PATH).
+# Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service.
+set -eu
+here="$(cd "$(dirname "$0")" && pwd)"
+repo="$(cd "$here/../.." && pwd)"
+export LLEAP_HOST="${LLEAP_HOST:-/tmp/lleap-host}"
+export MONO_REGISTRY_PATH="$LLEAP_HOST/registry"
+export PATH="$here/bin:$PATH"
+exe="${LLEAP_EXE:-$repo/bin/Debug/net48/LLEAPSimulatorUpdateService.exe}"
+mkdir -p "$LLEAP_HOST/config" "$LLEAP_HOST/data/Logs" "$MONO_REGISTRY_PATH"
+
+secret="${LLEAP_TOTP_SECRET:-}"
+if [ -z "$secret" ]; then
+    [ -s "$LLEAP_HOST/totp_secret" ] || head -c 20 /dev/urandom | base32 | tr -d '=\n' > "$LLEAP_HOST/totp_secret"
+    secret="$(cat "$LLEAP_HOST/totp_secret")"
+fi
+onsom=0
+[ "${LLEAP_PHYSICAL:-0}" = 1 ] && onsom=1
+
+if [ ! -f "$LLEAP_HOST/registry.done" ] || [ "$(cat "$LLEAP_HOST/registry.done")" != "$onsom $secret" ]; then
+    csharp -e "
+        var lm = Microsoft.Win32.Registry.LocalMachine;
+        lm.CreateSubKey(@\"SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\").SetValue(\"ProductName\", \"Windows 10 IoT Enterprise\");
+        lm.CreateSubKey(@\"SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\").SetValue(\"Release\", 528040);
+        var sim = lm.CreateSubKey(@\"Software\\Zalrevel Medical\\SimMan3G\");
+        sim.SetValue(\"RunningOnSOM\", \"$onsom\");
+        sim.SetValue(\"TotpSecret\", \"$secret\");
+        sim.Flush();"
+    echo "$onsom $secret" > "$LLEAP_HOST/registry.done"
+fi
+
+config="/usr/share/Zalrevel Medical/Common/config.json"
+mkdir -p "$(dirname "$config")"
+cat > "$config" <<JSON
+{
+  "BaseFolders": {
+    "ConfigFolder": "$LLEAP_HOST/config",
+    "DataFolder": "$LLEAP_HOST/data",
+    "LogFolder": "$LLEAP_HOST/data/Logs"
+  }
+}
+JSON
+
+exec mono "$exe" "$@"
