@@ -1,0 +1,85 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using OtpNet;
+using Xunit;
+
+namespace LLEAPSimulatorUpdateService.Tests
+{
+    /// <summary>
+    /// Runs the built exe as a user does: through the Windows host stand-in (stubs/host/host.sh -cl), in a host
+    /// folder of its own, and stops it with Q at the end.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public const string BaseAddress = "http://127.0.0.1:8080/";
+        private readonly Process _process;
+        private readonly DateTime _started = DateTime.Now;
+
+        public string HostFolder { get; } = Path.Combine(Path.GetTempPath(), "lleap-test-host-" + Guid.NewGuid().ToString("N"));
+        public string Secret { get; } = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
+        public HttpClient Http { get; } = new HttpClient { BaseAddress = new Uri(BaseAddress), Timeout = TimeSpan.FromSeconds(30) };
+
+        public static string RepoRoot
+        {
+            get
+            {
+                var dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "LLEAPSimulatorUpdateService.csproj")))
+                    dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                return dir;
+            }
+        }
+
+        public ServiceFixture()
+        {
+            var start = new ProcessStartInfo("bash", $"\"{Path.Combine(RepoRoot, "stubs", "host", "host.sh")}\" -cl")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            start.EnvironmentVariables["LLEAP_HOST"] = HostFolder;
+            start.EnvironmentVariables["LLEAP_TOTP_SECRET"] = Secret;
+            var started = new ManualResetEvent(false);
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("started, enter Q to stop")) started.Set(); };
+            _process.ErrorDataReceived += (s, e) => { };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            if (!started.WaitOne(TimeSpan.FromMinutes(2)))
+                throw new TimeoutException("The service did not start");
+        }
+
+        public string Code() => new Totp(Base32Encoding.ToBytes(Secret)).ComputeTotp();
+
+        public HttpResponseMessage Send(HttpMethod method, string path, HttpContent content = null, string code = null)
+        {
+            var request = new HttpRequestMessage(method, path) { Content = content };
+            request.Headers.Add("X-TOTP-Code", code ?? Code());
+            return Http.SendAsync(request).Result;
+        }
+
+        public string LogText => File.ReadAllText(Path.Combine(HostFolder, "data", "Logs", "LLEAPSimulatorUpdateService.log"));
+
+        public void Dispose()
+        {
+            // The service holds its start-up lock for 30 s; stop it after that.
+            var wait = TimeSpan.FromSeconds(35) - (DateTime.Now - _started);
+            if (wait > TimeSpan.Zero)
+                Thread.Sleep(wait);
+            _process.StandardInput.WriteLine("q");
+            if (!_process.WaitForExit(60 * 1000))
+                _process.Kill();
+            Directory.Delete(HostFolder, true);
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+}
