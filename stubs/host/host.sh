@@ -8,7 +8,9 @@
 #    $LLEAP_TOTP_SECRET, else a random one made once and kept in $LLEAP_HOST/totp_secret);
 #  - the common config with this machine's folders ($LLEAP_HOST/config, data, data/Logs);
 #  - the Windows programs that the service starts (stubs/host/bin first on PATH).
-# Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service.
+# Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service in a
+# console; stubs/host/host.sh --service runs it as a service under mono-service, which plays the Service Control
+# Manager (its process id is in $LLEAP_HOST/service.lock; SIGTERM stops the service).
 set -eu
 here="$(cd "$(dirname "$0")" && pwd)"
 repo="$(cd "$here/../.." && pwd)"
@@ -50,4 +52,8 @@ cat > "$config" <<JSON
 }
 JSON
 
+if [ "${1:-}" = "--service" ]; then
+    shift
+    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$(dirname "$exe")" "$exe" "$@"
+fi
 exec mono "$exe" "$@"

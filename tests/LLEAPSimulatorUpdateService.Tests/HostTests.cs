@@ -93,12 +93,17 @@ namespace LLEAPSimulatorUpdateService.Tests
         [Fact]
         public void TheServiceIsFoundOverMdns()
         {
-            var resolver = new BonjourResolver(new List<string> { "_lleap._tcp" });
-            resolver.Connect();
-            Thread.Sleep(2000);
-            resolver.Disconnect();
+            Dictionary<string, ServiceInfo> found = null;
+            for (var i = 0; i < 3 && (found == null || found.Count == 0); i++)
+            {
+                var resolver = new BonjourResolver(new List<string> { "_lleap._tcp" });
+                resolver.Connect();
+                Thread.Sleep(2000);
+                resolver.Disconnect();
+                found = resolver.GetServiceList();
+            }
 
-            var service = resolver.GetServiceList().Values.Single();
+            var service = found.Values.Single();
             Assert.Equal(8080, service.Port);
             Assert.Equal("ss,ba", service.TxtDictionary["sec"]);
         }

@@ -6,6 +6,9 @@ using System.Threading;
 using OtpNet;
 using Xunit;
 
+// One service at a time: they all listen on the endpoint of App.config.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LLEAPSimulatorUpdateService.Tests
 {
     /// <summary>
@@ -16,7 +19,6 @@ namespace LLEAPSimulatorUpdateService.Tests
     {
         public const string BaseAddress = "http://127.0.0.1:8080/";
         private readonly Process _process;
-        private readonly DateTime _started = DateTime.Now;
 
         public string HostFolder { get; } = Path.Combine(Path.GetTempPath(), "lleap-test-host-" + Guid.NewGuid().ToString("N"));
         public string Secret { get; } = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
@@ -67,10 +69,6 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         public void Dispose()
         {
-            // The service holds its start-up lock for 30 s; stop it after that.
-            var wait = TimeSpan.FromSeconds(35) - (DateTime.Now - _started);
-            if (wait > TimeSpan.Zero)
-                Thread.Sleep(wait);
             _process.StandardInput.WriteLine("q");
             if (!_process.WaitForExit(60 * 1000))
                 _process.Kill();

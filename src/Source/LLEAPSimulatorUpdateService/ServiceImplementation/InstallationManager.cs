@@ -936,7 +936,7 @@ namespace LLEAPSimulatorUpdateService
                 {
                     Log.Error("Error in installation thread : " + ex.ToString());
 
-                    foreach (var item in installation_schedule.scheduled)
+                    foreach (var item in installation_schedule?.scheduled ?? new List<SimulatorInstallationStep>())
                     {
                         _moduleStatusManager.UpdateStatus(item.idmodule, (ModuleStatusModel alterStatus) =>
                         {

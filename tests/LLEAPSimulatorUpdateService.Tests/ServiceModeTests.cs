@@ -1,0 +1,34 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using Xunit;
+
+namespace LLEAPSimulatorUpdateService.Tests
+{
+    public class ServiceModeTests
+    {
+        [Fact]
+        public void MonoServiceStartsAndStopsTheService()
+        {
+            var host = Path.Combine(Path.GetTempPath(), "lleap-test-host-" + Guid.NewGuid().ToString("N"));
+            var start = new ProcessStartInfo("bash", $"\"{Path.Combine(ServiceFixture.RepoRoot, "stubs", "host", "host.sh")}\" --service") { UseShellExecute = false };
+            start.EnvironmentVariables["LLEAP_HOST"] = host;
+            using (var process = Process.Start(start))
+            using (var http = new HttpClient { BaseAddress = new Uri(ServiceFixture.BaseAddress) })
+            {
+                var log = Path.Combine(host, "data", "Logs", "LLEAPSimulatorUpdateService.log");
+                for (var i = 0; i < 120 && !(File.Exists(log) && File.ReadAllText(log).Contains("started successfully")); i++)
+                    Thread.Sleep(1000);
+                Assert.True(http.GetAsync("api/status").Result.IsSuccessStatusCode);
+
+                Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(host, "service.lock")).Trim()).WaitForExit();
+                Assert.True(process.WaitForExit(60 * 1000));
+                Assert.Equal(0, process.ExitCode);
+                Assert.Contains("SetServiceStatus: Stopped", File.ReadAllText(log));
+            }
+            Directory.Delete(host, true);
+        }
+    }
+}
