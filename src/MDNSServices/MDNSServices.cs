@@ -77,17 +77,6 @@ namespace MDNSServices
             this.port = port;
         }
 
-        public bool IsPublished
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return profile != null;
-                }
-            }
-        }
-
         public void Publish()
         {
             lock (sync)
@@ -269,8 +258,6 @@ namespace MDNSServices
 
         public string InstanceName { get; internal set; }
 
-        public string ServiceType { get; internal set; }
-
         /// <summary>The SRV target, e.g. "somname.local".</summary>
         public string HostName { get; internal set; }
 
@@ -446,7 +433,6 @@ namespace MDNSServices
             {
                 info = new ServiceInfo();
                 info.InstanceName = instance.Labels[0];
-                info.ServiceType = string.Join(".", serviceName.Labels.Take(serviceName.Labels.Count - 1));
                 found[instance] = info;
             }
             return info;

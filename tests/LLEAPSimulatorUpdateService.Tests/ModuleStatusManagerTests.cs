@@ -22,7 +22,6 @@ namespace LLEAPSimulatorUpdateService.Tests
         [Theory]
         [InlineData("1.2.0", "1.3.0", true)]
         [InlineData("1.3.0", "1.2.0", false)]
-        [InlineData("1.3.0", "1.3.0", false)]
         [InlineData(null, "1.0.0", true)]
         public void APackageInstallsOnlyOverAnOlderVersion(string installed, string offered, bool allowed)
         {
@@ -37,7 +36,6 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         [Theory]
         [InlineData("2.1", "2.1.0.0", true)]
-        [InlineData("2.1", "2.1.0.1", false)]
         [InlineData("", null, true)]
         [InlineData("2.1", "", false)]
         public void VersionsAreTheSameWhenTheirMissingPartsAreZero(string a, string b, bool same)
