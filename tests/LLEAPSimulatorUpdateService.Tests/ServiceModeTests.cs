@@ -9,13 +9,30 @@ namespace LLEAPSimulatorUpdateService.Tests
 {
     public class ServiceModeTests
     {
+        private readonly string host = Path.Combine(Path.GetTempPath(), "lleap-test-host-" + Guid.NewGuid().ToString("N"));
+
+        private Process Host(string arguments)
+        {
+            var start = new ProcessStartInfo("bash", $"\"{Path.Combine(ServiceFixture.RepoRoot, "stubs", "host", "host.sh")}\" {arguments}") { UseShellExecute = false };
+            start.EnvironmentVariables["LLEAP_HOST"] = host;
+            return Process.Start(start);
+        }
+
+        [Fact]
+        public void InstallRegistersTheServiceAndUninstallRemovesIt()
+        {
+            var registration = Path.Combine(host, "services", "LLEAPSimulatorUpdateService");
+            Host("-install").WaitForExit();
+            Assert.Contains("start= auto DisplayName= LLEAPSimulatorUpdateService depend= winmgmt/Tcpip", File.ReadAllText(registration));
+            Host("-uninstall").WaitForExit();
+            Assert.False(File.Exists(registration));
+            Directory.Delete(host, true);
+        }
+
         [Fact]
         public void MonoServiceStartsAndStopsTheService()
         {
-            var host = Path.Combine(Path.GetTempPath(), "lleap-test-host-" + Guid.NewGuid().ToString("N"));
-            var start = new ProcessStartInfo("bash", $"\"{Path.Combine(ServiceFixture.RepoRoot, "stubs", "host", "host.sh")}\" --service") { UseShellExecute = false };
-            start.EnvironmentVariables["LLEAP_HOST"] = host;
-            using (var process = Process.Start(start))
+            using (var process = Host("--service"))
             using (var http = new HttpClient { BaseAddress = new Uri(ServiceFixture.BaseAddress) })
             {
                 var log = Path.Combine(host, "data", "Logs", "LLEAPSimulatorUpdateService.log");
