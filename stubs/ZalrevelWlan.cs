@@ -16,7 +16,8 @@
 //   ]
 // ("ssid" empty or missing = hidden network; "auth"/"cipher" are Dot11AuthAlgorithm/Dot11CipherAlgorithm
 // names or numbers). The file is read on every call, so it always is the last scan's result: Scan() has
-// nothing more to do.
+// nothing more to do. The netsh stand-in (stubs/host/bin/netsh) takes a network with "has_profile" as a saved
+// profile: its "wlan connect" sets "connected", its "wlan set profileparameter" adds "connection_mode".
 
 using System;
 using System.Collections.Generic;

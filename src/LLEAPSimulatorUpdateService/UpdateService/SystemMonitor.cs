@@ -66,7 +66,10 @@ namespace LLEAPSimulatorUpdateService.UpdateService
 
         public static string GetPermanentSettingsFolder()
         {
-            throw new NotImplementedException("Comes with the [system] issue");
+            // The update service's own settings in the common config folder, which updates leave in place.
+            var folder = System.IO.Path.Combine(FolderManager.GetConfigFolder(), "UpdateService");
+            System.IO.Directory.CreateDirectory(folder);
+            return folder;
         }
 
         private static void Kill(string processName)
