@@ -40,14 +40,18 @@ namespace Lleap.Simulator.Update.Library
     }
 
     /// <summary>
-    /// Result of a check for Windows updates (winupdates_available.json): the updates found, or the error.
+    /// Result of a check for Windows updates (winupdates_available.json): when it was made, the updates found, or the error.
     /// </summary>
     public class WindowsUpdates
     {
         public WindowsUpdates()
         {
+            date_checked = DateTime.Now;
             available = new List<WindowsUpdateItem>();
         }
+
+        /// <summary>When the check was made (kept in the file, so that a summary read later still gives it).</summary>
+        public DateTime date_checked { get; set; }
 
         public List<WindowsUpdateItem> available { get; set; }
 
@@ -77,7 +81,7 @@ namespace Lleap.Simulator.Update.Library
     }
 
     /// <summary>
-    /// Short form of a WindowsUpdates for api/status: when it was made, how many updates, their titles and total size.
+    /// Short form of a WindowsUpdates for api/status: when the check was made, how many updates, their titles and total size.
     /// </summary>
     public class AvailableWindowsUpdatesSummary
     {
@@ -95,6 +99,7 @@ namespace Lleap.Simulator.Update.Library
                 return;
             }
 
+            date_checked = updates.date_checked;
             error = updates.error;
             if (updates.available != null)
             {

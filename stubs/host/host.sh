@@ -5,7 +5,8 @@
 #  - the registry (Mono keeps it in files under $MONO_REGISTRY_PATH): Windows' ProductName and .NET release,
 #    and under HKLM\Software\Zalrevel Medical\SimMan3G: RunningOnSOM (1 with LLEAP_PHYSICAL=1: a physical
 #    simulator with a baseboard; else 0: a virtual one) and TotpSecret (the provisioned TOTP secret, base32:
-#    $LLEAP_TOTP_SECRET, else a random one made once and kept in $LLEAP_HOST/totp_secret);
+#    $LLEAP_TOTP_SECRET, else a random one made once and kept in $LLEAP_HOST/totp_secret); the Windows Update
+#    policy key (...\WindowsUpdate\AU, no AUOptions value: not configured);
 #  - the common config with this machine's folders ($LLEAP_HOST/config, data, data/Logs);
 #  - the Windows programs that the service starts (stubs/host/bin first on PATH).
 # Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service in a
@@ -33,6 +34,7 @@ if [ ! -f "$LLEAP_HOST/registry.done" ] || [ "$(cat "$LLEAP_HOST/registry.done")
         var lm = Microsoft.Win32.Registry.LocalMachine;
         lm.CreateSubKey(@\"SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\").SetValue(\"ProductName\", \"Windows 10 IoT Enterprise\");
         lm.CreateSubKey(@\"SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\").SetValue(\"Release\", 528040);
+        lm.CreateSubKey(@\"SOFTWARE\\Policies\\Microsoft\\Windows\\WindowsUpdate\\AU\").Flush();
         var sim = lm.CreateSubKey(@\"Software\\Zalrevel Medical\\SimMan3G\");
         sim.SetValue(\"RunningOnSOM\", \"$onsom\");
         sim.SetValue(\"TotpSecret\", \"$secret\");

@@ -58,6 +58,23 @@ namespace LLEAPSimulatorUpdateService.Controllers
 				return Request.CreateResponse(HttpStatusCode.Forbidden);
 			}
 		}
+
+		[HttpPost]
+		[SwaggerResponse(HttpStatusCode.OK)]
+		[SwaggerResponse(HttpStatusCode.Conflict)]
+		public HttpResponseMessage StartWindowsUpdate(bool includeWindowsActivation = false)
+		{
+			try
+			{
+				InstallationManager.TriggerWindowsUpdate(includeWindowsActivation);
+				return Request.CreateResponse(HttpStatusCode.OK);
+			}
+			catch (Exception e)
+			{
+				Log.Error(e, "Error starting windows update");
+				return Request.CreateResponse(HttpStatusCode.Conflict);
+			}
+		}
 	}
 #pragma warning restore 0618
 }

@@ -19,10 +19,26 @@ namespace LLEAPSimulatorUpdateService.Controllers
             IRegistryKey regKey = WindowsUpdateRegistryKey;
 
             return new WindowsUpdateStatusDto() {
-                AUOptions = (Lleap.Simulator.Update.Library.Enums.AUOptions?)regKey.GetValue("AUOptions", null),
+                AUOptions = (Lleap.Simulator.Update.Library.Enums.AUOptions?)(int?)regKey.GetValue("AUOptions", null),
             };
         }
 
+        [HttpGet]
+        public WindowsUpdateStatusDto GetAutomaticWindowsUpdateStatus()
+        {
+            return GetWindowsUpdateStatusDto();
+        }
+
+        [HttpPost]
+        public WindowsUpdateStatusDto SetAutomaticWindowsUpdate(Lleap.Simulator.Update.Library.Enums.AUOptions auOptions)
+        {
+            Log.Info("Set automatic Windows Update: " + auOptions);
+            using (IRegistryKey regKey = WindowsUpdateRegistryKey)
+            {
+                regKey.SetValue("AUOptions", (int)auOptions, Microsoft.Win32.RegistryValueKind.DWord);
+            }
+            return GetWindowsUpdateStatusDto();
+        }
     }
 
 }
