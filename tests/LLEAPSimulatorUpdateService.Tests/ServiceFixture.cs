@@ -35,8 +35,14 @@ namespace LLEAPSimulatorUpdateService.Tests
             }
         }
 
-        public ServiceFixture()
+        public ServiceFixture() : this(null)
         {
+        }
+
+        /// <summary>Starts the service after prepareHost has put what a test needs into the host folder.</summary>
+        internal ServiceFixture(Action<string> prepareHost)
+        {
+            prepareHost?.Invoke(HostFolder);
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(RepoRoot, "stubs", "host", "host.sh")}\" -cl")
             {
                 UseShellExecute = false,
