@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.IO;
 using Lleap.Common.Abstractions;
 
 namespace Lleap.Simulator.Update.Common
@@ -10,6 +12,9 @@ namespace Lleap.Simulator.Update.Common
     public class PhysicalAccessManager
     {
         private const string SimulatorKey = "Software\\Zalrevel Medical\\SimMan3G";
+
+        /// <summary>How long a proof of presence at the simulator holds.</summary>
+        private static readonly TimeSpan PhysicalVerificationPeriod = TimeSpan.FromMinutes(5);
 
         public static PhysicalAccessManager Instance { get; } = new PhysicalAccessManager();
 
@@ -36,9 +41,35 @@ namespace Lleap.Simulator.Update.Common
             }
         }
 
+        /// <summary>
+        /// True while someone has proven physical presence at the simulator: the simulator's own programs record
+        /// the moment of the proof (a UTC time in ISO 8601) in PhysicalVerification.txt of the SOM's settings
+        /// folder, and the proof holds for PhysicalVerificationPeriod from then. Nothing recorded, a record that
+        /// cannot be read, an expired one or one from the future: false.
+        /// </summary>
         public bool CheckPhysicalVerification()
         {
-            throw new NotImplementedException("Physical verification comes with the [system] issue");
+            try
+            {
+                var path = Path.Combine(LLEAPSimulatorUpdateService.WindowsPlatformManager.GetSettingsFolder(), "PhysicalVerification.txt");
+                DateTime provenAt;
+                if (!File.Exists(path) || !DateTime.TryParse(File.ReadAllText(path).Trim(), CultureInfo.InvariantCulture,
+                        DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out provenAt))
+                {
+                    Log.Info("Physical verification: no proof of presence at the simulator");
+                    return false;
+                }
+
+                var age = DateTime.UtcNow - provenAt;
+                var verified = age >= TimeSpan.Zero && age <= PhysicalVerificationPeriod;
+                Log.Info("Physical verification: presence proven at " + provenAt.ToString("o") + (verified ? ", in force" : ", not in force"));
+                return verified;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Unable to read the physical verification");
+                return false;
+            }
         }
     }
 }

@@ -7,10 +7,15 @@
 #    simulator with a baseboard; else 0: a virtual one) and TotpSecret (the provisioned TOTP secret, base32:
 #    $LLEAP_TOTP_SECRET, else a random one made once and kept in $LLEAP_HOST/totp_secret);
 #  - the common config with this machine's folders ($LLEAP_HOST/config, data, data/Logs);
-#  - the Windows programs that the service starts (stubs/host/bin first on PATH).
+#  - the Windows programs that the service starts (stubs/host/bin first on PATH);
+#  - the C: drive: the service runs in $LLEAP_HOST, where a Windows path that the code names (c:\X, a relative
+#    name under Mono) is the file or folder of that name, e.g. "$LLEAP_HOST/c:\SimMan3GImageVer.json".
 # Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service in a
 # console; stubs/host/host.sh --service runs it as a service under mono-service, which plays the Service Control
 # Manager (its process id is in $LLEAP_HOST/service.lock; SIGTERM stops the service).
+# stubs/host/host.sh --prove-presence plays the simulator's part in physical verification: someone at the
+# simulator has just proven to be there (the time, written to C:\LMSettings\PhysicalVerification.txt; see
+# PhysicalAccessManager.CheckPhysicalVerification).
 set -eu
 here="$(cd "$(dirname "$0")" && pwd)"
 repo="$(cd "$here/../.." && pwd)"
@@ -19,6 +24,12 @@ export MONO_REGISTRY_PATH="$LLEAP_HOST/registry"
 export PATH="$here/bin:$PATH"
 exe="${LLEAP_EXE:-$repo/bin/Debug/net48/LLEAPSimulatorUpdateService.exe}"
 mkdir -p "$LLEAP_HOST/config" "$LLEAP_HOST/data/Logs" "$MONO_REGISTRY_PATH"
+
+if [ "${1:-}" = "--prove-presence" ]; then
+    mkdir -p "$LLEAP_HOST/C:\\LMSettings"
+    date -u +%Y-%m-%dT%H:%M:%S.%3NZ > "$LLEAP_HOST/C:\\LMSettings/PhysicalVerification.txt"
+    exit 0
+fi
 
 secret="${LLEAP_TOTP_SECRET:-}"
 if [ -z "$secret" ]; then
@@ -52,8 +63,9 @@ cat > "$config" <<JSON
 }
 JSON
 
+cd "$LLEAP_HOST"
 if [ "${1:-}" = "--service" ]; then
     shift
-    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$(dirname "$exe")" "$exe" "$@"
+    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$LLEAP_HOST" "$exe" "$@"
 fi
 exec mono "$exe" "$@"
