@@ -90,7 +90,8 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                 var process = new Process();
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
-                process.StartInfo.FileName = filename;
+                process.StartInfo.FileName = "cmd.exe";
+                process.StartInfo.Arguments = "/C \"" + filename + "\"";
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.StandardOutputEncoding = Encoding.ASCII;
