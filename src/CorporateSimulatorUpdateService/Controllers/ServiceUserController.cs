@@ -55,6 +55,79 @@ namespace LLEAPSimulatorUpdateService.Controllers
       return Request.CreateResponse(HttpStatusCode.OK, !accountStatusResult);
     }
 
+    [HttpPost]
+    public HttpResponseMessage Create([FromBody] string password)
+    {
+      if (!physicalAccessManager.CheckPhysicalVerification())
+      {
+        return Request.CreateResponse(HttpStatusCode.BadRequest, _physicalVerificationFailedText);
+      }
+
+      var result = serviceUserService.CreateServiceUser(password);
+      return result == null
+                 ? Request.CreateResponse(HttpStatusCode.InternalServerError, "Error during service user creation")
+                 : Request.CreateResponse(HttpStatusCode.OK, result);
+    }
+
+    [HttpPost]
+    public HttpResponseMessage ChangePassword([FromBody] string newPassword)
+    {
+      if (!physicalAccessManager.CheckPhysicalVerification())
+      {
+        return Request.CreateResponse(HttpStatusCode.BadRequest, _physicalVerificationFailedText);
+      }
+
+      var dependencyCheckResult = AssertServiceUserPresent();
+      if (dependencyCheckResult != null)
+      {
+        return dependencyCheckResult;
+      }
+
+      var result = serviceUserService.ChangePassword(newPassword);
+      return result == null
+                 ? Request.CreateResponse(HttpStatusCode.InternalServerError, "Could not change service user password")
+                 : Request.CreateResponse(HttpStatusCode.OK, result);
+    }
+
+    [HttpPost]
+    public HttpResponseMessage SetStatus(bool status)
+    {
+      if (!physicalAccessManager.CheckPhysicalVerification())
+      {
+        return Request.CreateResponse(HttpStatusCode.BadRequest, _physicalVerificationFailedText);
+      }
+
+      var dependencyCheckResult = AssertServiceUserPresent();
+      if (dependencyCheckResult != null)
+      {
+        return dependencyCheckResult;
+      }
+
+      var result = serviceUserService.SetStatus(status);
+      return result == null
+                 ? Request.CreateResponse(HttpStatusCode.InternalServerError, "Could not set service account status")
+                 : Request.CreateResponse(HttpStatusCode.OK, result);
+    }
+
+    [HttpPost]
+    public HttpResponseMessage SetRemoteAccess([FromBody] string pass)
+    {
+      if (!physicalAccessManager.CheckPhysicalVerification())
+      {
+        return Request.CreateResponse(HttpStatusCode.BadRequest, _physicalVerificationFailedText);
+      }
+
+      var dependencyCheckResult = AssertServiceUserPresent();
+      if (dependencyCheckResult != null)
+      {
+        return dependencyCheckResult;
+      }
+
+      return serviceUserService.SetRemoteAccess(pass)
+                 ? Request.CreateResponse(HttpStatusCode.OK, true)
+                 : Request.CreateResponse(HttpStatusCode.InternalServerError, "Could not set remote access");
+    }
+
     private HttpResponseMessage AssertServiceUserPresent()
     {
       var result = serviceUserService.IsServiceUserExists();
