@@ -8,8 +8,9 @@
 #    $LLEAP_TOTP_SECRET, else a random one made once and kept in $LLEAP_HOST/totp_secret);
 #  - the common config with this machine's folders ($LLEAP_HOST/config, data, data/Logs);
 #  - the Windows programs that the service starts (stubs/host/bin first on PATH);
-#  - the C: drive: the service runs in $LLEAP_HOST, where a Windows path that the code names (c:\X, a relative
-#    name under Mono) is the file or folder of that name, e.g. "$LLEAP_HOST/c:\SimMan3GImageVer.json".
+#  - the C: drive: the exe runs in $LLEAP_HOST, where a Windows path that the code names (c:\X, a relative
+#    name under Mono) is the file or folder of that name, e.g. "$LLEAP_HOST/c:\SimMan3GImageVer.json" (under
+#    mono-service, whose -d: is also where the exe's assemblies are loaded from, it runs in the exe's folder).
 # Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service in a
 # console; stubs/host/host.sh --service runs it as a service under mono-service, which plays the Service Control
 # Manager (its process id is in $LLEAP_HOST/service.lock; SIGTERM stops the service).
@@ -66,6 +67,6 @@ JSON
 cd "$LLEAP_HOST"
 if [ "${1:-}" = "--service" ]; then
     shift
-    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$LLEAP_HOST" "$exe" "$@"
+    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$(dirname "$exe")" "$exe" "$@"
 fi
 exec mono "$exe" "$@"

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using LLEAPSimulatorUpdateService.UpdateService;
 using NAudio.Wave;
 using Newtonsoft.Json.Linq;
@@ -194,7 +195,10 @@ namespace LLEAPSimulatorUpdateService.Tests
             Assert.Equal(HttpStatusCode.NoContent, Call(HttpMethod.Post, "api/serverobject/rebootbaseboardinternal").StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, Call(HttpMethod.Post, "api/serverobject/disconnect").StatusCode);
 
-            var lines = File.ReadAllLines(requests).Skip(before).ToArray();
+            // The service starts shutdown and does not wait for it.
+            string[] lines = null;
+            for (var i = 0; i < 100 && (lines == null || lines.Length < 2); i++, Thread.Sleep(100))
+                lines = File.Exists(requests) ? File.ReadAllLines(requests).Skip(before).ToArray() : new string[0];
             Assert.Equal(2, lines.Length);
             Assert.All(lines, l => Assert.EndsWith(" /r /f /t 0", l));
         }
