@@ -1316,7 +1316,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
             {
                 if (m_IPAddress == null)
                 {
-                    m_IPAddress = IPAddress.Parse("192.168.168.1");
+                    m_IPAddress = IPAddress.Parse(ConfigurationManager.AppSettings.Get("BaseBoardIP"));
                 }
                 Connect(port);  // This will throw an exception on failure
                 return true;
