@@ -122,6 +122,23 @@ namespace LLEAPSimulatorUpdateService.Controllers
 			}).Start();
 		}
 
+		[HttpPost]
+		[SwaggerResponse(HttpStatusCode.OK)]
+		[SwaggerResponse(HttpStatusCode.Conflict)]
+		public HttpResponseMessage PostRescanModules()
+		{
+			try
+			{
+				InstallationManager.TriggerRescanModules();
+				return Request.CreateResponse(HttpStatusCode.OK);
+			}
+			catch (Exception e)
+			{
+				Log.Error(e, "Error rescanning modules");
+				return Request.CreateResponse(HttpStatusCode.Conflict);
+			}
+		}
+
 		[HttpGet]
 		[SwaggerResponse(HttpStatusCode.OK, Type = typeof(IEnumerable<string>))]
 		public IEnumerable<string> GetLog()
