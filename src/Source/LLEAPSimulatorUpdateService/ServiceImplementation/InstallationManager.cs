@@ -883,6 +883,7 @@ namespace LLEAPSimulatorUpdateService
                                         Log.Info("Moving " + item.idmodule + " to executed");
                                         // reload since it might have changed during this module install i.e "forceReboot"
                                         installation_schedule = InstallationSchedule.Load();
+                                        installation_schedule.scheduled[i].error = item.error;
                                         item = installation_schedule.scheduled[i];
                                         installation_schedule.scheduled.RemoveAt(i);
                                         i--;
