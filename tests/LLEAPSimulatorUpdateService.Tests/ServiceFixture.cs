@@ -13,9 +13,10 @@ namespace LLEAPSimulatorUpdateService.Tests
 {
     /// <summary>
     /// Runs the built exe as a user does: through the Windows host stand-in (stubs/host/host.sh -cl), in a host
-    /// folder of its own, and stops it with Q at the end.
+    /// folder of its own, and stops it with Q at the end. A virtual simulator, unless a derived fixture asks for a
+    /// physical one (LLEAP_PHYSICAL=1) and prepares the host folder before the start.
     /// </summary>
-    public sealed class ServiceFixture : IDisposable
+    public class ServiceFixture : IDisposable
     {
         public const string BaseAddress = "http://127.0.0.1:8080/";
         private readonly Process _process;
@@ -35,8 +36,13 @@ namespace LLEAPSimulatorUpdateService.Tests
             }
         }
 
-        public ServiceFixture()
+        public ServiceFixture() : this(false)
         {
+        }
+
+        protected ServiceFixture(bool physical)
+        {
+            Prepare();
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(RepoRoot, "stubs", "host", "host.sh")}\" -cl")
             {
                 UseShellExecute = false,
@@ -46,6 +52,7 @@ namespace LLEAPSimulatorUpdateService.Tests
             };
             start.EnvironmentVariables["LLEAP_HOST"] = HostFolder;
             start.EnvironmentVariables["LLEAP_TOTP_SECRET"] = Secret;
+            start.EnvironmentVariables["LLEAP_PHYSICAL"] = physical ? "1" : "0";
             var started = new ManualResetEvent(false);
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("started, enter Q to stop")) started.Set(); };
@@ -54,6 +61,10 @@ namespace LLEAPSimulatorUpdateService.Tests
             _process.BeginErrorReadLine();
             if (!started.WaitOne(TimeSpan.FromMinutes(2)))
                 throw new TimeoutException("The service did not start");
+        }
+
+        protected virtual void Prepare()
+        {
         }
 
         public string Code() => new Totp(Base32Encoding.ToBytes(Secret)).ComputeTotp();
@@ -67,7 +78,7 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         public string LogText => File.ReadAllText(Path.Combine(HostFolder, "data", "Logs", "LLEAPSimulatorUpdateService.log"));
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _process.StandardInput.WriteLine("q");
             if (!_process.WaitForExit(60 * 1000))
