@@ -21,9 +21,8 @@
 // system). Without baseboard.state it starts as a full simulator: the baseboard, its file system, and every node board
 // that FirmwareManager asks for (the head board plus, compressor and right arm SpO2 boards standing in place of the
 // head, leg and IV boards).
-// Usage: mono Baseboard.exe [--state <folder>] [--config <App.config>] [--worn-ffs]
+// Usage: mono Baseboard.exe [--state <folder>] [--worn-ffs]   (settings from the App.config of this repository)
 //   --state     default $LLEAP_HOST/baseboard (LLEAP_HOST default /tmp/lleap-host)
-//   --config    where BaseBoardIP and the ports are read; default the App.config of this repository
 //   --worn-ffs  the file system's flash is worn: the first byte of every file it stores reads back with bit 0 flipped
 
 using System;
@@ -47,7 +46,6 @@ namespace BaseboardStandIn
         {
             var host = Environment.GetEnvironmentVariable("LLEAP_HOST") ?? "/tmp/lleap-host";
             var state = Path.Combine(host, "baseboard");
-            string config = null;
             var worn = false;
             for (var i = 0; i < args.Length; i++)
             {
@@ -55,17 +53,13 @@ namespace BaseboardStandIn
                 {
                     state = args[++i];
                 }
-                else if (args[i] == "--config")
-                {
-                    config = args[++i];
-                }
                 else if (args[i] == "--worn-ffs")
                 {
                     worn = true;
                 }
             }
 
-            var settings = ReadSettings(config ?? FindAppConfig());
+            var settings = ReadSettings(FindAppConfig());
             var device = new Device(state, worn);
             var ip = IPAddress.Parse(settings["BaseBoardIP"]);
             device.Listen(ip, int.Parse(settings["BaseBoardMainPort"]), "main", device.ServePackets);
@@ -84,7 +78,7 @@ namespace BaseboardStandIn
             }
             if (dir == null)
             {
-                throw new FileNotFoundException("App.config not found; give it with --config");
+                throw new FileNotFoundException("App.config of the repository not found");
             }
             return Path.Combine(dir, "App.config");
         }
