@@ -13,9 +13,10 @@ namespace LLEAPSimulatorUpdateService.Tests
 {
     /// <summary>
     /// Runs the built exe as a user does: through the Windows host stand-in (stubs/host/host.sh -cl), in a host
-    /// folder of its own, and stops it with Q at the end.
+    /// folder of its own, and stops it with Q at the end. A virtual simulator, unless a derived fixture asks for a
+    /// physical one (LLEAP_PHYSICAL=1) and prepares the host folder before the start.
     /// </summary>
-    public sealed class ServiceFixture : IDisposable
+    public class ServiceFixture : IDisposable
     {
         public const string BaseAddress = "http://127.0.0.1:8080/";
         private readonly Process _process;
@@ -39,10 +40,11 @@ namespace LLEAPSimulatorUpdateService.Tests
         {
         }
 
-        /// <summary>Starts the service after prepareHost has put what a test needs into the host folder.</summary>
-        internal ServiceFixture(Action<string> prepareHost)
+        /// <summary>Starts the service after prepareHost and Prepare have put what a test needs into the host folder.</summary>
+        internal ServiceFixture(Action<string> prepareHost, bool physical = false)
         {
             prepareHost?.Invoke(HostFolder);
+            Prepare();
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(RepoRoot, "stubs", "host", "host.sh")}\" -cl")
             {
                 UseShellExecute = false,
@@ -52,6 +54,7 @@ namespace LLEAPSimulatorUpdateService.Tests
             };
             start.EnvironmentVariables["LLEAP_HOST"] = HostFolder;
             start.EnvironmentVariables["LLEAP_TOTP_SECRET"] = Secret;
+            start.EnvironmentVariables["LLEAP_PHYSICAL"] = physical ? "1" : "0";
             var started = new ManualResetEvent(false);
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("started, enter Q to stop")) started.Set(); };
@@ -60,6 +63,10 @@ namespace LLEAPSimulatorUpdateService.Tests
             _process.BeginErrorReadLine();
             if (!started.WaitOne(TimeSpan.FromMinutes(2)))
                 throw new TimeoutException("The service did not start");
+        }
+
+        protected virtual void Prepare()
+        {
         }
 
         public string Code() => new Totp(Base32Encoding.ToBytes(Secret)).ComputeTotp();
@@ -73,7 +80,7 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         public string LogText => File.ReadAllText(Path.Combine(HostFolder, "data", "Logs", "LLEAPSimulatorUpdateService.log"));
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _process.StandardInput.WriteLine("q");
             if (!_process.WaitForExit(60 * 1000))
