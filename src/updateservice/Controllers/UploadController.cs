@@ -76,6 +76,7 @@ namespace LLEAPSimulatorUpdateService.Controllers {
 
                 if (idpackage == "LLEAP" && Version.TryParse(manifest.version, out Version newVersion) && newVersion < CommonConstants.Q7Version) {
                     Log.Error($"Unable to accept uploading LLEAP installer of version less than {CommonConstants.Q7Version} ({newVersion})");
+                    ServiceImplementation.ModuleStatusManager.UpdateStatus(idpackage, status => status.action_in_progress = "");
 
                     return Request.CreateResponse(HttpStatusCode.BadRequest, UploadResultDto.FromFileUploadStatus(FileUploadFailure.InvalidVersion));
                 }
