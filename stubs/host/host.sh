@@ -7,7 +7,12 @@
 #    simulator with a baseboard; else 0: a virtual one) and TotpSecret (the provisioned TOTP secret, base32:
 #    $LLEAP_TOTP_SECRET, else a random one made once and kept in $LLEAP_HOST/totp_secret);
 #  - the common config with this machine's folders ($LLEAP_HOST/config, data, data/Logs);
-#  - the Windows programs that the service starts (stubs/host/bin first on PATH).
+#  - the service account's profile folder (ApplicationData, $LLEAP_HOST/appdata), which also holds the
+#    account's certificate stores (Mono keeps them in .mono/certs there: a root added to Trust is trusted);
+#  - the Windows programs that the service starts (stubs/host/bin first on PATH), and the window manager
+#    (user32: the stand-in libuser32.so that the build puts beside the exe, on LD_LIBRARY_PATH for them);
+#  - drive C: ("c:\", which Mono takes as a folder of that name in the working folder): the service runs with
+#    $LLEAP_HOST as its working folder, which holds it.
 # Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service in a
 # console; stubs/host/host.sh --service runs it as a service under mono-service, which plays the Service Control
 # Manager (its process id is in $LLEAP_HOST/service.lock; SIGTERM stops the service).
@@ -16,9 +21,11 @@ here="$(cd "$(dirname "$0")" && pwd)"
 repo="$(cd "$here/../.." && pwd)"
 export LLEAP_HOST="${LLEAP_HOST:-/tmp/lleap-host}"
 export MONO_REGISTRY_PATH="$LLEAP_HOST/registry"
+export XDG_CONFIG_HOME="$LLEAP_HOST/appdata"
 export PATH="$here/bin:$PATH"
 exe="${LLEAP_EXE:-$repo/bin/Debug/net48/LLEAPSimulatorUpdateService.exe}"
-mkdir -p "$LLEAP_HOST/config" "$LLEAP_HOST/data/Logs" "$MONO_REGISTRY_PATH"
+export LD_LIBRARY_PATH="$(cd "$(dirname "$exe")" && pwd)${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+mkdir -p "$LLEAP_HOST/config" "$LLEAP_HOST/data/Logs" "$MONO_REGISTRY_PATH" "$XDG_CONFIG_HOME" "$LLEAP_HOST/c:\\"
 
 secret="${LLEAP_TOTP_SECRET:-}"
 if [ -z "$secret" ]; then
@@ -54,6 +61,7 @@ JSON
 
 if [ "${1:-}" = "--service" ]; then
     shift
-    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$(dirname "$exe")" "$exe" "$@"
+    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$LLEAP_HOST" "$exe" "$@"
 fi
+case " $* " in *" -cl "*) cd "$LLEAP_HOST";; esac
 exec mono "$exe" "$@"

@@ -15,7 +15,41 @@ namespace LLEAPSimulatorUpdateService.Controllers
 	[TotpValidationFilter]
 	public class InstallController : ApiController
 	{
-		private bool _enableServiceModeUpdates = false;
+		private static bool _enableServiceModeUpdates = false;
+
+		[HttpPost]
+		[SwaggerResponse(HttpStatusCode.OK)]
+		[SwaggerResponse(HttpStatusCode.Conflict)]
+		public HttpResponseMessage StartInstall()
+		{
+			try
+			{
+				InstallationManager.TriggerInstall(null, _enableServiceModeUpdates);
+				return Request.CreateResponse(HttpStatusCode.OK);
+			}
+			catch (Exception e)
+			{
+				Log.Error(e, "Error starting installation");
+				return Request.CreateResponse(HttpStatusCode.Conflict);
+			}
+		}
+
+		[HttpPost]
+		[SwaggerResponse(HttpStatusCode.OK)]
+		[SwaggerResponse(HttpStatusCode.Conflict)]
+		public HttpResponseMessage StartInstallModule(string idmodules)
+		{
+			try
+			{
+				InstallationManager.TriggerInstall(idmodules.Split(','), _enableServiceModeUpdates);
+				return Request.CreateResponse(HttpStatusCode.OK);
+			}
+			catch (Exception e)
+			{
+				Log.Error(e, "Error starting installation of " + idmodules);
+				return Request.CreateResponse(HttpStatusCode.Conflict);
+			}
+		}
 
 		[HttpDelete]
 		public HttpResponseMessage ClearSchedule()
