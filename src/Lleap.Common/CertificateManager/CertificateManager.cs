@@ -148,7 +148,7 @@ namespace Lleap.Common.CertificateManager
             long value = 0;
             for (int i = header.Item1 + 1; i < header.Item1 + header.Item2; i++)
             {
-                value = (value << 7) | (long)(der[i] & 0x7F);
+                value = (value << 7) + (der[i] & 0x7F);
                 if ((der[i] & 0x80) == 0)
                 {
                     parts.Add(value);
