@@ -25,7 +25,9 @@ namespace LLEAPSimulatorUpdateService.Tests
         static PackageFiles()
         {
             Directory.CreateDirectory(Folder);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { if (Directory.Exists(Folder)) Directory.Delete(Folder, true); };
+            EventHandler delete = (s, e) => { if (Directory.Exists(Folder)) Directory.Delete(Folder, true); };
+            AppDomain.CurrentDomain.DomainUnload += delete;
+            AppDomain.CurrentDomain.ProcessExit += delete;
         }
 
         public static string Run(string file, string arguments, string input = null, string environment = null)
