@@ -11,8 +11,8 @@
 #    account's certificate stores (Mono keeps them in .mono/certs there: a root added to Trust is trusted);
 #  - the Windows programs that the service starts (stubs/host/bin first on PATH), and the window manager
 #    (user32: the stand-in libuser32.so that the build puts beside the exe, on LD_LIBRARY_PATH for them);
-#  - drive C: ("c:\", which Mono takes as a folder of that name in the working folder): the service runs with
-#    $LLEAP_HOST as its working folder, which holds it.
+#  - drive C: ("c:\", which Mono takes as a folder of that name in the working folder): the service runs in
+#    the exe's folder (mono-service needs that), where it is made.
 # Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service in a
 # console; stubs/host/host.sh --service runs it as a service under mono-service, which plays the Service Control
 # Manager (its process id is in $LLEAP_HOST/service.lock; SIGTERM stops the service).
@@ -24,8 +24,9 @@ export MONO_REGISTRY_PATH="$LLEAP_HOST/registry"
 export XDG_CONFIG_HOME="$LLEAP_HOST/appdata"
 export PATH="$here/bin:$PATH"
 exe="${LLEAP_EXE:-$repo/bin/Debug/net48/LLEAPSimulatorUpdateService.exe}"
-export LD_LIBRARY_PATH="$(cd "$(dirname "$exe")" && pwd)${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-mkdir -p "$LLEAP_HOST/config" "$LLEAP_HOST/data/Logs" "$MONO_REGISTRY_PATH" "$XDG_CONFIG_HOME" "$LLEAP_HOST/c:\\"
+exedir="$(cd "$(dirname "$exe")" && pwd)"
+export LD_LIBRARY_PATH="$exedir${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+mkdir -p "$LLEAP_HOST/config" "$LLEAP_HOST/data/Logs" "$MONO_REGISTRY_PATH" "$XDG_CONFIG_HOME"
 
 secret="${LLEAP_TOTP_SECRET:-}"
 if [ -z "$secret" ]; then
@@ -61,7 +62,8 @@ JSON
 
 if [ "${1:-}" = "--service" ]; then
     shift
-    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$LLEAP_HOST" "$exe" "$@"
+    mkdir -p "$exedir/c:\\"
+    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$exedir" "$exe" "$@"
 fi
-case " $* " in *" -cl "*) cd "$LLEAP_HOST";; esac
+case " $* " in *" -cl "*) mkdir -p "$exedir/c:\\"; cd "$exedir";; esac
 exec mono "$exe" "$@"
