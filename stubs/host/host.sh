@@ -8,7 +8,10 @@
 #    $LLEAP_TOTP_SECRET, else a random one made once and kept in $LLEAP_HOST/totp_secret); the Windows Update
 #    policy key (...\WindowsUpdate\AU, no AUOptions value: not configured);
 #  - the common config with this machine's folders ($LLEAP_HOST/config, data, data/Logs);
-#  - the Windows programs that the service starts (stubs/host/bin first on PATH);
+#  - the service account's profile folder (ApplicationData, $LLEAP_HOST/appdata), which also holds the
+#    account's certificate stores (Mono keeps them in .mono/certs there: a root added to Trust is trusted);
+#  - the Windows programs that the service starts (stubs/host/bin first on PATH), and the window manager
+#    (user32: the stand-in libuser32.so that the build puts beside the exe, on LD_LIBRARY_PATH for them);
 #  - the C: drive: the exe runs in $LLEAP_HOST, where a Windows path that the code names (c:\X, a relative
 #    name under Mono) is the file or folder of that name, e.g. "$LLEAP_HOST/c:\SimMan3GImageVer.json" (under
 #    mono-service, whose -d: is also where the exe's assemblies are loaded from, it runs in the exe's folder).
@@ -23,9 +26,12 @@ here="$(cd "$(dirname "$0")" && pwd)"
 repo="$(cd "$here/../.." && pwd)"
 export LLEAP_HOST="${LLEAP_HOST:-/tmp/lleap-host}"
 export MONO_REGISTRY_PATH="$LLEAP_HOST/registry"
+export XDG_CONFIG_HOME="$LLEAP_HOST/appdata"
 export PATH="$here/bin:$PATH"
 exe="${LLEAP_EXE:-$repo/bin/Debug/net48/LLEAPSimulatorUpdateService.exe}"
-mkdir -p "$LLEAP_HOST/config" "$LLEAP_HOST/data/Logs" "$MONO_REGISTRY_PATH"
+exedir="$(cd "$(dirname "$exe")" && pwd)"
+export LD_LIBRARY_PATH="$exedir${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+mkdir -p "$LLEAP_HOST/config" "$LLEAP_HOST/data/Logs" "$MONO_REGISTRY_PATH" "$XDG_CONFIG_HOME"
 
 if [ "${1:-}" = "--prove-presence" ]; then
     mkdir -p "$LLEAP_HOST/C:\\LMSettings"
@@ -69,6 +75,8 @@ JSON
 cd "$LLEAP_HOST"
 if [ "${1:-}" = "--service" ]; then
     shift
-    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$(dirname "$exe")" "$exe" "$@"
+    mkdir -p "$exedir/c:\\"
+    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$exedir" "$exe" "$@"
 fi
+mkdir -p "c:\\"
 exec mono "$exe" "$@"
