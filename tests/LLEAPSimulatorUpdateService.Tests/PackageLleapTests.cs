@@ -43,6 +43,9 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         private void Start()
         {
+            // The service of the test before may still be stopping on the same endpoint.
+            for (var i = 0; i < 60 && Listening(); i++)
+                Thread.Sleep(1000);
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(ServiceFixture.RepoRoot, "stubs", "host", "host.sh")}\" -cl")
             {
                 UseShellExecute = false,
