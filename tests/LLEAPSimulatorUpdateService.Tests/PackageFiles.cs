@@ -159,15 +159,19 @@ leaf untrusted '/CN=Package Test Signer/O=Zalrevel Medical' stranger
 
         /// <summary>
         /// Waits until no installation thread holds the installation lock: after each installation (and the check
-        /// at start) the thread sets the service idle, then holds the lock for 30 s; a new installation meanwhile fails.
+        /// at start) the thread sets the service idle, then holds the lock for 30 s, and after the check at start
+        /// it asks for Windows updates (a few seconds more); a new installation meanwhile fails.
         /// </summary>
-        public static void WaitForInstallationLock(ServiceFixture service)
+        public static void WaitForInstallationLock(Func<string> log)
         {
             for (var i = 0; i < 90; i++)
             {
-                var log = service.LogText;
-                if (Count(log, "Enable polling again") >= Count(log, "Sleep a bit to hold the lock"))
+                var text = log();
+                if (Count(text, "Enable polling again") >= Math.Max(1, Count(text, "Sleep a bit to hold the lock")))
+                {
+                    Thread.Sleep(5000);
                     return;
+                }
                 Thread.Sleep(1000);
             }
             throw new TimeoutException("The installation lock was not released");

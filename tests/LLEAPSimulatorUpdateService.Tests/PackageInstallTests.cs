@@ -43,7 +43,7 @@ namespace LLEAPSimulatorUpdateService.Tests
                 var manifest = Manifest(p.Item1, p.Item2, p.Item3, p.Item4, p.Item1 == "OddTool" ? p.Item5 : null, p.Item1 == "ExeTool" ? p.Item5 : null);
                 Assert.Equal(HttpStatusCode.Created, Upload(_service, p.Item1, manifest, p.Item3).StatusCode);
             }
-            WaitForInstallationLock(_service);
+            WaitForInstallationLock(() => _service.LogText);
             Assert.Equal(HttpStatusCode.OK, Post("api/install/enableservicemodeupdates?executeWinUpdate=true"));
 
             Assert.Equal(HttpStatusCode.OK, Post("api/install/start"));

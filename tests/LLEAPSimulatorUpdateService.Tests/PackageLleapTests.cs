@@ -73,7 +73,14 @@ namespace LLEAPSimulatorUpdateService.Tests
         {
             if (_process == null)
                 return;
-            _process.StandardInput.WriteLine("q");
+            try
+            {
+                _process.StandardInput.WriteLine("q");
+            }
+            catch (IOException)
+            {
+                // Nothing reads the console any more.
+            }
             for (var i = 0; i < 60 && Listening(); i++)
                 Thread.Sleep(1000);
             _process.WaitForExit(10000);
@@ -113,8 +120,7 @@ namespace LLEAPSimulatorUpdateService.Tests
             Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Put, "api/upload/LLEAP/manifest",
                 Files(Tuple.Create("LLEAP.manifest.json", File.ReadAllBytes(Path.Combine(build, "LLEAP.manifest.json"))))).StatusCode);
             Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Put, "api/upload/LLEAP/payload", Files(Tuple.Create("SimSW.exe", File.ReadAllBytes(payload)))).StatusCode);
-            for (var i = 0; i < 90 && Log.Split(new[] { "Enable polling again" }, StringSplitOptions.None).Length < 2; i++)
-                Thread.Sleep(1000);
+            WaitForInstallationLock(() => Log);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/install/start/LLEAP", new StringContent("")).StatusCode);
 
             WaitForStarts(2);

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace LLEAPSimulatorUpdateService.Framework {
@@ -7,11 +8,30 @@ namespace LLEAPSimulatorUpdateService.Framework {
     /// With the input redirected, the same commands are read a line each.
     /// </summary>
     public static class ConsoleHarness {
+        [DllImport("libc")]
+        private static extern void _exit(int status);
+
+        /// <summary>
+        /// Environment.Exit while the service runs (e.g. InstallationManager.RestartFromTemp) ends the process at once,
+        /// as on Windows: Mono's exit can otherwise hang on the self-host's waiting worker threads and keep the port.
+        /// </summary>
+        public static void EndProcessOnExit(Func<bool> running) {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => {
+                    if (running()) {
+                        _exit(Environment.ExitCode);
+                    }
+                };
+            }
+        }
+
         public static void Run(string[] args, IWindowsService service) {
             string serviceName = service.GetType().Name;
             var stopped = new ManualResetEvent(false);
             bool shutdown = false;
+            bool running = true;
 
+            EndProcessOnExit(() => running);
             service.OnStart(args);
             WriteToConsole(ConsoleColor.Green, "{0} started, enter Q to stop", serviceName);
 
@@ -39,6 +59,7 @@ namespace LLEAPSimulatorUpdateService.Framework {
                 service.OnStop();
             }
             service.Dispose();
+            running = false;
             WriteToConsole(ConsoleColor.Green, "{0} stopped", serviceName);
         }
 

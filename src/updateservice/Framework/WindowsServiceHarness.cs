@@ -6,6 +6,7 @@ namespace LLEAPSimulatorUpdateService.Framework {
     /// </summary>
     public class WindowsServiceHarness : ServiceBase {
         private readonly IWindowsService _service;
+        private bool _running;
 
         public WindowsServiceHarness(IWindowsService service) {
             _service = service;
@@ -19,11 +20,14 @@ namespace LLEAPSimulatorUpdateService.Framework {
         }
 
         protected override void OnStart(string[] args) {
+            _running = true;
+            ConsoleHarness.EndProcessOnExit(() => _running);
             _service.OnStart(args);
         }
 
         protected override void OnStop() {
             _service.OnStop();
+            _running = false;
         }
 
         protected override void OnPause() {
