@@ -73,7 +73,9 @@ namespace LLEAPSimulatorUpdateService.Tests
             Assert.Equal("TooManyFiles", Error(Put("api/upload/Refused/manifest", manifest, manifest)));
             Assert.Equal("ManifestFileMissing", Error(Put("api/upload/NoManifest/payload", manifest)));
 
-            var payload = Package("SimSW", "6.9.0.0");
+            // Refused before the payload is read: a small one, which the client has sent when the answer comes.
+            var payload = Path.Combine(Folder, "SimSW-6.9.exe");
+            File.WriteAllText(payload, "MZ");
             var old = Upload(_service, "LLEAP", Manifest("LLEAP", "nsis", payload, "6.9.0.0"), payload);
             Assert.Equal(HttpStatusCode.BadRequest, old.StatusCode);
             Assert.Equal("InvalidVersion", Error(old));
