@@ -23,6 +23,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         private readonly string _installed;
         private Process _process;
         private int _starts;
+        private readonly System.Text.StringBuilder _output = new System.Text.StringBuilder();
 
         public PackageLleapTests()
         {
@@ -36,6 +37,8 @@ namespace LLEAPSimulatorUpdateService.Tests
         public void Dispose()
         {
             Stop();
+            // The installed service and its temp copy both run from the host folder.
+            Process.Start("pkill", $"-KILL -f \"{_host}\"").WaitForExit();
             Directory.Delete(_host, true);
         }
 
@@ -43,9 +46,7 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         private void Start()
         {
-            // The service of the test before may still be stopping on the same endpoint.
-            for (var i = 0; i < 60 && Listening(); i++)
-                Thread.Sleep(1000);
+            ServiceFixture.WaitForFreePort(new Uri(ServiceFixture.BaseAddress).Port);
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(ServiceFixture.RepoRoot, "stubs", "host", "host.sh")}\" -cl")
             {
                 UseShellExecute = false,
@@ -57,8 +58,8 @@ namespace LLEAPSimulatorUpdateService.Tests
             start.EnvironmentVariables["LLEAP_TOTP_SECRET"] = _secret;
             start.EnvironmentVariables["LLEAP_EXE"] = Path.Combine(_installed, "LLEAPSimulatorUpdateService.exe");
             _process = Process.Start(start);
-            _process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("started, enter Q to stop")) Interlocked.Increment(ref _starts); };
-            _process.ErrorDataReceived += (s, e) => { };
+            _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); if (e.Data != null && e.Data.Contains("started, enter Q to stop")) Interlocked.Increment(ref _starts); };
+            _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine("E: " + e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             WaitForStarts(_starts + 1);
@@ -68,7 +69,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         {
             for (var i = 0; i < 240 && _starts < starts; i++)
                 Thread.Sleep(500);
-            Assert.Equal(starts, _starts);
+            Assert.True(starts == _starts, $"{_starts} starts of {starts}:\n{_output}");
         }
 
         // Q stops whichever service process reads the console (the temp copy inherits it).

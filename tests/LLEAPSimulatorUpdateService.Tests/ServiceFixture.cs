@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using OtpNet;
 using Xunit;
@@ -20,6 +23,7 @@ namespace LLEAPSimulatorUpdateService.Tests
     {
         public const string BaseAddress = "http://127.0.0.1:8080/";
         private readonly Process _process;
+        private readonly StringBuilder _output = new StringBuilder();
 
         public string HostFolder { get; } = Path.Combine(Path.GetTempPath(), "lleap-test-host-" + Guid.NewGuid().ToString("N"));
         public string Secret { get; } = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
@@ -45,6 +49,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         {
             prepareHost?.Invoke(HostFolder);
             Prepare();
+            WaitForFreePort(new Uri(BaseAddress).Port);
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(RepoRoot, "stubs", "host", "host.sh")}\" -cl")
             {
                 UseShellExecute = false,
@@ -57,12 +62,21 @@ namespace LLEAPSimulatorUpdateService.Tests
             start.EnvironmentVariables["LLEAP_PHYSICAL"] = physical ? "1" : "0";
             var started = new ManualResetEvent(false);
             _process = Process.Start(start);
-            _process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("started, enter Q to stop")) started.Set(); };
-            _process.ErrorDataReceived += (s, e) => { };
+            _process.OutputDataReceived += (s, e) =>
+            {
+                lock (_output) _output.AppendLine(e.Data);
+                if (e.Data != null && e.Data.Contains("started, enter Q to stop")) started.Set();
+            };
+            _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             if (!started.WaitOne(TimeSpan.FromMinutes(2)))
-                throw new TimeoutException("The service did not start");
+            {
+                var log = File.Exists(LogPath) ? File.ReadAllText(LogPath) : "";
+                // Stop what was started, so that the next fixture finds the endpoint and the baseboard's ports free.
+                Dispose();
+                lock (_output) throw new TimeoutException("The service did not start:\n" + _output + log);
+            }
         }
 
         protected virtual void Prepare()
@@ -78,13 +92,39 @@ namespace LLEAPSimulatorUpdateService.Tests
             return Http.SendAsync(request).Result;
         }
 
-        public string LogText => File.ReadAllText(Path.Combine(HostFolder, "data", "Logs", "LLEAPSimulatorUpdateService.log"));
+        private string LogPath => Path.Combine(HostFolder, "data", "Logs", "LLEAPSimulatorUpdateService.log");
+
+        public string LogText => File.ReadAllText(LogPath);
+
+        /// <summary>Waits until no process holds the port: the process of a test before may still be stopping.</summary>
+        public static void WaitForFreePort(int port)
+        {
+            for (var i = 0; i < 240; i++)
+            {
+                var listener = new TcpListener(IPAddress.Any, port);
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                try
+                {
+                    listener.Start();
+                    listener.Stop();
+                    return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(500);
+                }
+            }
+            throw new TimeoutException($"Port {port} stays in use");
+        }
 
         public virtual void Dispose()
         {
             _process.StandardInput.WriteLine("q");
             if (!_process.WaitForExit(60 * 1000))
+            {
                 _process.Kill();
+                _process.WaitForExit();
+            }
             Directory.Delete(HostFolder, true);
         }
     }

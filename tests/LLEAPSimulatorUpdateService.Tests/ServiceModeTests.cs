@@ -32,18 +32,28 @@ namespace LLEAPSimulatorUpdateService.Tests
         [Fact]
         public void MonoServiceStartsAndStopsTheService()
         {
+            ServiceFixture.WaitForFreePort(new Uri(ServiceFixture.BaseAddress).Port);
             using (var process = Host("--service"))
             using (var http = new HttpClient { BaseAddress = new Uri(ServiceFixture.BaseAddress) })
             {
                 var log = Path.Combine(host, "data", "Logs", "LLEAPSimulatorUpdateService.log");
-                for (var i = 0; i < 120 && !(File.Exists(log) && File.ReadAllText(log).Contains("started successfully")); i++)
-                    Thread.Sleep(1000);
-                Assert.True(http.GetAsync("api/status").Result.IsSuccessStatusCode);
+                try
+                {
+                    for (var i = 0; i < 120 && !(File.Exists(log) && File.ReadAllText(log).Contains("started successfully")); i++)
+                        Thread.Sleep(1000);
+                    Assert.True(http.GetAsync("api/status").Result.IsSuccessStatusCode);
 
-                Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(host, "service.lock")).Trim()).WaitForExit();
-                Assert.True(process.WaitForExit(60 * 1000));
-                Assert.Equal(0, process.ExitCode);
-                Assert.Contains("SetServiceStatus: Stopped", File.ReadAllText(log));
+                    Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(host, "service.lock")).Trim()).WaitForExit();
+                    Assert.True(process.WaitForExit(60 * 1000));
+                    Assert.Equal(0, process.ExitCode);
+                    Assert.Contains("SetServiceStatus: Stopped", File.ReadAllText(log));
+                }
+                finally
+                {
+                    // A service that did not stop is ended, so that the next test finds the endpoint free.
+                    if (!process.HasExited)
+                        process.Kill();
+                }
             }
             Directory.Delete(host, true);
         }

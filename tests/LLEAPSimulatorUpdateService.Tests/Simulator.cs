@@ -25,6 +25,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         private readonly string _deviceOptions;
         private readonly StringBuilder _deviceOutput = new StringBuilder();
         private Process _device;
+        private readonly List<Process> _started = new List<Process>();
 
         /// <param name="state">Text of the baseboard's state (baseboard.state); null for the stand-in's full simulator.</param>
         public Simulator(string host = null, string state = null, bool wornFfs = false)
@@ -55,6 +56,8 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         public void StartDevice()
         {
+            foreach (var port in new[] { "BaseBoardMainPort", "BaseBoardServicePort", "BaseBoardBootloaderPort" })
+                ServiceFixture.WaitForFreePort(int.Parse(Setting(port)));
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Baseboard.exe");
             var start = new ProcessStartInfo("mono", $"\"{exe}\" {_deviceOptions}")
             {
@@ -73,11 +76,15 @@ namespace LLEAPSimulatorUpdateService.Tests
                 if (e.Data.Contains("listening"))
                     listening.Set();
             };
-            _device.ErrorDataReceived += (s, e) => { };
+            _device.ErrorDataReceived += (s, e) => { lock (_deviceOutput) _deviceOutput.AppendLine(e.Data); };
             _device.BeginOutputReadLine();
             _device.BeginErrorReadLine();
             if (!listening.WaitOne(TimeSpan.FromSeconds(30)))
-                throw new TimeoutException("The baseboard stand-in did not start");
+            {
+                if (!_device.HasExited)
+                    StopDevice();
+                throw new TimeoutException("The baseboard stand-in did not start:\n" + DeviceOutput);
+            }
         }
 
         public void StopDevice()
@@ -88,6 +95,8 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         public Process Start(params string[] args)
         {
+            if (args.Contains("-cl"))
+                ServiceFixture.WaitForFreePort(new Uri(ServiceFixture.BaseAddress).Port);
             var host = Path.Combine(ServiceFixture.RepoRoot, "stubs", "host", "host.sh");
             var start = new ProcessStartInfo("bash", $"\"{host}\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
@@ -98,7 +107,9 @@ namespace LLEAPSimulatorUpdateService.Tests
             };
             start.EnvironmentVariables["LLEAP_HOST"] = Host;
             start.EnvironmentVariables["LLEAP_PHYSICAL"] = "1";
-            return Process.Start(start);
+            var process = Process.Start(start);
+            _started.Add(process);
+            return process;
         }
 
         public (int exitCode, string output) Run(params string[] args)
@@ -194,6 +205,12 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         public void Dispose()
         {
+            // What a test left running ends with it, so that the next test finds the ports free.
+            foreach (var process in _started.Where(p => !p.HasExited))
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
             if (!_device.HasExited)
                 StopDevice();
             if (_ownsHost)
