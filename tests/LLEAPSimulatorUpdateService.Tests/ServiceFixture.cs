@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -8,9 +10,13 @@ using System.Text;
 using System.Threading;
 using OtpNet;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 // One service at a time: they all listen on the endpoint of App.config.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("LLEAPSimulatorUpdateService.Tests.ByName", "LLEAPSimulatorUpdateService.Tests")]
+[assembly: TestCaseOrderer("LLEAPSimulatorUpdateService.Tests.ByName", "LLEAPSimulatorUpdateService.Tests")]
 
 namespace LLEAPSimulatorUpdateService.Tests
 {
@@ -127,6 +133,16 @@ namespace LLEAPSimulatorUpdateService.Tests
             }
             Directory.Delete(HostFolder, true);
         }
+    }
+
+    /// <summary>The tests in the order of their names: the same in every clone, wherever it lies.</summary>
+    public class ByName : ITestCollectionOrderer, ITestCaseOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
+            testCases.OrderBy(t => t.DisplayName, StringComparer.Ordinal);
     }
 
     [CollectionDefinition("service")]

@@ -25,7 +25,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         private readonly string _deviceOptions;
         private readonly StringBuilder _deviceOutput = new StringBuilder();
         private Process _device;
-        private readonly List<Process> _started = new List<Process>();
+        private readonly List<int> _started = new List<int>();
 
         /// <param name="state">Text of the baseboard's state (baseboard.state); null for the stand-in's full simulator.</param>
         public Simulator(string host = null, string state = null, bool wornFfs = false)
@@ -108,7 +108,7 @@ namespace LLEAPSimulatorUpdateService.Tests
             start.EnvironmentVariables["LLEAP_HOST"] = Host;
             start.EnvironmentVariables["LLEAP_PHYSICAL"] = "1";
             var process = Process.Start(start);
-            _started.Add(process);
+            _started.Add(process.Id);
             return process;
         }
 
@@ -206,10 +206,20 @@ namespace LLEAPSimulatorUpdateService.Tests
         public void Dispose()
         {
             // What a test left running ends with it, so that the next test finds the ports free.
-            foreach (var process in _started.Where(p => !p.HasExited))
+            foreach (var id in _started)
             {
-                process.Kill();
-                process.WaitForExit();
+                try
+                {
+                    using (var process = Process.GetProcessById(id))
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                    }
+                }
+                catch (SystemException)
+                {
+                    // It has ended.
+                }
             }
             if (!_device.HasExited)
                 StopDevice();
