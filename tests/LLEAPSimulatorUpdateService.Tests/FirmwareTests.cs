@@ -84,9 +84,16 @@ namespace LLEAPSimulatorUpdateService.Tests
 
                 using (var service = sim.Start("-cl"))
                 {
+                    var output = new StringBuilder();
+                    service.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                    service.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                    service.BeginOutputReadLine();
+                    service.BeginErrorReadLine();
                     var result = Path.Combine(sim.DownloadArea, "installation.result.json");
                     for (var i = 0; i < 120 && !File.Exists(result); i++)
                         Thread.Sleep(1000);
+                    lock (output)
+                        Assert.True(File.Exists(result), output + sim.Log);
                     service.StandardInput.WriteLine("q");
                     service.WaitForExit(60 * 1000);
                 }
