@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using OtpNet;
@@ -23,7 +24,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         private readonly string _installed;
         private Process _process;
         private int _starts;
-        private readonly System.Text.StringBuilder _output = new System.Text.StringBuilder();
+        private readonly StringBuilder _output = new StringBuilder();
 
         public PackageLleapTests()
         {
@@ -46,7 +47,7 @@ namespace LLEAPSimulatorUpdateService.Tests
 
         private void Start()
         {
-            ServiceFixture.WaitForFreePort(new Uri(ServiceFixture.BaseAddress).Port);
+            ServiceFixture.WaitForFreePort(ServiceFixture.Port);
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(ServiceFixture.RepoRoot, "stubs", "host", "host.sh")}\" -cl")
             {
                 UseShellExecute = false,
@@ -59,7 +60,7 @@ namespace LLEAPSimulatorUpdateService.Tests
             start.EnvironmentVariables["LLEAP_EXE"] = Path.Combine(_installed, "LLEAPSimulatorUpdateService.exe");
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); if (e.Data != null && e.Data.Contains("started, enter Q to stop")) Interlocked.Increment(ref _starts); };
-            _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine("E: " + e.Data); };
+            _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             WaitForStarts(_starts + 1);

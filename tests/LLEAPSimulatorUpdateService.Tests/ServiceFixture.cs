@@ -28,6 +28,7 @@ namespace LLEAPSimulatorUpdateService.Tests
     public class ServiceFixture : IDisposable
     {
         public const string BaseAddress = "http://127.0.0.1:8080/";
+        public static readonly int Port = new Uri(BaseAddress).Port;
         private readonly Process _process;
         private readonly StringBuilder _output = new StringBuilder();
 
@@ -55,7 +56,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         {
             prepareHost?.Invoke(HostFolder);
             Prepare();
-            WaitForFreePort(new Uri(BaseAddress).Port);
+            WaitForFreePort(Port);
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(RepoRoot, "stubs", "host", "host.sh")}\" -cl")
             {
                 UseShellExecute = false,

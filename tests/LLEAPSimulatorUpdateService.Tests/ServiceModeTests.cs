@@ -32,7 +32,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         [Fact]
         public void MonoServiceStartsAndStopsTheService()
         {
-            ServiceFixture.WaitForFreePort(new Uri(ServiceFixture.BaseAddress).Port);
+            ServiceFixture.WaitForFreePort(ServiceFixture.Port);
             using (var process = Host("--service"))
             using (var http = new HttpClient { BaseAddress = new Uri(ServiceFixture.BaseAddress) })
             {

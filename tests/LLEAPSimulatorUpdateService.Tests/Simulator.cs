@@ -96,7 +96,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         public Process Start(params string[] args)
         {
             if (args.Contains("-cl"))
-                ServiceFixture.WaitForFreePort(new Uri(ServiceFixture.BaseAddress).Port);
+                ServiceFixture.WaitForFreePort(ServiceFixture.Port);
             var host = Path.Combine(ServiceFixture.RepoRoot, "stubs", "host", "host.sh");
             var start = new ProcessStartInfo("bash", $"\"{host}\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
