@@ -362,7 +362,7 @@ namespace LLEAPSimulatorUpdateService.Tests
     public class WinUpdateScheduleTests
     {
         [Fact]
-        public void TheServicingRunsBeforeThePackagesAndActivatesWindows()
+        public void TheServicingRunsBeforeThePackagesAndTriesToActivateWindows()
         {
             using (var service = new ServiceFixture(host =>
             {
@@ -375,17 +375,18 @@ namespace LLEAPSimulatorUpdateService.Tests
             }))
             {
                 JToken result = null;
-                for (var i = 0; i < 60 && (result == null || result.Type == JTokenType.Null); i++, Thread.Sleep(1000))
+                for (var i = 0; i < 150 && (result == null || result.Type == JTokenType.Null); i++, Thread.Sleep(1000))
                     result = JToken.Parse(service.Send(HttpMethod.Get, "api/status/lastinstall").Content.ReadAsStringAsync().Result);
 
                 Assert.Equal("SimPad", (string)result["executed"].Single()["idmodule"]);
                 Assert.True(WinUpdateHost.Installed(service.HostFolder, "h8"));
-                Assert.Equal("Licensed", File.ReadAllText(Path.Combine(service.HostFolder, "windows_license")).Trim());
+                Assert.Equal("Notification", File.ReadAllText(Path.Combine(service.HostFolder, "windows_license")).Trim());
                 var log = service.LogText;
+                Assert.Equal(5, log.Split(new[] { "Run windows license activation" }, StringSplitOptions.None).Length - 1);
                 var updated = log.IndexOf("Windows Update Success");
-                var activated = log.IndexOf("Windows successfully activated");
+                var refused = log.IndexOf("Were not able to activate Windows license");
                 var installing = log.IndexOf("Installing module SimPad");
-                Assert.True(0 <= updated && updated < activated && activated < installing, $"{updated} {activated} {installing}");
+                Assert.True(0 <= updated && updated < refused && refused < installing, $"{updated} {refused} {installing}");
             }
         }
     }
