@@ -13,8 +13,8 @@
 #  - the Windows programs that the service starts (stubs/host/bin first on PATH), and the window manager
 #    (user32: the stand-in libuser32.so that the build puts beside the exe, on LD_LIBRARY_PATH for them);
 #  - the C: drive: the exe runs in $LLEAP_HOST, where a Windows path that the code names (c:\X, a relative
-#    name under Mono) is the file or folder of that name, e.g. "$LLEAP_HOST/c:\SimMan3GImageVer.json" (under
-#    mono-service, whose -d: is also where the exe's assemblies are loaded from, it runs in the exe's folder).
+#    name under Mono) is the file or folder of that name, e.g. "$LLEAP_HOST/c:\SimMan3GImageVer.json"; under
+#    mono-service too (its -d: is $LLEAP_HOST, and MONO_PATH names the exe's folder for its assemblies).
 # Usage: stubs/host/host.sh [arguments of LLEAPSimulatorUpdateService.exe], e.g. -cl to run the service in a
 # console; stubs/host/host.sh --service runs it as a service under mono-service, which plays the Service Control
 # Manager (its process id is in $LLEAP_HOST/service.lock; SIGTERM stops the service).
@@ -73,10 +73,9 @@ cat > "$config" <<JSON
 JSON
 
 cd "$LLEAP_HOST"
+mkdir -p "c:\\"
 if [ "${1:-}" = "--service" ]; then
     shift
-    mkdir -p "$exedir/c:\\"
-    exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$exedir" "$exe" "$@"
+    MONO_PATH="$exedir" exec mono-service --no-daemon -l:"$LLEAP_HOST/service.lock" -d:"$LLEAP_HOST" "$exe" "$@"
 fi
-mkdir -p "c:\\"
 exec mono "$exe" "$@"

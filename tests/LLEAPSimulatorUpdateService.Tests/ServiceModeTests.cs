@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
+using OtpNet;
 using Xunit;
 
 namespace LLEAPSimulatorUpdateService.Tests
@@ -42,6 +43,12 @@ namespace LLEAPSimulatorUpdateService.Tests
                     for (var i = 0; i < 120 && !(File.Exists(log) && File.ReadAllText(log).Contains("started successfully")); i++)
                         Thread.Sleep(1000);
                     Assert.True(http.GetAsync("api/status").Result.IsSuccessStatusCode);
+
+                    // The service runs on the host's C: drive, where the simulator records a proof of presence.
+                    Host("--prove-presence").WaitForExit();
+                    var verification = new HttpRequestMessage(HttpMethod.Get, "api/serverobject/checkphysicalverification");
+                    verification.Headers.Add("X-TOTP-Code", new Totp(Base32Encoding.ToBytes(File.ReadAllText(Path.Combine(host, "totp_secret")).Trim())).ComputeTotp());
+                    Assert.Equal("true", http.SendAsync(verification).Result.Content.ReadAsStringAsync().Result);
 
                     Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(host, "service.lock")).Trim()).WaitForExit();
                     Assert.True(process.WaitForExit(60 * 1000));
