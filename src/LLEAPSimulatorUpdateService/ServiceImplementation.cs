@@ -324,7 +324,21 @@ namespace LLEAPSimulatorUpdateService
 
                 // Start server 
                 _server = new HttpSelfHostServer(config);
-                _server.OpenAsync().Wait();
+                for (int attempt = 1; ; attempt++)
+                {
+                    try
+                    {
+                        _server.OpenAsync().Wait();
+                        break;
+                    }
+                    catch (AggregateException e) when (attempt < 3 && e.InnerException is NullReferenceException)
+                    {
+                        // Mono's self-host can lose the result of its first accept while it opens: close it and open it anew
+                        Log.Info(String.Format("Server did not start ({0}), try again", e.InnerException.Message));
+                        _server.CloseAsync().Wait();
+                        _server = new HttpSelfHostServer(config);
+                    }
+                }
 
                 Log.Info(String.Format("Server started at {0}", config.BaseAddress));
             }
