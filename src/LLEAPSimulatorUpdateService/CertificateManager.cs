@@ -48,6 +48,7 @@ namespace LLEAPSimulatorUpdateService
 
                 var signingCertificate = X509Certificate.CreateFromSignedFile(fileName);
                 var isCertificateSigendByZalrevelIntermediate = global::Lleap.Common.CertificateManager.CertificateManager.IsTrusted(fileName);
+                var isSignatureValid = global::Lleap.Common.CertificateManager.CertificateManager.IsTrusted(fileName, false);
 
                 
                 var trustedCertificateCount = int.Parse(ConfigurationManager.AppSettings.Get(APP_CONFIG_TRUSTED_CERTIFICATE_COUNT_KEY));
@@ -64,7 +65,7 @@ namespace LLEAPSimulatorUpdateService
                     var trustedCertificateClaims = unsignedCertificateString.Split(';');
 
 
-                    if (trustedCertificateClaims.Length > 0 && VerifyClaims(signingCertificate, trustedCertificateClaims) && (!verifyChain || isCertificateSigendByZalrevelIntermediate))//If verifyChain is false then skip certificate validation.
+                    if (trustedCertificateClaims.Length > 0 && VerifyClaims(signingCertificate, trustedCertificateClaims) && isSignatureValid && (!verifyChain || isCertificateSigendByZalrevelIntermediate))//If verifyChain is false then only the file's signature is validated, not the certificate chain.
                     {
                         Log.Info("Signing verified");
                         return true;

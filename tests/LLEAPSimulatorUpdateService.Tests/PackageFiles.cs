@@ -59,16 +59,18 @@ namespace LLEAPSimulatorUpdateService.Tests
         {
             Run("bash", "-s", @"set -e
 printf 'basicConstraints=CA:false\nkeyUsage=critical,digitalSignature\nextendedKeyUsage=codeSigning\n' > leaf.ext
+printf 'basicConstraints=CA:false\nkeyUsage=critical,digitalSignature\nextendedKeyUsage=serverAuth\n' > server.ext
 root() { openssl req -x509 -newkey rsa:2048 -nodes -keyout $1.key -out $1.crt -days 30 -subj ""$2"" 2>/dev/null; }
 leaf() {
     openssl req -newkey rsa:2048 -nodes -keyout $1.key -out $1.csr -subj ""$2"" 2>/dev/null
-    openssl x509 -req -in $1.csr -CA $3.crt -CAkey $3.key -CAcreateserial -out $1.crt -days 30 -extfile leaf.ext 2>/dev/null
+    openssl x509 -req -in $1.csr -CA $3.crt -CAkey $3.key -CAcreateserial -out $1.crt -days 30 -extfile ${4:-leaf}.ext 2>/dev/null
 }
 root root '/CN=Package Test Root'
 root stranger '/CN=Unknown Root'
 leaf zalrevel '/CN=Package Test Signer/O=Zalrevel Medical' root
 leaf other '/CN=Other Signer/O=Other Corp' root
 leaf untrusted '/CN=Package Test Signer/O=Zalrevel Medical' stranger
+leaf server '/CN=Package Test Signer/O=Zalrevel Medical' root server
 ");
             return Folder;
         }
@@ -98,7 +100,7 @@ leaf untrusted '/CN=Package Test Signer/O=Zalrevel Medical' stranger
             return output;
         }
 
-        /// <summary>Signs a file with osslsigncode as "zalrevel", "other" or "untrusted".</summary>
+        /// <summary>Signs a file with osslsigncode as "zalrevel", "other", "untrusted" or "server" (a certificate for servers, not code).</summary>
         public static string Sign(string file, string signer = "zalrevel")
         {
             var keys = Keys.Value;

@@ -59,6 +59,7 @@ namespace LLEAPSimulatorUpdateService.Tests
 
             Assert.Equal("false", IsTrusted(Sign(unsigned, "other")).Item1);
             Assert.Equal("false", IsTrusted(Sign(unsigned, "untrusted")).Item1);
+            Assert.Equal("false", IsTrusted(Sign(unsigned, "server")).Item1);
             Assert.Equal("false", IsTrusted(tampered).Item1);
 
             // An entry altered to name the other signer keeps a signature that no longer matches: it is skipped.

@@ -10,14 +10,16 @@ namespace Lleap.Common.CertificateManager
     /// <summary>
     /// Checks a signed file's Authenticode signer against the machine's certificate chain, the way WinVerifyTrust
     /// does for a PE file: the signature (PKCS#7 in the file's certificate table) must verify, the image hash it
-    /// signs must be the file's own, and the signer's certificate must chain, through the certificates that the
-    /// signature carries, to a root that the machine trusts.
+    /// signs must be the file's own, the signer's certificate, where it names its uses, must be one for code signing,
+    /// and (with verifyChain) it must chain, through the certificates that the signature carries, to a root that the
+    /// machine trusts.
     /// </summary>
     public static class CertificateManager
     {
         private const string SpcIndirectDataOid = "1.3.6.1.4.1.311.2.1.4";
+        private const string CodeSigningOid = "1.3.6.1.5.5.7.3.3";
 
-        public static bool IsTrusted(string fileName)
+        public static bool IsTrusted(string fileName, bool verifyChain = true)
         {
             try
             {
@@ -82,7 +84,8 @@ namespace Lleap.Common.CertificateManager
                 {
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                     chain.ChainPolicy.ExtraStore.AddRange(cms.Certificates);
-                    return signer != null && chain.Build(signer);
+                    var usages = signer == null ? null : signer.Extensions.OfType<X509EnhancedKeyUsageExtension>().FirstOrDefault();
+                    return signer != null && (usages == null || usages.EnhancedKeyUsages[CodeSigningOid] != null) && (!verifyChain || chain.Build(signer));
                 }
             }
             catch (Exception)
