@@ -108,7 +108,7 @@ namespace LLEAPSimulatorUpdateService
 
         public static String GetModuleDownloadArea(String idmodule)
         {
-            var moduleDownloadArea = Path.Combine(GetDownloadArea(), idmodule.Replace(@"\", "_").Replace("/", "_"));
+            var moduleDownloadArea = Path.Combine(GetDownloadArea(), MakeUserSuppliedModuleSafe(idmodule));
             if (!Directory.Exists(moduleDownloadArea))
             {
                 Directory.CreateDirectory(moduleDownloadArea);

@@ -45,6 +45,11 @@ namespace LLEAPSimulatorUpdateService.Tests
 
             Assert.Equal(HttpStatusCode.Accepted, _service.Send(HttpMethod.Delete, "api/upload/UpTool/delete").StatusCode);
             Assert.Empty(Directory.GetFiles(ModuleFolder(_service, "UpTool")));
+
+            // An id with a dot: its files go to the folder of the id without it, and its delete empties that folder.
+            Assert.Equal(HttpStatusCode.Created, Put("api/upload/Up.Tool/manifest", Tuple.Create("m.json", Encoding.UTF8.GetBytes("{}"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Accepted, _service.Send(HttpMethod.Delete, "api/upload/Up.Tool/delete").StatusCode);
+            Assert.Empty(Directory.GetFiles(ModuleFolder(_service, "UpTool")));
         }
 
         [Fact]
