@@ -73,6 +73,7 @@ namespace LLEAPSimulatorUpdateService.Tests
             var log = _service.LogText;
             Assert.Contains("Progress: 30000", log);
             Assert.Contains("NSIS closed", log);
+            Assert.Contains("Still Installing", log);
             Assert.Contains("HostSupervisor", File.ReadAllText(Path.Combine(ModuleFolder(_service, "HostSupervisor"), "HostSupervisor.firmware.manifest.json")));
             for (var i = 0; i < 30 && !File.Exists(Path.Combine(_service.HostFolder, "data", "Logs", "MsiTool.log")); i++)
                 Thread.Sleep(1000);

@@ -1185,7 +1185,6 @@ namespace LLEAPSimulatorUpdateService
                                 throw new InvalidOperationException("Failed to start process.");
                             }
 
-                            var processname = Path.GetFileNameWithoutExtension(filePath);
                             // Define the cancellation time (e.g., 300 seconds)
                             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(300)))
                             {
@@ -1195,19 +1194,17 @@ namespace LLEAPSimulatorUpdateService
                                 while (!token.IsCancellationRequested)
                                 {
                                     // Check if the process has exited
-                                    if (Process.GetProcessesByName(processname).Length == 0) break;
+                                    if (flogproc.HasExited) break;
 
                                     Log.Info("Still Installing");
-                                    Task.Delay(1000, token).Wait();
+                                    token.WaitHandle.WaitOne(1000);
                                 }
 
                                 if (token.IsCancellationRequested)
                                 {
                                     Log.Info("Timeout for installer. Killing the process.");
-                                    foreach (var process in Process.GetProcessesByName(processname))
-                                    {
-                                        process.Kill();
-                                    }
+                                    flogproc.Kill();
+                                    throw new TimeoutException("Timeout for installer");
                                 }
                             }
                         }
@@ -1215,6 +1212,7 @@ namespace LLEAPSimulatorUpdateService
                     catch (Exception ex)
                     {
                         Log.Error("Installation failed: " + ex.Message);
+                        throw;
                     }
 
                     Log.Info("No Longer running");
