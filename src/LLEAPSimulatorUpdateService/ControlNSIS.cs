@@ -45,6 +45,7 @@ namespace LLEAPSimulatorUpdateService
             {
                 stringbuf.Append(Encoding.ASCII.GetString(buf, 0, len));
             }
+            pluginlogfile.Close();
 
             return stringbuf.ToString();
         }
@@ -70,7 +71,7 @@ namespace LLEAPSimulatorUpdateService
                 {
                     UseShellExecute = false,
                 };
-                Process.Start(processStartInfo);
+                Process.Start(processStartInfo)?.Dispose();
             }
             else
             {
@@ -78,7 +79,7 @@ namespace LLEAPSimulatorUpdateService
                 {
                     UseShellExecute = false,
                 };
-                Process.Start(processStartInfo);
+                Process.Start(processStartInfo)?.Dispose();
 
             }
             Thread.Sleep(2000);

@@ -92,13 +92,17 @@ namespace UpdateService
         private void doStartInstall(object o)
         {
             //Ta bort temp filerna på systemet
-            foreach (string directory in System.IO.Directory.GetDirectories(@"c:\"))
+            try
             {
-                if (File.Exists(System.IO.Path.Combine(directory, "netfx_Core_x86.msi")))
+                foreach (string directory in System.IO.Directory.GetDirectories(@"c:\"))
                 {
-                    Directory.Delete(directory, true);
+                    if (File.Exists(System.IO.Path.Combine(directory, "netfx_Core_x86.msi")))
+                    {
+                        Directory.Delete(directory, true);
+                    }
                 }
             }
+            catch { }
 
             //Starta installationen
             chainInstaller.Launch(m_InstallerPath);

@@ -87,11 +87,11 @@ namespace UpdateService
             //Starta processen
             if (String.IsNullOrEmpty(arguments))
             {
-                Process.Start(new ProcessStartInfo(m_InstallerPath) { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(m_InstallerPath) { UseShellExecute = false })?.Dispose();
 			}	
             else
             {
-                Process.Start(new ProcessStartInfo(m_InstallerPath, arguments) { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(m_InstallerPath, arguments) { UseShellExecute = false })?.Dispose();
             }
             Thread.Sleep(2000);
 

@@ -41,6 +41,7 @@ namespace LLEAPSimulatorUpdateService
             {
                 stringbuf.Append(Encoding.ASCII.GetString(buf, 0, len));
             }
+            pluginlogfile.Close();
 
             return stringbuf.ToString();
         }
@@ -66,14 +67,22 @@ namespace LLEAPSimulatorUpdateService
         void doStartInstall(Object o)
         {
 
-            String[] subfolders = Directory.GetDirectories(@"c:\");
-            foreach (String subfolder in subfolders)
+            String[] subfolders;
+            try
             {
-
-                if (File.Exists(Path.Combine(subfolder, "netfx_Core_x86.msi")))
+                subfolders = Directory.GetDirectories(@"c:\");
+                foreach (String subfolder in subfolders)
                 {
-                    Directory.Delete(subfolder, true);
+
+                    if (File.Exists(Path.Combine(subfolder, "netfx_Core_x86.msi")))
+                    {
+                        Directory.Delete(subfolder, true);
+                    }
                 }
+            }
+            catch
+            {
+                //Eat exception, it is not important.
             }
 
             chainInstaller.Launch(m_InstallerPath);
