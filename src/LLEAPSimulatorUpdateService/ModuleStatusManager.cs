@@ -56,7 +56,7 @@ namespace LLEAPSimulatorUpdateService
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.ToString());
+                    Log.Error(ex, "Unable to read third party component " + path);
                 }
             }
 
@@ -314,7 +314,10 @@ namespace LLEAPSimulatorUpdateService
         {
             get
             {
-                return _map.Values;
+                lock (_map)
+                {
+                    return _map.Values.ToList();
+                }
             }
         }
 

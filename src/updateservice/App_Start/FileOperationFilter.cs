@@ -15,7 +15,7 @@ namespace LLEAPSimulatorUpdateService.App_Start {
                     required = true,
                     type = "file"
                 });
-                operation.consumes.Add("application/form-data");
+                operation.consumes.Add("multipart/form-data");
             }
 
             if (operation.operationId.ToLower().Contains("uploadpayload")) {
@@ -27,7 +27,7 @@ namespace LLEAPSimulatorUpdateService.App_Start {
                     required = true,
                     type = "file"
                 });
-                operation.consumes.Add("application/octet-stream");
+                operation.consumes.Add("multipart/form-data");
             }
         }
 

@@ -638,7 +638,7 @@ namespace LLEAPSimulatorUpdateService
                .Where(item => item != null)
                .Select(item => _moduleStatusManager.GetStatus(item.idmodule)) // Get module info
                .Where(manifest => manifest != null)
-               .Where(manifest => manifest.package_manifest != null)
+               .Where(manifest => manifest.firmware_manifest != null)
                .Any();
 
                 if (!containsFirmware)
@@ -1387,17 +1387,14 @@ namespace LLEAPSimulatorUpdateService
                     if (reg != null)
                     {
                         var proxyEnable = reg.GetValue("ProxyEnable", null);
-                        if (proxyEnable != null)
+                        if (proxyEnable != null && proxyEnable.ToString() == "1")
                         {
-                            if (proxyEnable.ToString() == "1")
+                            // Proxy is enabled, lets collect server
+                            var server = reg.GetValue("ProxyServer", null);
+                            if (server != null)
                             {
-                                // Proxy is enabled, lets collect server
-                                var server = reg.GetValue("ProxyServer", null);
-                                if (server != null)
-                                {
-                                    Log.Info("Setting proxy to " + server.ToString());
-                                    WebRequest.DefaultWebProxy = new WebProxy(server.ToString());
-                                }
+                                Log.Info("Setting proxy to " + server.ToString());
+                                WebRequest.DefaultWebProxy = new WebProxy(server.ToString());
                             }
                         }
                         else
