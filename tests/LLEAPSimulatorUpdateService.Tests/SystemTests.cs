@@ -138,6 +138,12 @@ namespace LLEAPSimulatorUpdateService.Tests
             var result = JObject.Parse(Post("api/serverobject/runscript", Script("@echo off\r\nrem greet\r\necho hello\r\necho oops 1>&2\r\n")));
             Assert.Equal("hello", ((string)result["Result"]).Trim());
             Assert.Equal("oops", ((string)result["Error"]).Trim());
+
+            // More output than a pipe holds (about 90 KB) while errors are read too.
+            var line = new string('x', 100);
+            result = JObject.Parse(Post("api/serverobject/runscript", Script("@echo off\r\n" + string.Concat(Enumerable.Repeat("echo " + line + "\r\n", 900)) + "echo done 1>&2\r\n")));
+            Assert.Equal("done", ((string)result["Error"]).Trim());
+            Assert.Equal(Enumerable.Repeat(line, 900), ((string)result["Result"]).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         [Fact]

@@ -104,8 +104,9 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                     try
                     {
                         process.Start();
-                        _error = process.StandardError.ReadToEnd();
+                        var errorTask = process.StandardError.ReadToEndAsync();
                         _result = process.StandardOutput.ReadToEnd();
+                        _error = errorTask.Result;
                     }
                     catch (Exception ex)
                     {
