@@ -82,7 +82,8 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                 // decrypt script
                 string plainTextScript = Decrypt(script);
 
-                string filename = Path.GetTempFileName() + ".bat";
+                string tempFilename = Path.GetTempFileName();
+                string filename = tempFilename + ".bat";
                 var sw = new StreamWriter(filename);
                 sw.Write(plainTextScript);
                 sw.Close();
@@ -108,7 +109,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                         _result = process.StandardOutput.ReadToEnd();
                         _error = errorTask.Result;
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is ThreadAbortException))
                     {
                         errors.Add(string.Format("ScriptRunner.Run() #1: {0}", ex.ToString()));
                     }
@@ -136,6 +137,13 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                     runProcessThread.Abort();
                     KillProcessAndChildren(process.Id);
                 }
+
+                File.Delete(filename);
+                File.Delete(tempFilename);
+
+                // an aborted run's thread may still be reading the process' output
+                if (!runProcessThread.IsAlive)
+                    process.Dispose();
 
                 error = _error;
                 result = _result;
