@@ -144,7 +144,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                                                 process.Start();
                                                 process.WaitForExit(5000);
 
-                                                if (process.ExitCode != 0)
+                                                if (!process.HasExited || process.ExitCode != 0)
                                                 {
                                                     Log.Error("Failed to set dhcp");
                                                 }
@@ -162,7 +162,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                                                 process.Start();
                                                 process.WaitForExit(5000);
 
-                                                if (process.ExitCode != 0)
+                                                if (!process.HasExited || process.ExitCode != 0)
                                                 {
                                                     Log.Error("Failed to set dns");
                                                 }
@@ -187,14 +187,14 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                                                 process.Start();
                                                 process.WaitForExit(5000);
 
-                                                if (process.ExitCode != 0)
+                                                if (!process.HasExited || process.ExitCode != 0)
                                                 {
                                                     Log.Error("Failed to set static ip");
                                                 }
                                             }
 
                                             IPAddress address;
-                                            if (string.IsNullOrEmpty(dto.Dns1) || IPAddress.TryParse(dto.Dns1, out address))
+                                            if (!string.IsNullOrEmpty(dto.Dns1) && IPAddress.TryParse(dto.Dns1, out address))
                                             {
                                                 using (var process = new Process())
                                                 {
@@ -209,14 +209,14 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                                                     process.Start();
                                                     process.WaitForExit(5000);
 
-                                                    if (process.ExitCode != 0)
+                                                    if (!process.HasExited || process.ExitCode != 0)
                                                     {
                                                         Log.Error("Failed to set dns1");
                                                     }
                                                 }
                                             }
 
-                                            if (string.IsNullOrEmpty(dto.Dns2) || IPAddress.TryParse(dto.Dns2, out address))
+                                            if (!string.IsNullOrEmpty(dto.Dns2) && IPAddress.TryParse(dto.Dns2, out address))
                                             {
                                                 using (var process = new Process())
                                                 {
@@ -231,7 +231,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                                                     process.Start();
                                                     process.WaitForExit(5000);
 
-                                                    if (process.ExitCode != 0)
+                                                    if (!process.HasExited || process.ExitCode != 0)
                                                     {
                                                         Log.Error("Failed to set dns2");
                                                     }
@@ -271,9 +271,14 @@ namespace LLEAPSimulatorUpdateService.UpdateService
             var tempFilename = Path.GetTempFileName();
             File.WriteAllText(tempFilename, profile);
 
-            netConfigManager.ApplyConfig(tempFilename);
-
-            File.Delete(tempFilename);
+            try
+            {
+                netConfigManager.ApplyConfig(tempFilename);
+            }
+            finally
+            {
+                File.Delete(tempFilename);
+            }
         }
 
         public static bool SetNetworkEAPUserDataStatic(string profile, string xml)
@@ -329,7 +334,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                 }
                 catch (Exception)
                 {
-
+                    return false;
                 }
 
                 return true;
