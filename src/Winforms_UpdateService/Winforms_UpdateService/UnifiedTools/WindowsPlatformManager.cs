@@ -10,11 +10,13 @@ namespace LLEAPSimulatorUpdateService
     {
         public static bool IsWindows10()
         {
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
-            if (((string)rk.GetValue("ProductName")).Contains("10"))
-                return true;
-            else
-                return false;
+            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"))
+            {
+                if (((string)rk.GetValue("ProductName")).Contains("10"))
+                    return true;
+                else
+                    return false;
+            }
         }
         /// <summary>
         /// Returnerar typen av operativsystem

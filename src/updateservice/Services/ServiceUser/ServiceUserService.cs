@@ -97,7 +97,7 @@ namespace LLEAPSimulatorUpdateService.Services.ServiceUser
             output = null;
             try
             {
-                var process = new Process
+                using (var process = new Process
                 {
                     StartInfo = new ProcessStartInfo("net", arguments)
                     {
@@ -106,13 +106,15 @@ namespace LLEAPSimulatorUpdateService.Services.ServiceUser
                         RedirectStandardError = true,
                         CreateNoWindow = true
                     }
-                };
-                process.Start();
-                var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd() + error.Result;
-                process.WaitForExit();
-                Log.Info("net " + arguments.Split(' ')[0] + " for the service user: exit code " + process.ExitCode);
-                return process.ExitCode;
+                })
+                {
+                    process.Start();
+                    var error = process.StandardError.ReadToEndAsync();
+                    output = process.StandardOutput.ReadToEnd() + error.Result;
+                    process.WaitForExit();
+                    Log.Info("net " + arguments.Split(' ')[0] + " for the service user: exit code " + process.ExitCode);
+                    return process.ExitCode;
+                }
             }
             catch (Exception ex)
             {
