@@ -8,19 +8,21 @@ using Lleap.Simulator.Update.Library;
 namespace LLEAPSimulatorUpdateService.Controllers
 {
     [LogEndpoint]
+    [TotpValidationFilter]
     public class WindowsUpdateController : ApiController
     {
         private const string WindowsUpdateRegistryPath = "SOFTWARE\\Policies\\Microsoft\\Windows\\WindowsUpdate\\AU";
 
-        private IRegistryKey WindowsUpdateRegistryKey => RegistryAccessor.LocalMachine.OpenSubKey(WindowsUpdateRegistryPath, true);
+        private IRegistryKey WindowsUpdateRegistryKey => RegistryAccessor.LocalMachine.CreateSubKey(WindowsUpdateRegistryPath, true);
 
         private WindowsUpdateStatusDto GetWindowsUpdateStatusDto()
         {
-            IRegistryKey regKey = WindowsUpdateRegistryKey;
-
-            return new WindowsUpdateStatusDto() {
-                AUOptions = (Lleap.Simulator.Update.Library.Enums.AUOptions?)(int?)regKey.GetValue("AUOptions", null),
-            };
+            using (IRegistryKey regKey = RegistryAccessor.LocalMachine.OpenSubKey(WindowsUpdateRegistryPath))
+            {
+                return new WindowsUpdateStatusDto() {
+                    AUOptions = (Lleap.Simulator.Update.Library.Enums.AUOptions?)(int?)regKey?.GetValue("AUOptions", null),
+                };
+            }
         }
 
         [HttpGet]
