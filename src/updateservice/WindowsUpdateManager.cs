@@ -221,6 +221,7 @@ namespace LLEAPSimulatorUpdateService
 
 					Log.Info("Checking filtering for " + update.Title);
 
+					var removed = false;
 					foreach (var catrg in update.Categories)
 					{
 						var catid = (catrg as ICategory).CategoryID;
@@ -231,7 +232,12 @@ namespace LLEAPSimulatorUpdateService
 							name == "Upgrades")
 						{
 							Log.Info("Removing update based on category: " + catid);
+							removed = true;
 						}
+					}
+					if (removed)
+					{
+						continue;
 					}
 					if (!string.IsNullOrEmpty(specificTitle))
 					{
