@@ -251,7 +251,7 @@ namespace LLEAPSimulatorUpdateService
             {
                 if (installation_schedule.scheduled != null)
                 {
-                    if (installation_schedule.scheduled.Any(item => !string.IsNullOrEmpty(item.error)))
+                    if (installation_schedule.scheduled.Any(item => string.IsNullOrEmpty(item.error)))
                     {
                         throw new InstallationInProgressException();
                     }
@@ -294,11 +294,15 @@ namespace LLEAPSimulatorUpdateService
 
             Task.Run(() =>
             {
-                    if (new WindowsUpdateManager().PerformUpdates())
+                    if (!includeWindowsUpdate || new WindowsUpdateManager().PerformUpdates())
                     {
                         Log.Info("Windows update was successful");
                         ServicingStatus.windows_update_running = false;
                         ServicingStatus.windows_updates_progress = new RunningWindowsUpdatesSummary();
+                        if (includeWindowsActivation)
+                        {
+                            TriggerWindowsActivation(false).Wait();
+                        }
                         RegistryAccess.SetServiceStatus(ServiceStatusEnum.Idle);
                     }
                     else
@@ -307,6 +311,10 @@ namespace LLEAPSimulatorUpdateService
                         ServicingStatus.windows_update_running = false;
                         ServicingStatus.windows_updates_progress = new RunningWindowsUpdatesSummary();
                         RegistryAccess.SetServiceStatus(ServiceStatusEnum.Idle);
+                    }
+                    lock (_infoPollTimerLock)
+                    {
+                        _infoPollTimer.Enabled = true;
                     }
             });
         }
@@ -324,9 +332,8 @@ namespace LLEAPSimulatorUpdateService
                 RegistryAccess.SetServiceStatus( ServiceStatusEnum.Updating);
             }
 
+            ServicingStatus.windows_license_activation_running = true;
             return Task.Run(async () => {
-                
-                ServicingStatus.windows_license_activation_running = true;
 
                 for (int i = 0; i < 5 && !WindowsLicenseActivation.IsActivated(true); i++)
                 {
