@@ -756,6 +756,7 @@ namespace LLEAPSimulatorUpdateService
                         if (success == false)
                         {
                             Log.Error("Windows update timed out or failed");
+                            ServicingStatus.windows_update_running = false;
                             installation_schedule.servicing.error = Properties.Resources.Servicing_Error_Timeout_Or_Fail;
                         }
                         else
