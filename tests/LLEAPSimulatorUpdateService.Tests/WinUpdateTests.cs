@@ -83,6 +83,7 @@ namespace LLEAPSimulatorUpdateService.Tests
         {
             WinUpdateHost.WriteCatalog(_host, @"[
                 { ""id"": ""a1"", ""title"": ""Cumulative Update (KB5000001)"", ""size"": 1000 },
+                { ""id"": ""b2"", ""title"": ""Driver Set"", ""size"": 50, ""categories"": [ { ""id"": ""E140075D-8433-45C3-AD87-E72345B36078"", ""name"": ""Drivers"" } ] },
                 { ""id"": ""c3"", ""title"": ""Old update (KB4000003)"", ""size"": 5, ""installed"": true } ]");
 
             using (WinUpdateHost.Internet())
@@ -324,31 +325,44 @@ namespace LLEAPSimulatorUpdateService.Tests
             WaitForTheStartUpCheck();
             WinUpdateHost.WriteCatalog(_service.HostFolder, @"[
                 { ""id"": ""g7"", ""title"": ""Cumulative Update (KB5000007)"", ""size"": 1000 } ]");
+            var schedule = Path.Combine(WinUpdateHost.Modules(_service.HostFolder), "installation.schedule.json");
+            File.WriteAllText(schedule, @"{ ""scheduled"": [ { ""idmodule"": ""SimPad"" } ] }");
+            File.WriteAllText(Path.Combine(_service.HostFolder, "windows_license"), "Licensed");
             try
             {
+                // Not while an installation has steps still to run.
+                Assert.Equal(HttpStatusCode.Conflict, Post("api/install/windowsupdate").StatusCode);
+                Assert.Contains("SimPad", File.ReadAllText(schedule));
+                File.Delete(schedule);
+
                 Assert.Equal(HttpStatusCode.Conflict, Post("api/install/windowsupdate").StatusCode);
                 Assert.Contains("NoInternetConnectionException", _service.LogText);
                 Assert.False(WinUpdateHost.Installed(_service.HostFolder, "g7"));
 
                 using (WinUpdateHost.Internet())
                 {
-                    Assert.Equal(HttpStatusCode.OK, Post("api/install/windowsupdate").StatusCode);
+                    Assert.Equal(HttpStatusCode.OK, Post("api/install/windowsupdate?includeWindowsActivation=true").StatusCode);
                 }
-                for (var i = 0; i < 30 && !_service.LogText.Contains("Windows update was successful"); i++)
+                for (var i = 0; i < 30 && !_service.LogText.Contains("Windows successfully activated"); i++)
                     Thread.Sleep(1000);
 
                 Assert.True(WinUpdateHost.Installed(_service.HostFolder, "g7"));
+                Assert.Contains("Windows successfully activated", _service.LogText);
                 Assert.Equal("Idle", (string)Status()["status"]);
             }
             finally
             {
                 _service.Send(HttpMethod.Delete, "api/install/clearschedule");
+                File.Delete(Path.Combine(_service.HostFolder, "windows_license"));
             }
         }
 
         [Fact]
         public void TheAutomaticUpdatePolicyIsReadAndSet()
         {
+            // A machine where no policy has been set has no policy key.
+            Directory.Delete(Path.Combine(_service.HostFolder, "registry", "LocalMachine", "software", "policies", "microsoft", "windows", "windowsupdate", "au"), true);
+            Assert.Equal(HttpStatusCode.Unauthorized, _service.Http.GetAsync("api/windows-update/status").Result.StatusCode);
             Assert.Equal(JTokenType.Null, JObject.Parse(_service.Send(HttpMethod.Get, "api/windows-update/status").Content.ReadAsStringAsync().Result)["AUOptions"].Type);
 
             var set = Post("api/windows-update/update/3");
