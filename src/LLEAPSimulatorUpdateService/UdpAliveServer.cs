@@ -74,15 +74,17 @@ namespace LLEAPSimulatorUpdateService
                     Thread.Sleep(50);
                 }
 
+                // DisposeAliveListener closed the listening client to end the loop: send through a new one
+                UdpClient removeClient = new UdpClient();
                 foreach (IPAddress address in discoveredList)
                 {
                     string hn = System.Net.Dns.GetHostEntry("localhost").HostName;
                     byte[] message = Encoding.ASCII.GetBytes(hn + ":REMOVE");
                     IPEndPoint ip = new IPEndPoint(address, Convert.ToInt32(ConfigurationManager.AppSettings.Get("BroadCastResponsePort")));
-                    udpClient.Send(message, message.Length, ip);
+                    removeClient.Send(message, message.Length, ip);
                 }
 
-                udpClient.Close();
+                removeClient.Close();
             }
             catch (Exception e)
             {
