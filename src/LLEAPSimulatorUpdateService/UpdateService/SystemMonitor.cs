@@ -54,7 +54,14 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                     using (_shutdownConnection = _shutdownListener.AcceptTcpClient())
                     {
                         NotifyPropertyChanged("AcceptedConnection");
-                        ReadShutdownRequests(_shutdownConnection.GetStream());
+                        try
+                        {
+                            ReadShutdownRequests(_shutdownConnection.GetStream());
+                        }
+                        catch (IOException)
+                        {
+                            // The baseboard reset or dropped the connection: wait for its next one
+                        }
                     }
                     NotifyPropertyChanged("AbortedConnection");
                 }
