@@ -63,11 +63,16 @@ namespace LLEAPSimulatorUpdateService.Tests
                     }
                 }
                 Assert.Equal(Dns.GetHostEntry("localhost").HostName, answer);
-            }
 
-            server.DisposeAliveListener();
-            Assert.True(thread.Join(5000));
-            WaitFor("AliveServerStopped");
+                // On stop, each client that asked is told that the update service is gone
+                server.DisposeAliveListener();
+                Assert.True(thread.Join(5000));
+                WaitFor("AliveServerStopped");
+                var sender = new IPEndPoint(IPAddress.Any, 0);
+                string last;
+                do last = Encoding.ASCII.GetString(client.Receive(ref sender)); while (last == answer);
+                Assert.Equal(answer + ":REMOVE", last);
+            }
         }
 
         [Fact]
@@ -92,6 +97,25 @@ namespace LLEAPSimulatorUpdateService.Tests
             }
             WaitFor("AbortedConnection");
             Assert.Equal(4, _events.Count(e => e.StartsWith("Shutdown_")));
+
+            // A baseboard that resets its connection, then connects again and asks for a shutdown
+            using (var baseboard = new TcpClient())
+            {
+                baseboard.Connect(IPAddress.Loopback, 5003);
+                for (var i = 0; i < 100 && _events.Count(e => e == "AcceptedConnection") < 2; i++)
+                    Thread.Sleep(50);
+                baseboard.LingerState = new LingerOption(true, 0);
+                baseboard.Client.Close();
+            }
+            using (var baseboard = new TcpClient())
+            {
+                baseboard.Connect(IPAddress.Loopback, 5003);
+                var packet = new DataPacket(1, 0, 0x12, 36, new byte[] { 0 }).SerializePacket();
+                baseboard.GetStream().Write(packet, 0, packet.Length);
+                for (var i = 0; i < 100 && _events.Count(e => e == "Shutdown_button") < 2; i++)
+                    Thread.Sleep(50);
+            }
+            Assert.Equal(2, _events.Count(e => e == "Shutdown_button"));
 
             monitor.DisposeShutDownSignalListener();
             Assert.True(thread.Join(5000));
