@@ -190,57 +190,61 @@ namespace LLEAPSimulatorUpdateService
             lock (_infoPollTimerLock)
             {
                 _infoPollTimer.Enabled = false;
-
-                BonjourResolver resolver = new BonjourResolver(new List<string>() { "_simse._tcp" });
-                resolver.Connect();
-                Thread.Sleep(1000);
-                resolver.Disconnect();
-
-                var master = "";
-                foreach (var item in resolver.GetServiceList())
+                try
                 {
-                    if ((item.Value.HostNameWithoutDomain.Equals(Dns.GetHostName(), StringComparison.InvariantCultureIgnoreCase)) &&
-                        (item.Value.TxtDictionary.ContainsKey("cid")))
-                    {
-                        master = item.Value.TxtDictionary["cid"];
-                    }
-                }
+                    BonjourResolver resolver = new BonjourResolver(new List<string>() { "_simse._tcp" });
+                    resolver.Connect();
+                    Thread.Sleep(1000);
+                    resolver.Disconnect();
 
-                var riappiscurrentlyrunning = System.Diagnostics.Process.GetProcessesByName("ri_app").Length > 0;
-
-                var powerPolled = false;
-                if (File.Exists(Path.Combine(FolderManager.GetDownloadArea(), "first-install.done")) && !riappiscurrentlyrunning)
-                {
-                    // only poll if not updating electronic partner
-                    if (_thread == null || !_thread.IsAlive)
+                    var master = "";
+                    foreach (var item in resolver.GetServiceList())
                     {
-                        if (RegistryAccess.GetServiceStatus() == ServiceStatusEnum.Idle)
+                        if ((item.Value.HostNameWithoutDomain.Equals(Dns.GetHostName(), StringComparison.InvariantCultureIgnoreCase)) &&
+                            (item.Value.TxtDictionary.ContainsKey("cid")))
                         {
-                            var powerstatus = _firmwareManager.PollIsConnectedToPower();
-                            if (powerstatus != PowerStatusEnum.NA)
-                            {
-                                if (_moduleStatusManager.IsConnectedToPower != powerstatus)
-                                {
-                                    _moduleStatusManager.IsConnectedToPower = powerstatus;
-                                }
-                            }
-                            powerPolled = true;
+                            master = item.Value.TxtDictionary["cid"];
                         }
                     }
-                }
 
-                if (!powerPolled)
-                {
-                    var powerstatus = RegistryAccess.GetIsConnectedToPower();
-                    if (powerstatus != _moduleStatusManager.IsConnectedToPower)
+                    var riappiscurrentlyrunning = System.Diagnostics.Process.GetProcessesByName("ri_app").Length > 0;
+
+                    var powerPolled = false;
+                    if (File.Exists(Path.Combine(FolderManager.GetDownloadArea(), "first-install.done")) && !riappiscurrentlyrunning)
                     {
-                        _moduleStatusManager.IsConnectedToPower = powerstatus;
-                    }                    
+                        // only poll if not updating electronic partner
+                        if (_thread == null || !_thread.IsAlive)
+                        {
+                            if (RegistryAccess.GetServiceStatus() == ServiceStatusEnum.Idle)
+                            {
+                                var powerstatus = _firmwareManager.PollIsConnectedToPower();
+                                if (powerstatus != PowerStatusEnum.NA)
+                                {
+                                    if (_moduleStatusManager.IsConnectedToPower != powerstatus)
+                                    {
+                                        _moduleStatusManager.IsConnectedToPower = powerstatus;
+                                    }
+                                }
+                                powerPolled = true;
+                            }
+                        }
+                    }
+
+                    if (!powerPolled)
+                    {
+                        var powerstatus = RegistryAccess.GetIsConnectedToPower();
+                        if (powerstatus != _moduleStatusManager.IsConnectedToPower)
+                        {
+                            _moduleStatusManager.IsConnectedToPower = powerstatus;
+                        }                    
+                    }
+
+                    _moduleStatusManager.SimulationMaster = master;
                 }
-
-                _moduleStatusManager.SimulationMaster = master;
-
-                _infoPollTimer.Enabled = true;
+                finally
+                {
+                    _infoPollTimer.Enabled = true;
+                }
             }
         }
 
