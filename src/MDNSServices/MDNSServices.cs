@@ -295,6 +295,7 @@ namespace MDNSServices
                     return;
                 }
 
+                found.Clear();
                 try
                 {
                     mdns = new MulticastService();

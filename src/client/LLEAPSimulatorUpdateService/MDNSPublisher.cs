@@ -73,7 +73,7 @@ namespace LLEAPSimulatorUpdateService
                 {
                     publisher.ClearRecords();
                     publisher.SetRecords(records);
-                    lastPublishedRecords = records;
+                    lastPublishedRecords = new Dictionary<string, string>(records);
                 }
             }
         }
