@@ -407,7 +407,7 @@ namespace LLEAPSimulatorUpdateService
                                 {
                                     foreach (UnicastIPAddressInformation ip in ni.GetIPProperties().UnicastAddresses)
                                     {
-                                        if (ip.Address.AddressFamily == AddressFamily.InterNetwork && ip.Equals(_firmwareManager.m_IPAddress))
+                                        if (ip.Address.AddressFamily == AddressFamily.InterNetwork && ip.Address.Equals(_firmwareManager.m_IPAddress))
                                         {
                                             OK = true;
                                             break;
