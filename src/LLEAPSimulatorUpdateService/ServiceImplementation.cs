@@ -114,7 +114,7 @@ namespace LLEAPSimulatorUpdateService
                     if (File.Exists(pfxFilenamePath))
                     {
                         Log.Info("Re-applying self signed cert: " + pfxFilenamePath);
-                        Process importPfx = new Process
+                        using Process importPfx = new Process
                         {
                             StartInfo = new ProcessStartInfo
                             {
@@ -131,6 +131,7 @@ namespace LLEAPSimulatorUpdateService
                         {
                             cmdOutput += importPfx.StandardOutput.ReadLine();
                         }
+                        importPfx.WaitForExit();
                         if (importPfx.ExitCode != 0)
                         {
                             Log.Info("Error:  " + cmdOutput);
@@ -245,7 +246,10 @@ namespace LLEAPSimulatorUpdateService
                     Log.Info("We run in a virtual environment, skipping firstinstall related procedures");
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Error in first install related procedures");
+            }
 
             Log.Info("Initializing managers");
 
@@ -708,8 +712,9 @@ namespace LLEAPSimulatorUpdateService
             {
                 try
                 {
-                    var mgmt = new ManagementObjectSearcher(query);
-                    foreach (var net in mgmt.Get())
+                    using var mgmt = new ManagementObjectSearcher(query);
+                    using var adapters = mgmt.Get();
+                    foreach (var net in adapters)
                     {
                         if (((string[])net["IPAddress"]).Any(address => address == atmelCommIpString))
                         {
