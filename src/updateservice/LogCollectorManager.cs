@@ -27,8 +27,10 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                 var logViewPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "LogCollector", "LLEAPLogView.exe");
                 if (File.Exists(logViewPath))
                 {
-                    var p = Process.Start(logViewPath, "/");
-                    p.WaitForExit(180000);
+                    using (var p = Process.Start(logViewPath, "/"))
+                    {
+                        p.WaitForExit(180000);
+                    }
                     var zippedLogs = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "Zalrevel Report Zipped"));
                     foreach (var log in zippedLogs)
                     {

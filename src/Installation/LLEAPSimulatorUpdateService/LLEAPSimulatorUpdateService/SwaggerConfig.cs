@@ -17,7 +17,11 @@ namespace LLEAPSimulatorUpdateService
                         c.SingleApiVersion("v1", "LLEAPSimulatorUpdateService");
                         c.PrettyPrint();
                         c.IgnoreObsoleteActions();
-                        c.IncludeXmlComments(GetXmlCommentsPath());
+                        var xmlPath = GetXmlCommentsPath();
+                        if (xmlPath != null)
+                        {
+                            c.IncludeXmlComments(xmlPath);
+                        }
                     })
                 .EnableSwaggerUi(c =>
                     {
@@ -32,6 +36,7 @@ namespace LLEAPSimulatorUpdateService
             if (!File.Exists(tempXmlPath))
             {
                 Log.Info("Unable to find XML comments");
+                return null;
             }
             return tempXmlPath;
         }
@@ -44,16 +49,19 @@ namespace LLEAPSimulatorUpdateService
         {
             var xmlPath = GetXmlCommentsPath();
 
-            config.IncludeXmlComments(xmlPath);
+            if (xmlPath != null)
+            {
+                config.IncludeXmlComments(xmlPath);
+            }
 
-            var xmlDoc = XDocument.Load(xmlPath);
+            var xmlDoc = xmlPath != null ? XDocument.Load(xmlPath) : null;
 
             config.GroupActionsBy(apiDesc =>
             {
                 var controllerDesc = apiDesc.ActionDescriptor.ControllerDescriptor;
                 var controllerName = controllerDesc.ControllerName;
                 var controllerFullName = controllerDesc.ControllerType.FullName;
-                var summaryNode = xmlDoc.Root?.XPathSelectElement("/doc/members/member[@name=\"T:" + controllerFullName + "\"]/summary");
+                var summaryNode = xmlDoc?.Root?.XPathSelectElement("/doc/members/member[@name=\"T:" + controllerFullName + "\"]/summary");
 
                 return summaryNode != null ? $"{controllerName} : {summaryNode.Value}" : controllerName ?? "";
             });

@@ -53,7 +53,7 @@ namespace LLEAPSimulatorUpdateService
             try
             {
                 Log.Info("SetDisableRiApp: " + allowRiApp.ToString());
-                IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true);
+                using IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true);
                 if (allowRiApp)
                 {
                     if (localKey.GetValue("StopRiApp") == null)
@@ -76,7 +76,7 @@ namespace LLEAPSimulatorUpdateService
         {
             try
             {
-                IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true);
+                using IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true);
                 // don't write the status again if it's the same
 
                 Enum.TryParse(localKey.GetValue("LLEAPSimulatorUpdateServiceStatus") as string, out ServiceStatusEnum currentStatus);
@@ -117,7 +117,7 @@ namespace LLEAPSimulatorUpdateService
             try
             {
 
-                IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", false);
+                using IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", false);
 
                 string statusString = localKey.GetValue("LLEAPSimulatorUpdateServiceStatus") as string;
                 return (ServiceStatusEnum)Enum.Parse(typeof(ServiceStatusEnum), statusString);
@@ -134,7 +134,7 @@ namespace LLEAPSimulatorUpdateService
             try
             {
 
-                IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", false);
+                using IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", false);
 
                 if (localKey.GetValue("IsPowerConnected") != null)
                 {
@@ -249,7 +249,7 @@ namespace LLEAPSimulatorUpdateService
             // "Version" is only a 32bit number, DisplayVersion is 4 times 32bit
             // Is may not always exist for FVTs or machines that were machines that were upgraded beyond 2.x versions of SimSW
             try {
-                IRegistryKey key = RegistryAccessor.LocalMachine.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\SimSW SAPS SOM install", RegistryKeyPermissionCheck.ReadSubTree);
+                IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\SimSW SAPS SOM install", false);
                 using (key)
                 {
                     imageVersion = key.GetValue("DisplayVersion").ToString();
