@@ -19,7 +19,7 @@ namespace LLEAPSimulatorUpdateService
             {
                 Log.Info($"ServiceModeUpdates: Execute windows updates: {executeWinUpdate}, Execute windows icense activation: {executeWinLicenseActivation}");
 
-                IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true);
+                using IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true);
 
                 if (executeWinUpdate | executeWinLicenseActivation)
                 {
