@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -5,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ManikinUpdateClient;
 using Xunit;
 using static LLEAPSimulatorUpdateService.Tests.Simulator;
 
@@ -119,6 +121,35 @@ namespace LLEAPSimulatorUpdateService.Tests
                 Assert.Contains("Timeout while writing row", results["SpO2LeftArm"]);
                 Assert.Equal(3, Regex.Matches(sim.Log, "Retry sending row").Count);
                 Assert.Contains("CRC verification failure", results["BaseBoardFFS"]);
+            }
+        }
+
+        [Fact]
+        public void HexRowsPlaceEachRecordAtItsOwnAddress()
+        {
+            var file = Path.GetTempFileName();
+            iHexConv Conv(params string[] records)
+            {
+                File.WriteAllLines(file, records.Concat(new[] { ":00000001FF" }));
+                return new iHexConv(file);
+            }
+            try
+            {
+                // STM32: a record after a gap starts a new row at its own address
+                var rows = Conv(":020000040800F2", ":10400000000102030405060708090A0B0C0D0E0F38", ":10420000000102030405060708090A0B0C0D0E0F36").makeSTM32rows(0x80);
+                Assert.Equal(new[] { "08004000", "08004200" }, rows.Cast<byte[]>().Select(r => BitConverter.ToString(r, 0, 4).Replace("-", "")));
+
+                // PIC24: in a row that runs past the end of user memory (0x2AEFA) the record beyond it is 0xFF
+                var row = (byte[])Conv(":020000040002F8", ":10AEF000000102030405060708090A0B0C0D0E0FDA", ":10AF0000000102030405060708090A0B0C0D0E0FC9").makePIC24Hrows()[0];
+                Assert.Equal(Enumerable.Range(0, 16).Select(b => (byte)b), row.Skip(4).Take(16));
+                Assert.Equal(Enumerable.Repeat((byte)0xFF, 16), row.Skip(20).Take(16));
+
+                // PIC24: an extended address record inside a row is refused, not placed in that row
+                Assert.Empty(Conv(":020000040000FA", ":10400000000102030405060708090A0B0C0D0E0F38", ":020000040001F9", ":10000000000102030405060708090A0B0C0D0E0F78").makePIC24Hrows());
+            }
+            finally
+            {
+                File.Delete(file);
             }
         }
 

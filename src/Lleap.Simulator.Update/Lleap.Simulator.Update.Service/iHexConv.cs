@@ -127,7 +127,7 @@ namespace ManikinUpdateClient
             j = 4;
             for (uint line = i; line < (i + RowHexLines); line++)
             {
-                if (RECTYPE_EXTLINADDR == getRecTypeFromHexLine(fileData[i]))
+                if (null != fileData[line] && RECTYPE_EXTLINADDR == getRecTypeFromHexLine(fileData[line]))
                 {
                     err = true;
                     break;
@@ -139,9 +139,9 @@ namespace ManikinUpdateClient
                         getRecTypeFromHexLine(fileData[line]) == RECTYPE_DATA)
                     {
                         dataHexLine = getDataFromHexLine(fileData[line]);
-                        //! uint Address  reuse for now pick up hexfile pt to row address
+                        //! uint Address  reuse for now pick up hexfile pt to line address
                         Address = addH;
-                        Address += getAddrFromHexLine(fileData[i]);
+                        Address += getAddrFromHexLine(fileData[line]);
 
 
                         // if outside user memory, fill with 0xff
@@ -353,7 +353,7 @@ namespace ManikinUpdateClient
                 {
                     case RECTYPE_DATA:
                         Dlen = getLenFromHexLine(fileData[currLine]);
-                        if (index + Dlen > dataRow.Length)
+                        if (index + Dlen > dataRow.Length || getAddrFromHexLine(fileData[currLine]) + addH != Address + index - 4)
                         {
                             Array.Resize(ref dataRow, index);
                             dataRows.Add(dataRow);
