@@ -26,6 +26,8 @@ namespace LLEAPSimulatorUpdateService.UpdateService
 
             UInt16 dataLength = (UInt16)(serializedString[0] << 8);
             dataLength += serializedString[1];
+            if (serializedString.Length < 7 + dataLength)
+                throw new Exception("Incomplete DataPacket received");
 
             m_Ctr = serializedString[2];
             m_Revision = serializedString[3];
@@ -48,6 +50,8 @@ namespace LLEAPSimulatorUpdateService.UpdateService
 
             UInt16 dataLength = (UInt16)(serializedString[0] << 8);
             dataLength += serializedString[1];
+            if (serializedString.Length < 7 + dataLength)
+                throw new Exception("Incomplete DataPacket received");
 
             m_Ctr = serializedString[2];
             m_Revision = serializedString[3];
