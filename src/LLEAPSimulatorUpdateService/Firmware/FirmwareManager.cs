@@ -602,7 +602,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                         software_version = data[0].ToString();
                         if (data[0] > 10)
                         {
-                            board.hardware_version = ((char)data[0]).ToString();
+                            software_version = ((char)data[0]).ToString();
                         }
                         if (data.Length >= 6)
                         {
@@ -794,7 +794,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                                     {
                                                         if (progressCallback != null)
                                                         {
-                                                            progressCallback(count * 100 / (int)fileSize);
+                                                            progressCallback((int)(count * 100L / fileSize));
                                                         }
                                                     }
                                                     else
