@@ -84,7 +84,7 @@ namespace Lleap.Common.CertificateManager
                 {
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                     chain.ChainPolicy.ExtraStore.AddRange(cms.Certificates);
-                    var usages = signer == null ? null : signer.Extensions.OfType<X509EnhancedKeyUsageExtension>().FirstOrDefault();
+                    var usages = signer?.Extensions.OfType<X509EnhancedKeyUsageExtension>().FirstOrDefault();
                     return signer != null && (usages == null || usages.EnhancedKeyUsages[CodeSigningOid] != null) && (!verifyChain || chain.Build(signer));
                 }
             }
