@@ -1,7 +1,7 @@
 // Stand-in for the Windows Update Agent's COM interop (WUApiLib, the type library of Windows' wuapi.dll),
 // which only exists on Windows. Only the members that WindowsUpdateManager calls are here; ICategory,
 // ICategoryCollection, IDownloadCompletedCallback, IDownloadJob and IDownloadProgress come from
-// src/updateservice/obj/Release/wsdl/WUApi.cs.
+// src/WUApiLib/WUApi.cs.
 //
 // The updates that "Windows Update" offers are kept by the Windows host stand-in in a JSON file:
 //   $WUA_CATALOG, or else wua_catalog.json in $LLEAP_HOST (or, without LLEAP_HOST, beside the exe).

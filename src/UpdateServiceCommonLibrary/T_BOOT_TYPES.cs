@@ -3,7 +3,7 @@ namespace UpdateServiceCommonLibrary
     /// <summary>
     /// Boot (firmware update) messages, sent and answered in class id 0x07 (C_BOOT).
     /// The names are the vendor library's; each value is the wire byte of the existing UpdateService.T_BOOT_TYPES
-    /// (Winforms_UpdateService/UnifiedTools/CommunicationTypes.cs) for the step that FirmwareManager performs with
+    /// (src/UpdateService/CommunicationTypes.cs) for the step that FirmwareManager performs with
     /// the member. FirmwareManager.AddBoards passes the members to FirmwareBoard's constructor in this order:
     ///   *BootVersionReq/*BootVerReq          -> enterboot slot      -> M_x_ENTER_BOOT        / M_x_BOOT_RESP
     ///   *BootUartForce*Req (Gen3 only)       -> eraseflash slot     -> M_x_ERASE_FLASH       / M_x_ERASE_FLASH_RESP (data: 2-byte erase time, ms)
