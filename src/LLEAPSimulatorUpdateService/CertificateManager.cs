@@ -47,7 +47,7 @@ namespace LLEAPSimulatorUpdateService
                 }
 
                 var signingCertificate = X509Certificate.CreateFromSignedFile(fileName);
-                var isCertificateSigendByZalrevelIntermediate = global::Lleap.Common.CertificateManager.CertificateManager.IsTrusted(fileName);
+                var isCertificateSignedByZalrevelIntermediate = global::Lleap.Common.CertificateManager.CertificateManager.IsTrusted(fileName);
                 var isSignatureValid = global::Lleap.Common.CertificateManager.CertificateManager.IsTrusted(fileName, false);
 
                 
@@ -65,7 +65,7 @@ namespace LLEAPSimulatorUpdateService
                     var trustedCertificateClaims = unsignedCertificateString.Split(';');
 
 
-                    if (trustedCertificateClaims.Length > 0 && VerifyClaims(signingCertificate, trustedCertificateClaims) && isSignatureValid && (!verifyChain || isCertificateSigendByZalrevelIntermediate))//If verifyChain is false then only the file's signature is validated, not the certificate chain.
+                    if (trustedCertificateClaims.Length > 0 && VerifyClaims(signingCertificate, trustedCertificateClaims) && isSignatureValid && (!verifyChain || isCertificateSignedByZalrevelIntermediate))//If verifyChain is false then only the file's signature is validated, not the certificate chain.
                     {
                         Log.Info("Signing verified");
                         return true;

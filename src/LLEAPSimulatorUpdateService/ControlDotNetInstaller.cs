@@ -17,7 +17,7 @@ namespace LLEAPSimulatorUpdateService
         private ControlDotNetInstaller()
         {
             StringBuilder tempFile = new StringBuilder();
-            tempFile.Append(Path.GetTempPath().ToString());
+            tempFile.Append(Path.GetTempPath());
             tempFile.Append("DotNet_install.exe");
             m_InstallerPath = tempFile.ToString();
         }
@@ -55,13 +55,13 @@ namespace LLEAPSimulatorUpdateService
         {
             ThreadPool.QueueUserWorkItem(new WaitCallback(doStartInstall));
             Thread.Sleep(2000);
-            var SBProgress = new StringBuilder();
-            SBProgress.Append(255);
-            SBProgress.Append(";");
-            SBProgress.Append(0);
-            SBProgress.Append(";");
-            SBProgress.Append(0);
-            return SBProgress.ToString();
+            var progress = new StringBuilder();
+            progress.Append(255);
+            progress.Append(";");
+            progress.Append(0);
+            progress.Append(";");
+            progress.Append(0);
+            return progress.ToString();
         }
 
         void doStartInstall(Object o)

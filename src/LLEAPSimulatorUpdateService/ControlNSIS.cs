@@ -20,7 +20,7 @@ namespace LLEAPSimulatorUpdateService
         private ControlNSIS()
         {
             StringBuilder tempFile = new StringBuilder();
-            tempFile.Append(Path.GetTempPath().ToString());
+            tempFile.Append(Path.GetTempPath());
             tempFile.Append("SOM_install.exe");
 
             m_InstallerPath = tempFile.ToString();
@@ -114,18 +114,18 @@ namespace LLEAPSimulatorUpdateService
                 //thus stop the thread polling the installer.
                 return null;
             }
-            int progbarMax = winMessages.sendMessage(m_ProgressBarHandle, 0x0400 + 7, 0, 0);
-            int progbarMin = winMessages.sendMessage(m_ProgressBarHandle, 0x0400 + 7, 1, 0);
-            int progbarPos = winMessages.sendMessage(m_ProgressBarHandle, 0x0400 + 8, 0, 0);
+            int progbarMax = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETRANGE, 0, 0);
+            int progbarMin = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETRANGE, 1, 0);
+            int progbarPos = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETPOS, 0, 0);
             progressMax = progbarMax;
 
-            var SBProgress = new StringBuilder();
-            SBProgress.Append(progbarMax);
-            SBProgress.Append(";");
-            SBProgress.Append(progbarMin);
-            SBProgress.Append(";");
-            SBProgress.Append(progbarPos);
-            return SBProgress.ToString();
+            var progress = new StringBuilder();
+            progress.Append(progbarMax);
+            progress.Append(";");
+            progress.Append(progbarMin);
+            progress.Append(";");
+            progress.Append(progbarPos);
+            return progress.ToString();
         }
 
         public String GetProgressStatus()
@@ -140,9 +140,9 @@ namespace LLEAPSimulatorUpdateService
                 {
                     return progressMax.ToString();
                 }
-                String progbarPos = winMessages.sendMessage(m_ProgressBarHandle, 0x0400 + 8, 0, 0).ToString();
-                int progbarPLow = 0;
-                if (!Int32.TryParse(progbarPos, out progbarPLow))
+                String progbarPos = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETPOS, 0, 0).ToString();
+                int parsedPosition = 0;
+                if (!Int32.TryParse(progbarPos, out parsedPosition))
                 {
                     return progressMax.ToString();
                 }
@@ -165,7 +165,7 @@ namespace LLEAPSimulatorUpdateService
             winMessages.SearchForChildCaption = "&Close";
             int closeButtonHandle = winMessages.SearchForChildHandle();
             if (closeButtonHandle == 0) { return false; }
-            winMessages.sendMessage(closeButtonHandle, 0x00F5, 0, 0);
+            winMessages.sendMessage(closeButtonHandle, (int)WindowsMessages.Messages.BM_CLICK, 0, 0);
             return true;
         }
 

@@ -93,12 +93,12 @@ namespace LLEAPSimulatorUpdateService
         public static String GetTempServiceFolder()
         {
             var path = Path.Combine("LLEAPSimulatorUpdateService", "Temp");
-            var tempServicecArea = Path.Combine(folders.DataFolder, path);
-            if (!Directory.Exists(tempServicecArea))
+            var tempServiceArea = Path.Combine(folders.DataFolder, path);
+            if (!Directory.Exists(tempServiceArea))
             {
-                Directory.CreateDirectory(tempServicecArea);
+                Directory.CreateDirectory(tempServiceArea);
             }
-            return tempServicecArea;
+            return tempServiceArea;
         }
 
         public static String GetModuleErrorFile(String idmodule)

@@ -42,8 +42,8 @@ namespace LLEAPSimulatorUpdateService
         private void RestartFromTemp()
         {
             var exePath = Assembly.GetExecutingAssembly().Location.ToLower();
-            var isExceutingFromTemp = exePath.Contains("temp");
-            if (!isExceutingFromTemp)
+            var isExecutingFromTemp = exePath.Contains("temp");
+            if (!isExecutingFromTemp)
             {
                 Log.Info("We are running as a service, so copy to installer location; " + exePath);
                 var tempServiceLocation = FolderManager.GetTempServiceFolder();
@@ -51,9 +51,9 @@ namespace LLEAPSimulatorUpdateService
 
                 try
                 {
-                    var startinfo = "/C xcopy \"" + sourceDir + "\" \"" + tempServiceLocation + "\" /E /H /C /I /Y";
-                    Log.Info(startinfo);
-                    var p = System.Diagnostics.Process.Start("cmd.exe", startinfo);
+                    var xcopyArguments = "/C xcopy \"" + sourceDir + "\" \"" + tempServiceLocation + "\" /E /H /C /I /Y";
+                    Log.Info(xcopyArguments);
+                    var p = System.Diagnostics.Process.Start("cmd.exe", xcopyArguments);
                     p.WaitForExit();
                 }
                 catch (Exception e)
@@ -69,7 +69,7 @@ namespace LLEAPSimulatorUpdateService
             }
             else
             {
-                Log.Info($"We already running from command line, no need to restart - Is user interactive:{Environment.UserInteractive}; is from temp: {isExceutingFromTemp}");
+                Log.Info($"We already running from command line, no need to restart - Is user interactive:{Environment.UserInteractive}; is from temp: {isExecutingFromTemp}");
             }
         }
 
@@ -479,8 +479,8 @@ namespace LLEAPSimulatorUpdateService
                 throw new NoUpdatesAvailableToInstallException();
             }
 
-            var llepManifest = installation_schedule.scheduled.Find(item => item.idmodule == ModuleStatusManager.Module_LLEAP);
-            var moduleStatus = llepManifest != null ? _moduleStatusManager.GetStatus(llepManifest.idmodule) : null;
+            var lleapStep = installation_schedule.scheduled.Find(item => item.idmodule == ModuleStatusManager.Module_LLEAP);
+            var moduleStatus = lleapStep != null ? _moduleStatusManager.GetStatus(lleapStep.idmodule) : null;
             var installedLLEAP = moduleStatus?.package_manifest?.version;
             if (installedLLEAP == null)
             {
@@ -712,8 +712,8 @@ namespace LLEAPSimulatorUpdateService
                     Log.Info(installation_schedule.scheduled == null ? "" : installation_schedule.scheduled.Count + " modules scheduled for installation");
 
                     // Delay installation of firmware payloads until after core parts are installed
-                    var llepPackageUpdate = installation_schedule.scheduled.Any(id => id.idmodule == "LLEAP");
-                    if (llepPackageUpdate)
+                    var lleapPackageUpdate = installation_schedule.scheduled.Any(id => id.idmodule == "LLEAP");
+                    if (lleapPackageUpdate)
                     {
                         RestartFromTemp();
                     }
@@ -816,7 +816,7 @@ namespace LLEAPSimulatorUpdateService
                                 {
                                     var module = _moduleStatusManager.GetStatus(item.idmodule);
 
-                                    if(llepPackageUpdate)
+                                    if(lleapPackageUpdate)
                                     {
                                         if(module.firmware_manifest != null)
                                         {
@@ -925,7 +925,7 @@ namespace LLEAPSimulatorUpdateService
                                     if ((module.package_manifest != null) && (module.idmodule == ModuleStatusManager.Module_LLEAP))
                                     {
                                         Log.Info("Initialize after LLEAP installation");
-                                        llepPackageUpdate = true;
+                                        lleapPackageUpdate = true;
                                     }
 
                                     _moduleStatusManager.UpdateStatus(item.idmodule, (ModuleStatusModel alterStatus) => { alterStatus.action_in_progress = ""; alterStatus.action_progress_percent = 100; alterStatus.action_executed = true; });
@@ -1106,7 +1106,7 @@ namespace LLEAPSimulatorUpdateService
 
                     int highLimit = int.Parse(init[0]);
                     int newValue, value = int.Parse(init[2]);
-                     var  LastProgressTime = DateTime.Now;
+                     var lastProgressTime = DateTime.Now;
 
                     while (value < highLimit)
                     {
@@ -1122,7 +1122,7 @@ namespace LLEAPSimulatorUpdateService
                             
                             if (newValue != value)
                             {
-                                LastProgressTime = DateTime.Now;
+                                lastProgressTime = DateTime.Now;
                                 Log.Info("Progress: " + newValue.ToString());
                                 _moduleStatusManager.UpdateStatus(manifest.idpackage, (ModuleStatusModel alterStatus) =>
                                 {
@@ -1130,7 +1130,7 @@ namespace LLEAPSimulatorUpdateService
                                     RegistryAccess.SetServiceStatus(ServiceStatusEnum.Installing);
                                 });
                             }
-                            else if(DateTime.Now - LastProgressTime > new TimeSpan(0,0,5,0))
+                            else if(DateTime.Now - lastProgressTime > new TimeSpan(0,0,5,0))
                             {
                                 // No progress in 5 minutes, consider the installer to be stuck and terminate it
                                 
@@ -1190,9 +1190,9 @@ namespace LLEAPSimulatorUpdateService
 
                     try
                     {
-                        using (var flogproc = System.Diagnostics.Process.Start(processStartInfo))
+                        using (var msiexecProcess = System.Diagnostics.Process.Start(processStartInfo))
                         {
-                            if (flogproc == null)
+                            if (msiexecProcess == null)
                             {
                                 throw new InvalidOperationException("Failed to start process.");
                             }
@@ -1206,7 +1206,7 @@ namespace LLEAPSimulatorUpdateService
                                 while (!token.IsCancellationRequested)
                                 {
                                     // Check if the process has exited
-                                    if (flogproc.HasExited) break;
+                                    if (msiexecProcess.HasExited) break;
 
                                     Log.Info("Still Installing");
                                     token.WaitHandle.WaitOne(1000);
@@ -1215,7 +1215,7 @@ namespace LLEAPSimulatorUpdateService
                                 if (token.IsCancellationRequested)
                                 {
                                     Log.Info("Timeout for installer. Killing the process.");
-                                    flogproc.Kill();
+                                    msiexecProcess.Kill();
                                     throw new TimeoutException("Timeout for installer");
                                 }
                             }
@@ -1368,13 +1368,13 @@ namespace LLEAPSimulatorUpdateService
                 {
                     if (_moduleStatusManager.MayAlterModule(firmware.identifier))
                     {
-                        var folder = FolderManager.GetFirmwareManifestFilePath(firmware.identifier);
-                        if (File.Exists(folder))
+                        var manifestPath = FolderManager.GetFirmwareManifestFilePath(firmware.identifier);
+                        if (File.Exists(manifestPath))
                         {
                             FolderManager.ClearModuleDownloadArea(firmware.identifier);
                         }
 
-                        firmware.Save(folder);
+                        firmware.Save(manifestPath);
                     }
                 }
             }

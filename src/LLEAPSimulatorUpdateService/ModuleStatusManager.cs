@@ -47,8 +47,8 @@ namespace LLEAPSimulatorUpdateService
                 try
                 {
                     XmlSerializer deserializer = new XmlSerializer(typeof(PatchProductInfo));
-                    var file = File.ReadAllText(path);
-                    PatchProductInfo info = (PatchProductInfo)deserializer.Deserialize(new MemoryStream(Encoding.UTF8.GetBytes(file)));
+                    var xmlContent = File.ReadAllText(path);
+                    PatchProductInfo info = (PatchProductInfo)deserializer.Deserialize(new MemoryStream(Encoding.UTF8.GetBytes(xmlContent)));
                     UpdateStatus(info.PatchName, (status) =>
                     {
                         status.version = info.Version;
@@ -65,9 +65,7 @@ namespace LLEAPSimulatorUpdateService
             {
                 if (!String.IsNullOrEmpty(board.boot_version) || !String.IsNullOrEmpty(board.software_version))
                 {
-                    FirmwareDefines.FirmwareBoardType fid = board.id;
-
-                    UpdateStatus(fid.ToString(), (status) =>
+                    UpdateStatus(board.id.ToString(), (status) =>
                     {
                         status.version = !String.IsNullOrEmpty(board.software_version) ? board.software_version : (!String.IsNullOrEmpty(board.boot_version) ? "0.0.0.0" : "");
                         
@@ -283,9 +281,9 @@ namespace LLEAPSimulatorUpdateService
             if (schedule == null) return;
 
             // We mark all scheduled ones as waiting to be initialized
-            foreach (var installationSchedule in schedule.scheduled)
+            foreach (var installationStep in schedule.scheduled)
             {
-                UpdateStatus(installationSchedule.idmodule, (status) =>
+                UpdateStatus(installationStep.idmodule, (status) =>
                 {
                     status.action_in_progress = "queued";
                     status.action_progress_percent = 0;

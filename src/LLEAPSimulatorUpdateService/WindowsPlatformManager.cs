@@ -57,17 +57,17 @@ namespace LLEAPSimulatorUpdateService
             foreach (string entry in Directory.GetDirectories(baseDir))
             {
                 //Kontrollera exclusion
-                bool deleteFile = true;
+                bool deleteDirectory = true;
                 foreach(string exclude in excludes)
                 {
                     if(entry.ToLowerInvariant().Contains(exclude.ToLowerInvariant()))
                     {
-                        deleteFile = false;
+                        deleteDirectory = false;
                         break;
                     }
                 }
 
-                if (deleteFile)
+                if (deleteDirectory)
                     RecursiveDelete(entry, excludes, true);
             }
 

@@ -18,7 +18,7 @@ namespace UpdateService
         private ControlDotNetInstaller()
         {            
             StringBuilder sb = new StringBuilder();
-            sb.Append(Path.GetTempPath().ToString());
+            sb.Append(Path.GetTempPath());
             sb.Append("DotNet_install.exe");
             m_InstallerPath = sb.ToString();
         }

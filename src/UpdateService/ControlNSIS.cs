@@ -33,7 +33,7 @@ namespace UpdateService
         private ControlNSIS()
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(Path.GetTempPath().ToString());
+            sb.Append(Path.GetTempPath());
             sb.Append("SOM_install.exe");
             m_InstallerPath = sb.ToString();
         }
@@ -123,15 +123,15 @@ namespace UpdateService
 
             #endregion
 
-            int pmin = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETRANGE, 0, 0);
-            int pmax = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETRANGE, 1, 0);
+            int pmax = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETRANGE, 0, 0);
+            int pmin = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETRANGE, 1, 0);
             int pcur = winMessages.sendMessage(m_ProgressBarHandle, (int)WindowsMessages.Messages.PBM_GETPOS, 0, 0);
-            progressMax = pmin;
+            progressMax = pmax;
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(pmin);
-            sb.Append(";");
             sb.Append(pmax);
+            sb.Append(";");
+            sb.Append(pmin);
             sb.Append(";");
             sb.Append(pcur);
             return sb.ToString();
@@ -180,10 +180,10 @@ namespace UpdateService
         {
             winMessages.setChildWindowClass = "Button";
             winMessages.SearchForChildCaption = "&Close";
-            int CloseNSISButton = winMessages.SearchForChildHandle();
-            if (CloseNSISButton == 0)
+            int closeButtonHandle = winMessages.SearchForChildHandle();
+            if (closeButtonHandle == 0)
                 return false;
-            winMessages.sendMessage(CloseNSISButton, (int)WindowsMessages.Messages.BM_CLICK, 0, 0);
+            winMessages.sendMessage(closeButtonHandle, (int)WindowsMessages.Messages.BM_CLICK, 0, 0);
             return true;
         }
     }
