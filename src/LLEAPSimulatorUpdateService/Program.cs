@@ -51,8 +51,7 @@ namespace LLEAPSimulatorUpdateService
                 {
                     if (arg.StartsWith("-ip:"))
                     {
-                        var ip = arg.Substring("-ip:".Length);
-                        targetIp = ip;
+                        targetIp = arg.Substring("-ip:".Length);
                     }
 
                 }
@@ -86,7 +85,7 @@ namespace LLEAPSimulatorUpdateService
                 var osType = WindowsPlatformManager.GetMainOSTypeStatic();
                 if (osType == OSTypeEnum.Unknown && !Environment.CommandLine.Contains("manifest"))
                 {
-                    string riAppVerPath = GetRiAppVerPath().ToString();
+                    string riAppVerPath = GetRiAppVerPath();
                     riAppVerPath = riAppVerPath ?? string.Empty;
                     Log.Error($"LLEAPSimulatorUpdateService {riAppVerPath} is only designed to run {OSTypeEnum.Windows10}");
                     return;
@@ -107,31 +106,31 @@ namespace LLEAPSimulatorUpdateService
 
                     ConfigStore cs = new ConfigStore();
                     IBaseFolders folders = cs.Build<Lleap.Common.Configs.SharedConfigurations.IBaseFolders>();
-                    string oldHarware = Path.Combine(@"c:\LMSettings", "Hardware");
-                    string newHarware = Path.Combine(folders.ConfigFolder, "Hardware");
-                    if (Directory.Exists(oldHarware))
+                    string oldHardware = Path.Combine(@"c:\LMSettings", "Hardware");
+                    string newHardware = Path.Combine(folders.ConfigFolder, "Hardware");
+                    if (Directory.Exists(oldHardware))
                     {
                         Log.Info("Old hardware settings found ; move to new location");
-                        if (!Directory.Exists(newHarware))
-                            Directory.CreateDirectory(newHarware);
+                        if (!Directory.Exists(newHardware))
+                            Directory.CreateDirectory(newHardware);
 
-                        foreach (string dir in Directory.GetDirectories(oldHarware, "*", SearchOption.AllDirectories))
+                        foreach (string dir in Directory.GetDirectories(oldHardware, "*", SearchOption.AllDirectories))
                         {
-                            string newDir = dir.Replace(oldHarware, newHarware);
+                            string newDir = dir.Replace(oldHardware, newHardware);
                             Log.Info("Create " + newDir);
                             Directory.CreateDirectory(newDir);
                         }
-                        foreach (string fil in Directory.GetFiles(oldHarware, "*.*", SearchOption.AllDirectories))
+                        foreach (string fil in Directory.GetFiles(oldHardware, "*.*", SearchOption.AllDirectories))
                         {
                             try
                             {
-                                string newFil = fil.Replace(oldHarware, newHarware);
+                                string newFil = fil.Replace(oldHardware, newHardware);
                                 Log.Info("Move " + fil + " to " + newFil);
                                 File.Move(fil, newFil);
                             }
                             catch { };
                         }
-                        Directory.Delete(oldHarware);
+                        Directory.Delete(oldHardware);
                     }
                     return;
                 }
@@ -427,7 +426,7 @@ namespace LLEAPSimulatorUpdateService
                         if (arg.StartsWith("-debugconnect:"))
                         {
                             var port = int.Parse(arg.Substring("-debugconnect:".Length));
-                            if (fwMgr.DebugConnection((int)port))
+                            if (fwMgr.DebugConnection(port))
                                 Log.Info("Connection succeeded");
                             else
                                 Log.Info("Connection failed");
@@ -531,7 +530,7 @@ namespace LLEAPSimulatorUpdateService
                     for (var i = 0; i < 30; i++)
                     {
 
-                        parser.Parse(path, ((float)i) / ((float)30.0));
+                        parser.Parse(path, ((float)i) / 30f);
 
                         Console.WriteLine("------------------------------------------");
                         Console.WriteLine("Searches:\t " + parser.NumCurrentSearches);
@@ -587,9 +586,7 @@ namespace LLEAPSimulatorUpdateService
             DateTime linkTimeUtc = basedate.AddSeconds(o);
 
             TimeZoneInfo tz = target ?? TimeZoneInfo.Local;
-            DateTime localTime = TimeZoneInfo.ConvertTimeFromUtc(linkTimeUtc, tz);
-
-            return localTime;
+            return TimeZoneInfo.ConvertTimeFromUtc(linkTimeUtc, tz);
         }
         static void CreateCommonConfigs()
         {

@@ -48,13 +48,13 @@ namespace LLEAPSimulatorUpdateService
                 Log.Error(ex, "Error setting ServiceModeUpdates");
             }
         }
-        public static void SetDisableRiApp(bool allowRiApp)
+        public static void SetDisableRiApp(bool disableRiApp)
         {
             try
             {
-                Log.Info("SetDisableRiApp: " + allowRiApp.ToString());
+                Log.Info("SetDisableRiApp: " + disableRiApp.ToString());
                 using IRegistryKey localKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true);
-                if (allowRiApp)
+                if (disableRiApp)
                 {
                     if (localKey.GetValue("StopRiApp") == null)
                     {
@@ -86,8 +86,7 @@ namespace LLEAPSimulatorUpdateService
 
                 Log.Info("SetServiceStatus: " + status.ToString());
 
-                string statusStr = status.ToString();
-                localKey.SetValue("LLEAPSimulatorUpdateServiceStatus", statusStr, RegistryValueKind.String);
+                localKey.SetValue("LLEAPSimulatorUpdateServiceStatus", status.ToString(), RegistryValueKind.String);
                 if (status == ServiceStatusEnum.UpdatingPlatform)
                 {
                     // this extra bit of info in the log will make it much easier to find logs that matter when parsing logs from the field

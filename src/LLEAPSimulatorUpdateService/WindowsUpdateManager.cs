@@ -209,23 +209,23 @@ namespace LLEAPSimulatorUpdateService
 		{
 			var updates = new List<IUpdate>();
 			Log.Info("Searching for windows updates...");
-			var us = session.CreateUpdateSearcher();
-			us.Online = true;
-			var sr = us.Search(_searchCriteria);
+			var searcher = session.CreateUpdateSearcher();
+			searcher.Online = true;
+			var searchResult = searcher.Search(_searchCriteria);
 			Log.Info("Iterate them");
-			for (var i = 0; i < sr.Updates.Count; i++)
+			for (var i = 0; i < searchResult.Updates.Count; i++)
 			{
 				try
 				{
-					var update = sr.Updates[i];
+					var update = searchResult.Updates[i];
 
 					Log.Info("Checking filtering for " + update.Title);
 
 					var removed = false;
-					foreach (var catrg in update.Categories)
+					foreach (var category in update.Categories)
 					{
-						var catid = (catrg as ICategory).CategoryID;
-						var name = (catrg as ICategory).Name;
+						var catid = (category as ICategory).CategoryID;
+						var name = (category as ICategory).Name;
 						if (catid == "B54E7D24-7ADD-428F-8B75-90A396FA584F" || // Feature Packs on most platforms
 							catid == "E140075D-8433-45C3-AD87-E72345B36078" || // Driver Sets on most platforms
 							catid == "9511D615-35B2-47BB-927F-F73D8E9260BB" || // Driver Sets on Windows XP Professional x64 Edition and Windows Server 2003
@@ -429,11 +429,10 @@ namespace LLEAPSimulatorUpdateService
 					var updatesToDownload = new List<IUpdate>();
 					if (list != null)
 					{
-						foreach (var u in list)
+						foreach (var update in list)
 						{
 							try
 							{
-								var update = u;
 								if (!update.IsDownloaded)
 								{
 									if (update.BundledUpdates != null && update.BundledUpdates.Count > 0)
@@ -446,8 +445,8 @@ namespace LLEAPSimulatorUpdateService
 									}
 									else
 									{
-										Log.Info("Adding download for content : " + u.Title);
-										updatesToDownload.Add(u);
+										Log.Info("Adding download for content : " + update.Title);
+										updatesToDownload.Add(update);
 									}
 								}
 							}
