@@ -63,8 +63,8 @@ namespace LLEAPSimulatorUpdateService
 				throw new FileNotFoundException();
             });
 			t.Start();
-			bool bRunning = t.Wait(5000);
-			if (bRunning && !t.IsFaulted)
+			bool completed = t.Wait(5000);
+			if (completed && !t.IsFaulted)
 				return t.Result;
 			return null;
         }
@@ -116,7 +116,7 @@ namespace LLEAPSimulatorUpdateService
 				_legacyDotNetStore.SetValue($"{_bootTimeSection}.lleapsus_ready", JsonConvert.SerializeObject(_lleapSUSReady));
 				if (_biosBootDuration.TotalSeconds != 0 && _lastWindowsBoot < DateTime.Now)
 				{
-					var durationFromWindowsContainerStart = (long)(_created - (DateTime)_lastWindowsBoot).TotalMilliseconds;
+					var durationFromWindowsContainerStart = (long)(_created - _lastWindowsBoot).TotalMilliseconds;
 
 					_legacyDotNetStore.SetValue($"{_bootTimeSection}.bios_3g_boot_ms", $"{(long)_biosBootDuration.TotalMilliseconds}");
 					_legacyDotNetStore.SetValue($"{_bootTimeSection}.windows_3g_boot_ms", $"{durationFromWindowsContainerStart}");

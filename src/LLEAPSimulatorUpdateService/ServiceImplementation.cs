@@ -271,7 +271,7 @@ namespace LLEAPSimulatorUpdateService
             Thread.Sleep(Firmware.FirmwareManager.GetConfigInt("pre_initialize_wait", 3000));
 
             // Initialize firmware services and
-            InitialiazeFirmwares(overrideFW_IP);
+            InitializeFirmwares(overrideFW_IP);
             _moduleStatusManager.Initialize(_firmwareManager);
             _installationManager.Initialize(_firmwareManager, _moduleStatusManager);
 
@@ -372,7 +372,7 @@ namespace LLEAPSimulatorUpdateService
             if (!_firmwareManager.SkippedVersionCheck && !isVirtual)
             {
                 bool isNoBaseBoardDetected = false;
-                bool isNoNodeBoardDetected = false;
+                bool isNodeBoardDetected = false;
                 bool isTransitionPackage = false;
                 foreach (FirmwareBoard fw in _firmwareManager.FirmwareBoards)
                 {
@@ -389,18 +389,18 @@ namespace LLEAPSimulatorUpdateService
                     }
                     else
                     {
-                        isNoNodeBoardDetected |= !string.IsNullOrEmpty(fw.boot_version) || !string.IsNullOrEmpty(fw.software_version);
+                        isNodeBoardDetected |= !string.IsNullOrEmpty(fw.boot_version) || !string.IsNullOrEmpty(fw.software_version);
                     }
                 }
 
-                if( isNoBaseBoardDetected || (isTransitionPackage && !isNoNodeBoardDetected) )
+                if( isNoBaseBoardDetected || (isTransitionPackage && !isNodeBoardDetected) )
                 {
                     Log.Info("No baseboard detected, or no node board detected");
-                    bool skipUpdate = false;
+                    bool noBaseboardAdapter = false;
 
                     try
                     {
-                        bool OK = false;
+                        bool baseboardAdapterFound = false;
 
                         foreach(NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces() )
                         {
@@ -413,7 +413,7 @@ namespace LLEAPSimulatorUpdateService
                                     {
                                         if (ip.Address.AddressFamily == AddressFamily.InterNetwork && ip.Address.Equals(_firmwareManager.m_IPAddress))
                                         {
-                                            OK = true;
+                                            baseboardAdapterFound = true;
                                             break;
                                         }
                                     }
@@ -426,14 +426,14 @@ namespace LLEAPSimulatorUpdateService
 
                         };
 
-                        skipUpdate = !OK;
+                        noBaseboardAdapter = !baseboardAdapterFound;
                     }
                     catch (Exception ex)
                     {
                         Log.Error(ex, "Error iterating network interfaces (outside)");
                     }
 
-                    if ( !skipUpdate )
+                    if ( !noBaseboardAdapter )
                     {
                         foreach (FirmwareBoard fw in _firmwareManager.FirmwareBoards)
                         {
@@ -498,7 +498,7 @@ namespace LLEAPSimulatorUpdateService
             Log.Info("LLEAPSimulatorUpdateService started successfully");
         }
 
-        void InitialiazeFirmwares(string overrideFWIP)
+        void InitializeFirmwares(string overrideFWIP)
         {
             // If we are running on physical manikin
             if (!PhysicalAccessManager.IsVirtual())

@@ -5,9 +5,8 @@ using System.Net;
 using Lleap.Simulator.Update.Common;
 using Makaretu.Dns;
 
-// The vendor's small mDNS / DNS-SD library (it wrapped Bonjour), written again on Makaretu.Dns.Multicast.
-// Only plain DNS-SD records are used (PTR, SRV, TXT, A/AAAA): nothing here needs SimpleBase, which is not
-// part of the build.
+// mDNS / DNS-SD publishing and browsing on Makaretu.Dns.Multicast.
+// Only plain DNS-SD records are used (PTR, SRV, TXT, A/AAAA).
 namespace MDNSServices
 {
     /// <summary>The services that this machine publishes.</summary>

@@ -2,7 +2,7 @@ namespace UpdateServiceCommonLibrary
 {
     /// <summary>
     /// Boot (firmware update) messages, sent and answered in class id 0x07 (C_BOOT).
-    /// The names are the vendor library's; each value is the wire byte of the existing UpdateService.T_BOOT_TYPES
+    /// Each value is the wire byte of UpdateService.T_BOOT_TYPES
     /// (src/UpdateService/CommunicationTypes.cs) for the step that FirmwareManager performs with
     /// the member. FirmwareManager.AddBoards passes the members to FirmwareBoard's constructor in this order:
     ///   *BootVersionReq/*BootVerReq          -> enterboot slot      -> M_x_ENTER_BOOT        / M_x_BOOT_RESP
@@ -11,7 +11,7 @@ namespace UpdateServiceCommonLibrary
     ///   *BootEraseReq                        -> progrow slot        -> M_x_PROG_ROW          / M_x_BOOT_RESP
     ///   *BootRowReq                          -> enableuserprog slot -> M_x_ENABLE_USER_PROG  / M_x_BOOT_RESP
     ///   *BootDoneReq                         -> exitboot slot       -> M_x_EXIT_BOOT         / M_x_BOOT_RESP
-    /// so the bytes on the wire carry the meaning the code gives them. As in the existing protocol, one board's
+    /// so the bytes on the wire carry the meaning the code gives them. In this protocol, one board's
     /// enter/row/user-prog/exit steps are all acknowledged by its single BOOT_RESP (data[0] == 1 on success).
     /// </summary>
     public enum T_BOOT_TYPES : byte
@@ -218,7 +218,7 @@ namespace UpdateServiceCommonLibrary
         RArmPulseBootDoneReq = 0x85,                        // M_PULSE_RIGHT_ARM_B_EXIT_BOOT
         RArmPulseBootDoneRsp = 0x84,                        // M_PULSE_RIGHT_ARM_B_BOOT_RESP
 
-        // Head board plus (Gen3): no counterpart, the next free block in the same order as the other Gen3 boards
+        // Head board plus (Gen3): the block after the other boards', in the same order as the other Gen3 boards
         HeadPlusBootVerReq = 0x8C,                          // (ENTER_BOOT)
         HeadPlusBootVerRsp = 0x8D,                          // (BOOT_RESP)
         HeadPlusBootUartForceReq = 0x8F,                    // (ERASE_FLASH)

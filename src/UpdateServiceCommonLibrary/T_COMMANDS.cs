@@ -1,7 +1,7 @@
 namespace UpdateServiceCommonLibrary
 {
     /// <summary>
-    /// DataPacket class ids (values of the existing UpdateService.T_SIGNAL, UnifiedTools_CS/Signals.cs).
+    /// DataPacket class ids (the values of UnifiedTools_CS.T_SIGNAL, src/UnifiedTools_CS/Signals.cs).
     /// BaseSimSignaling carries the baseboard's enter-boot and REBOOT_BASEBOARD messages, which are boot
     /// messages (M_BASE_B_ENTER_BOOT, M_BASE_B_REBOOT), so it is the boot class.
     /// </summary>

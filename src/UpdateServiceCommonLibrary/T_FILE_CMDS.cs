@@ -1,8 +1,8 @@
 namespace UpdateServiceCommonLibrary
 {
     /// <summary>
-    /// File transfer messages (class T_COMMANDS.File2Base). Requests take the values of the existing
-    /// UpdateService.T_FILESYS (CommunicationTypes.cs); every step is answered with the single
+    /// File transfer messages (class T_COMMANDS.File2Base). Requests take the values of
+    /// UpdateService.T_FILESYS (src/UpdateService/CommunicationTypes.cs); every step is answered with the single
     /// M_FT_FILE_TO_BASE_B_RESP, whose data[0] is 0x01 on success.
     /// </summary>
     public enum T_FILE_CMDS : byte

@@ -1,9 +1,9 @@
 namespace UpdateServiceCommonLibrary
 {
     /// <summary>
-    /// Version messages (class id 0x01, C_VERSION). Values are the wire bytes of the existing
-    /// UpdateService.T_VERSION_TYPES (UnifiedTools_CS/Version.cs); the IV board is the drug event board there.
-    /// HeadPlus has no counterpart and takes the next free pair.
+    /// Version messages (class id 0x01, C_VERSION). Values are the wire bytes of
+    /// UnifiedTools_CS.T_VERSION_TYPES (src/UnifiedTools_CS/Version.cs); the IV board is the drug event board there.
+    /// HeadPlus takes the pair after the last one there.
     /// </summary>
     public enum T_VERSION_TYPES : byte
     {
@@ -38,7 +38,7 @@ namespace UpdateServiceCommonLibrary
         LArmPulseVersionResp = 0x1E,
         RArmPulseVersionReq = 0x1F,         // M_REQ_VERSION_PULSE_RIGHT_ARM_B
         RArmPulseVersionResp = 0x20,
-        HeadPlusVersionReq = 0x21,          // no counterpart: next free pair
+        HeadPlusVersionReq = 0x21,          // the pair after the last one
         HeadPlusVersionResp = 0x22
     }
 }
