@@ -167,7 +167,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
 
                         if (!boot && board.version_command != T_VERSION_TYPES.None)
                         {
-                            var resp = SendAndWaitForResponse(1, (byte)board.version_command, 1, (byte)board.version_response, 200, false);
+                            var resp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_VERSION, (byte)board.version_command, (byte)UnifiedTools_CS.T_SIGNAL.C_VERSION, (byte)board.version_response, 200, false);
                             var data = resp.getData;
                             board.hardware_version = data[0].ToString();
                             if (data[0] > 10)
@@ -211,7 +211,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                     try
                                     {
                                         var timeoutMs = board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3 ? enterboot_newcard_timeout : enterboot_oldcard_timeout;
-                                        var bootEnterResp = SendAndWaitForResponse(7, (byte)board.enterboot_command, 7, (byte)board.enterboot_response, timeoutMs, true);
+                                        SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enterboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enterboot_response, timeoutMs, true);
                                         Thread.Sleep(1000);
                                     }
                                     catch (Exception ex)
@@ -224,7 +224,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                 try
                                 {
                                     var timeoutMs = GetConfigInt("bootver_response_timeout", 750);
-                                    src = SendAndWaitForResponse(7, (byte)board.bootver_command, 7, (byte)board.bootver_response, timeoutMs, false, new byte[0]);
+                                    src = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.bootver_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.bootver_response, timeoutMs, false, new byte[0]);
                                     if (src == null)
                                     {
                                         Log.Info("Null packet");
@@ -241,8 +241,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                     {
                                         if (board.id == FirmwareDefines.FirmwareBoardType.BaseBoardFFS)
                                         {
-                                            var software_version = System.Text.Encoding.ASCII.GetString(src.getData).Trim();
-                                            board.software_version = software_version;
+                                            board.software_version = System.Text.Encoding.ASCII.GetString(src.getData).Trim();
                                             board.hardware_version = "0";
                                             Log.Info("BOOT RESP Board " + board.id + " v " + board.hardware_version + " ; " + board.software_version);
                                         }
@@ -250,11 +249,11 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                         {
                                             var data = src.getData;
 
-                                            var paw = data[0];
+                                            var hardwareVersionByte = data[0];
                                             var hardware_version = data[0].ToString();
-                                            if (paw > 10)
+                                            if (hardwareVersionByte > 10)
                                             {
-                                                hardware_version = ((char)paw).ToString();
+                                                hardware_version = ((char)hardwareVersionByte).ToString();
                                             }
                                             var new_value = "";
                                             new_value += data[1];
@@ -266,9 +265,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                             new_value += data[4].ToString("D2");
                                             new_value += data[5].ToString("D2");
 
-                                            var boot_version = new_value;
-
-                                            board.boot_version = boot_version;
+                                            board.boot_version = new_value;
                                             if (string.IsNullOrEmpty(board.hardware_version))
                                             {
                                                 board.hardware_version = hardware_version;
@@ -291,7 +288,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                     // Skip for baseboard
                                     try
                                     {
-                                        SendAndWaitForResponse(7, (byte)board.exitboot_command, 7, (byte)board.exitboot_response, 200, false);
+                                        SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_response, 200, false);
                                         Thread.Sleep(1500);
                                     }
                                     catch
@@ -331,7 +328,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
         {
             try
             {
-                var dp = SendAndWaitForResponse(6, 20, 6, 21, 1000, false);
+                var dp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_GENERAL, (byte)global::UpdateService.T_GENERAL_TYPES.M_READ_SERIAL, (byte)UnifiedTools_CS.T_SIGNAL.C_GENERAL, (byte)global::UpdateService.T_GENERAL_TYPES.M_READ_SERIAL_RESPONSE, 1000, false);
                 if (dp != null)
                 {
                     SimulatorSerial = System.Text.Encoding.ASCII.GetString(dp.getData);
@@ -519,7 +516,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
             {
                 ConnectIfNeeded(m_ServicePort);
                 Log.Info("Exit powersave");
-                SendCommand(12, 2); // Last known packet ID
+                SendCommand((byte)UnifiedTools_CS.T_SIGNAL.C_POWERSAVE, (byte)UnifiedTools_CS.T_POWERSAVE.M_EXIT_POWERSAVE_MODE); // Last known packet ID
                 Disconnect(false);
             }
             catch (Exception ex)
@@ -545,7 +542,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                 if (UpdateService.BaseboardClient.Instance.isConnected)
                 {
 
-                    var cmd = SendAndWaitForResponse(6, 1, 18, 39, 12000, false);
+                    var cmd = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_GENERAL, 1, (byte)UnifiedTools_CS.T_SIGNAL.C_POWER, (byte)UnifiedTools_CS.T_POWER.M_BATTERIES_STATUS, 12000, false);
 
 
                     var bat_status = T_BATTERIES_STAT.FromData(cmd.getData);
@@ -594,7 +591,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                 DataPacket resp = null;
                 try
                 {
-                    resp = SendAndWaitForResponse(1, (byte)board.version_command, 1, (byte)board.version_response, 200, false);
+                    resp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_VERSION, (byte)board.version_command, (byte)UnifiedTools_CS.T_SIGNAL.C_VERSION, (byte)board.version_response, 200, false);
                     if (resp != null)
                     {
                         var software_version = "";
@@ -664,13 +661,13 @@ namespace LLEAPSimulatorUpdateService.Firmware
                         Log.Info("Baseboard is lacking app and boot version, but is not skipped anyway");
                     }
                 }
-                var m = GetBoard(idmodule).minimumRequiredVersion;
+                var minimumVersion = GetBoard(idmodule).minimumRequiredVersion;
                 Log.Info("Minimum version for " + idmodule + " is " + manifest.version);
                 if (Version.TryParse(manifest.version, out var manifestVersion))
                 {
-                    if (manifestVersion < m)
+                    if (manifestVersion < minimumVersion)
                     {
-                        Log.Info($"Skipped {idmodule} due to version ({manifest.version}) being lower than minimum ({m})");
+                        Log.Info($"Skipped {idmodule} due to version ({manifest.version}) being lower than minimum ({minimumVersion})");
                         if (progressCallback != null)
                         {
                             progressCallback(100);
@@ -733,7 +730,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                 Log.Info("Enter boot");
                                 try
                                 {
-                                    var packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.enterboot_command, System.Text.Encoding.ASCII.GetBytes(""));
+                                    var packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, 0, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.enterboot_command, System.Text.Encoding.ASCII.GetBytes(""));
                                     UpdateService.BaseboardClient.Instance.WriteToStream(packetToSend);
                                 }
                                 catch { }
@@ -876,8 +873,8 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             Log.Info("Load firmware payload");
                             var conv = new iHexConv(payloadpath);
                             ArrayList framePayload = new ArrayList();
-                            var paddingUsed = 0xf0; //240
-                            bool usePadding = true;
+                            var dataLength = 0xf0; //240
+                            bool removeFFs = true;
                             switch (manifest.updater)
                             {
                                 case "STM32Gen1HexParser":
@@ -887,7 +884,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                     framePayload = conv.makePIC24Hrows();
                                     break;
                                 case "STM32Gen2HexParser":
-                                    framePayload = conv.makeSTM32rows((ushort)paddingUsed, usePadding);
+                                    framePayload = conv.makeSTM32rows((ushort)dataLength, removeFFs);
                                     break;
                                 default:
                                     throw new NotImplementedException("Unknown format : " + manifest.updater);
@@ -905,7 +902,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                 try
                                 {
                                     var enterboot_timeout = board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3 ? enterboot_newcard_timeout : enterboot_oldcard_timeout;
-                                    var resp = SendAndWaitForResponse(7, (byte)board.enterboot_command, 7, (byte)board.enterboot_response, enterboot_timeout, true);
+                                    var resp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enterboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enterboot_response, enterboot_timeout, true);
                                     if (resp != null)
                                     {
                                         inBoot = true;
@@ -947,7 +944,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             if (board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3)
                             {
                                 Log.Info("Erase flash");
-                                var resp = SendAndWaitForResponse(7, (byte)board.eraseflash_command, 7, (byte)board.eraseflash_response, 500, false);
+                                var resp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.eraseflash_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.eraseflash_response, 500, false);
                                 if (resp == null)
                                 {
                                     throw new Exception("Erase flash denied");
@@ -970,7 +967,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             prgUpdateValue++;
                             statusManager.UpdateStatus(idmodule,
                                 status => { status.action_progress_percent = (prgUpdateValue * 100) / prgUpdateMaximum; });
-                            var bootver = SendAndWaitForResponse(7, (byte)board.bootver_command, 7, (byte)board.bootver_response, 500, false);
+                            var bootver = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.bootver_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.bootver_response, 500, false);
                             if (bootver == null)
                             {
                                 throw new Exception("Reading boot version denied");
@@ -993,7 +990,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                 {
                                     try
                                     {
-                                        var resp = SendAndWaitForResponse(7, (byte)board.progrow_command, 7, (byte)board.progrow_response, 500, true, frameData);
+                                        var resp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.progrow_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.progrow_response, 500, true, frameData);
                                         if (resp != null)
                                         {
                                             progressed = true;
@@ -1023,7 +1020,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             checkSumPayload[0] = Convert.ToByte(checksum >> 8);
                             checkSumPayload[1] = Convert.ToByte(checksum & 0x00ff);
                             Log.Info("Enable user prog");
-                            if (SendAndWaitForResponse(7, (byte)board.enableuserprog_command, 7, (byte)board.enableuserprog_response, 1000, true, checkSumPayload) == null)
+                            if (SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enableuserprog_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enableuserprog_response, 1000, true, checkSumPayload) == null)
                             {
                                 throw new System.TimeoutException("Timeout while entering user prog");
                             }
@@ -1032,7 +1029,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             {
                                 Log.Info("Exit boot");
                                 var exitboot_timeout = board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3 ? enterboot_newcard_timeout : enterboot_oldcard_timeout;
-                                if (SendAndWaitForResponse(7, (byte)board.exitboot_command, 7, (byte)board.exitboot_response, exitboot_timeout, true) == null)
+                                if (SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_response, exitboot_timeout, true) == null)
                                 {
                                     throw new System.TimeoutException("Timeout while exiting boot");
                                 }
@@ -1050,7 +1047,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                         {
                             Log.Info("Exit boot");
                             var exitboot_timeout = board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3 ? enterboot_newcard_timeout : enterboot_oldcard_timeout;
-                            SendAndWaitForResponse(7, (byte)board.exitboot_command, 7, (byte)board.exitboot_response, exitboot_timeout, true);
+                            SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_response, exitboot_timeout, true);
                             inBoot = false;
                         }
                     }
@@ -1077,7 +1074,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
             {
                 data = new byte[1];
             }
-            UpdateService.BaseboardClient.Instance.WriteToStream(new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, classIdRequest, msgIdRequest, data));
+            UpdateService.BaseboardClient.Instance.WriteToStream(new DataPacket((byte)T_SOURCE.SourceCSL, 0, classIdRequest, msgIdRequest, data));
             return WaitForResponse(classIdResponse, msgIdResponse, timeoutMs, requireOneInData);
         }
 
@@ -1162,11 +1159,11 @@ namespace LLEAPSimulatorUpdateService.Firmware
         private string ParseBootVersion(byte[] Data)
         {
             var boot_version = "";
-            var paw = Data[0];
+            var hardwareVersionByte = Data[0];
             var hardware_version = Data[0].ToString();
-            if (paw > 10)
+            if (hardwareVersionByte > 10)
             {
-                hardware_version = ((char)paw).ToString();
+                hardware_version = ((char)hardwareVersionByte).ToString();
             }
             boot_version = hardware_version;
             if (Data.Length >= 6)
@@ -1198,9 +1195,8 @@ namespace LLEAPSimulatorUpdateService.Firmware
             foreach (var dir in Directory.GetDirectories(src))
             {
                 var di = Path.GetFileName(dir);
-                var srcDir = dir;
-                var vardur = tgt == "" ? di : Path.Combine(tgt, di);
-                SendBaseboardFolder(srcDir, vardur, ref curFileIndex, ref maxFileIndex, progressCallback);
+                var tgtDir = tgt == "" ? di : Path.Combine(tgt, di);
+                SendBaseboardFolder(dir, tgtDir, ref curFileIndex, ref maxFileIndex, progressCallback);
             }
             foreach (var file in Directory.GetFiles(src))
             {
@@ -1211,7 +1207,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                     fileSend = "\\" + fileSend;
                 }
                 Log.Info("Init file transfer for " + fi);
-                var packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, (byte)T_COMMANDS.File2Base, (byte)T_FILE_CMDS.FILE_INIT_REQ, System.Text.Encoding.ASCII.GetBytes(fileSend));
+                var packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, 0, (byte)T_COMMANDS.File2Base, (byte)T_FILE_CMDS.FILE_INIT_REQ, System.Text.Encoding.ASCII.GetBytes(fileSend));
 
 
                 UpdateService.BaseboardClient.Instance.WriteToStream(packetToSend);
@@ -1228,7 +1224,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                 size[1] = (byte)(fileSize >> 16);
                 size[2] = (byte)(fileSize >> 8);
                 size[3] = (byte)(fileSize & 0xff);
-                packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, (byte)T_COMMANDS.File2Base, (byte)T_FILE_CMDS.FILE_SIZE_REQ, size);
+                packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, 0, (byte)T_COMMANDS.File2Base, (byte)T_FILE_CMDS.FILE_SIZE_REQ, size);
 
                 UpdateService.BaseboardClient.Instance.WriteToStream(packetToSend);
                 ReadResponse(T_COMMANDS.File2Base, ref packetToSend);
@@ -1250,7 +1246,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                     }
                     var data = new byte[pack];
                     System.Array.Copy(frameData, idx, data, 0, pack);
-                    packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, (byte)T_COMMANDS.File2Base, (byte)T_FILE_CMDS.FILE_DATA_REQ, data);
+                    packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, 0, (byte)T_COMMANDS.File2Base, (byte)T_FILE_CMDS.FILE_DATA_REQ, data);
                     UpdateService.BaseboardClient.Instance.WriteToStream(packetToSend);
                     ReadResponse(T_COMMANDS.File2Base, ref packetToSend);
                     if (packetToSend == null || packetToSend.getMsgId != (byte)T_FILE_CMDS.FILE_DATA_RESP || System.Text.Encoding.ASCII.GetString(packetToSend.getData)[0] != 0x01)
@@ -1266,7 +1262,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                 var verifyCrc = new byte[2];
                 verifyCrc[0] = (byte)(checksum >> 8);
                 verifyCrc[1] = (byte)(checksum & 0x00ff);
-                packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, (byte)T_COMMANDS.File2Base, (byte)T_FILE_CMDS.FILE_CRC_REQ, verifyCrc);
+                packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, 0, (byte)T_COMMANDS.File2Base, (byte)T_FILE_CMDS.FILE_CRC_REQ, verifyCrc);
 
                 UpdateService.BaseboardClient.Instance.WriteToStream(packetToSend);
                 ReadResponse(T_COMMANDS.File2Base, ref packetToSend);
@@ -1336,7 +1332,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
         public void SendCommand(byte classId, byte msgId)
         {
             Log.Info("Send command: " + classId + "," + msgId);
-            var comm = new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, classId, msgId, new byte[] { });
+            var comm = new DataPacket((byte)T_SOURCE.SourceCSL, 0, classId, msgId, new byte[] { });
             UpdateService.BaseboardClient.Instance.WriteToStream(comm);
         }
 
@@ -1386,7 +1382,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
             {
                 ConnectIfNeeded(m_ServicePort);
                 // Send packet
-                var packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, (byte)T_COMMANDS.BaseSimSignaling, (byte)T_SIGNAL.REBOOT_BASEBOARD,
+                var packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, 0, (byte)T_COMMANDS.BaseSimSignaling, (byte)T_SIGNAL.REBOOT_BASEBOARD,
                     System.Text.Encoding.ASCII.GetBytes(""));
                 UpdateService.BaseboardClient.Instance.WriteToStream(packetToSend);
             }
@@ -1400,7 +1396,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                 try
                 {
                     ConnectIfNeeded(m_ServicePort);
-                    var packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, (byte)0, (byte)T_COMMANDS.BaseSimSignaling, (byte)T_SIGNAL.REBOOT_BASEBOARD,
+                    var packetToSend = new DataPacket((byte)T_SOURCE.SourceCSL, 0, (byte)T_COMMANDS.BaseSimSignaling, (byte)T_SIGNAL.REBOOT_BASEBOARD,
                         System.Text.Encoding.ASCII.GetBytes(""));
                     UpdateService.BaseboardClient.Instance.WriteToStream(packetToSend);
                 }
@@ -1580,7 +1576,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
         {
             try
             {
-                return SendAndWaitForResponse(1, (byte)board.version_command, 1, (byte)board.version_response, timeoutMs, false) != null;
+                return SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_VERSION, (byte)board.version_command, (byte)UnifiedTools_CS.T_SIGNAL.C_VERSION, (byte)board.version_response, timeoutMs, false) != null;
             }
             catch
             {

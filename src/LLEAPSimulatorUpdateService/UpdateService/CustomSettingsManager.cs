@@ -3,13 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using UnifiedTools_CS;
+using UpdateService;
 
 namespace LLEAPSimulatorUpdateService.UpdateService
 {
     internal static class CustomSettingsManager
     {
-        public static Lleap.Simulator.Update.Library.SimulatorCustomSettingsDto GetSimulatorCustomSettings(IPAddress m_IPAdress,
-            int m_MainPort)
+        public static Lleap.Simulator.Update.Library.SimulatorCustomSettingsDto GetSimulatorCustomSettings(IPAddress ipAddress,
+            int mainPort)
         {
             try
             {
@@ -19,12 +21,12 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                 client.Disconnect();
                 if (!client.isConnected)
                 {
-                    client.ConnectBaseBoard(m_IPAdress, m_MainPort);
+                    client.ConnectBaseBoard(ipAddress, mainPort);
                 }
                 if (!client.isConnected) throw new Exception("No connection to baseboard");
 
                 byte[] dataToSend = new byte[] { 0 };
-                var dataPacket = new DataPacket(pckCtr: 3, messageType: 0, ClassID: 0x18, messageID: 0x2A, dataToSend: dataToSend);
+                var dataPacket = new DataPacket(pckCtr: 3, messageType: 0, ClassID: (byte)T_SIGNAL.C_MANIKIN_FUNCTIONS, messageID: (byte)T_MANIKIN_FUNCTIONS.M_GET_MANIKIN_FUNCTIONS_VER_2, dataToSend: dataToSend);
                 client.WriteToStream(dataPacket);
                 
                 Thread.Sleep(250);
@@ -38,7 +40,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                         BaseboardClient.Instance.ReadMultipleFromStream(2500, ref packets);
                         foreach (var dp in packets)
                         {
-                            if (dp.getClassId == 0x18 && dp.getMsgId == 0x2B)
+                            if (dp.getClassId == (byte)T_SIGNAL.C_MANIKIN_FUNCTIONS && dp.getMsgId == (byte)T_MANIKIN_FUNCTIONS.M_MANIKIN_FUNCTIONS_VER_2)
                             {
                                 dataPacket = dp;
                                 break;
@@ -69,20 +71,20 @@ namespace LLEAPSimulatorUpdateService.UpdateService
 
                     bool isMale = true;
 
-                    var d = (short)data[0] | (short)data[1] << 8;
-                    if (d != (short)0x7FFF)
+                    var d = data[0] | data[1] << 8;
+                    if (d != (int)eManFunc.MAN_FUNC_VER2_UNKNOWN)
                     {
                         isMale = d == 1;
                     }
                     int ageYear = 40;
-                    d = (short)data[2] | (short)data[3] << 8;
-                    if (d != (short)0x7FFF)
+                    d = data[2] | data[3] << 8;
+                    if (d != (int)eManFunc.MAN_FUNC_VER2_UNKNOWN)
                     {
                         ageYear = d;
                     }
                     int skinTone=1;
-                    d = (short)data[4] | (short)data[5] << 8;
-                    if (d != (short)0x7FFF)
+                    d = data[4] | data[5] << 8;
+                    if (d != (int)eManFunc.MAN_FUNC_VER2_UNKNOWN)
                     {
                         skinTone = d;        
                     }
@@ -109,7 +111,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
             return null;
         }
 
-        public static bool SetSimulatorCustomSettings(Dictionary<string, string> map, IPAddress m_IPAdress, int m_MainPort)
+        public static bool SetSimulatorCustomSettings(Dictionary<string, string> map, IPAddress ipAddress, int mainPort)
         {
             try
             {
@@ -119,14 +121,14 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                 client.Disconnect();
                 if (!client.isConnected)
                 {
-                    client.ConnectBaseBoard(m_IPAdress, m_MainPort);
+                    client.ConnectBaseBoard(ipAddress, mainPort);
                 }
                 if (!client.isConnected) throw new Exception("No connection to baseboard");
 
                 var cManFuncsVer2 = new UpdateServiceCommonLibrary.cManFuncsVer2();
-                cManFuncsVer2.gender = 0x7FFF;
-                cManFuncsVer2.ageYear = 0x7FFF;
-                cManFuncsVer2.skinTone = 0x7FFF; 
+                cManFuncsVer2.gender = (short)eManFunc.MAN_FUNC_VER2_NO_CHANGE;
+                cManFuncsVer2.ageYear = (short)eManFunc.MAN_FUNC_VER2_NO_CHANGE;
+                cManFuncsVer2.skinTone = (short)eManFunc.MAN_FUNC_VER2_NO_CHANGE; 
                 if (map.ContainsKey("age"))
                 {
                     cManFuncsVer2.ageYear = short.Parse(map["age"]);
@@ -144,7 +146,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
 
                 var serializedData = cManFuncsVer2.Serialize();
 
-                var dataPacket = new DataPacket(pckCtr: 1, messageType: 0, ClassID: 0x18, messageID: 0x2C,
+                var dataPacket = new DataPacket(pckCtr: 1, messageType: 0, ClassID: (byte)T_SIGNAL.C_MANIKIN_FUNCTIONS, messageID: (byte)T_MANIKIN_FUNCTIONS.M_SET_MANIKIN_FUNCTIONS_VER_2,
                     dataToSend: serializedData);
                 client.WriteToStream(dataPacket);
 

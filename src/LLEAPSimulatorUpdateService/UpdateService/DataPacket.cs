@@ -65,7 +65,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
             {
                 m_Data[i] = serializedString[7 + i];
             }
-            bytesUsed = (int)7 + dataLength;
+            bytesUsed = 7 + dataLength;
 
         }
         public byte[] SerializePacket()
