@@ -21,7 +21,7 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                     IRegistryKey subKey = RegistryAccessor.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", false);
                     if (subKey != null)
                     {
-                        object obj = subKey.GetValue("RunningOnSOM", (object)null);
+                        object obj = subKey.GetValue("RunningOnSOM", null);
                         if (obj != null)
                             return obj.ToString() == "1";
                     }

@@ -177,12 +177,12 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                                             using (var process = new Process())
                                             {
                                                 //netsh interface ip set address name=MyAddresses static 192.168.0.50 255.255.255.128 192.168.0.1
-                                                var dhcpStartInfo = new ProcessStartInfo();
-                                                dhcpStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                                                dhcpStartInfo.FileName = "cmd.exe";
-                                                dhcpStartInfo.Arguments = "/C  netsh interface ip set address name= \"" + nic.Name + "\" static " + ip + " " + mask + " " + gateway;
-                                                Log.Info(dhcpStartInfo.Arguments);
-                                                process.StartInfo = dhcpStartInfo;
+                                                var staticStartInfo = new ProcessStartInfo();
+                                                staticStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                                                staticStartInfo.FileName = "cmd.exe";
+                                                staticStartInfo.Arguments = "/C  netsh interface ip set address name= \"" + nic.Name + "\" static " + ip + " " + mask + " " + gateway;
+                                                Log.Info(staticStartInfo.Arguments);
+                                                process.StartInfo = staticStartInfo;
 
                                                 process.Start();
                                                 process.WaitForExit(5000);
@@ -199,12 +199,12 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                                                 using (var process = new Process())
                                                 {
                                                     //netsh interface ipv4 set dns name= "WI-FI" static 1.1.1.1
-                                                    var dhcpStartInfo = new ProcessStartInfo();
-                                                    dhcpStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                                                    dhcpStartInfo.FileName = "cmd.exe";
-                                                    dhcpStartInfo.Arguments = "/C  netsh interface ipv4 set dns name= \"" + nic.Name + "\" static " + dto.Dns1;
-                                                    Log.Info(dhcpStartInfo.Arguments);
-                                                    process.StartInfo = dhcpStartInfo;
+                                                    var staticStartInfo = new ProcessStartInfo();
+                                                    staticStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                                                    staticStartInfo.FileName = "cmd.exe";
+                                                    staticStartInfo.Arguments = "/C  netsh interface ipv4 set dns name= \"" + nic.Name + "\" static " + dto.Dns1;
+                                                    Log.Info(staticStartInfo.Arguments);
+                                                    process.StartInfo = staticStartInfo;
 
                                                     process.Start();
                                                     process.WaitForExit(5000);
@@ -221,12 +221,12 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                                                 using (var process = new Process())
                                                 {
                                                     //netsh interface ipv4 set dns name= "WI-FI" static 1.1.1.1 index=2
-                                                    var dhcpStartInfo = new ProcessStartInfo();
-                                                    dhcpStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                                                    dhcpStartInfo.FileName = "cmd.exe";
-                                                    dhcpStartInfo.Arguments = "/C  netsh interface ipv4 set dns name= \"" + nic.Name + "\" static " + dto.Dns2 + " index=2";
-                                                    Log.Info(dhcpStartInfo.Arguments);
-                                                    process.StartInfo = dhcpStartInfo;
+                                                    var staticStartInfo = new ProcessStartInfo();
+                                                    staticStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                                                    staticStartInfo.FileName = "cmd.exe";
+                                                    staticStartInfo.Arguments = "/C  netsh interface ipv4 set dns name= \"" + nic.Name + "\" static " + dto.Dns2 + " index=2";
+                                                    Log.Info(staticStartInfo.Arguments);
+                                                    process.StartInfo = staticStartInfo;
 
                                                     process.Start();
                                                     process.WaitForExit(5000);
@@ -364,14 +364,14 @@ namespace LLEAPSimulatorUpdateService.UpdateService
                         foreach (Wlan.WlanAvailableNetwork network in wlanIface.GetAvailableNetworkList(Wlan.WlanGetAvailableNetworkFlags.IncludeAllAdhocProfiles))
                         {
                             var networkDict = new Dictionary<string, string>();
-                            Boolean b = false;
-                            networkDict["name"] = WlanTools.ToDisplayName(network.dot11Ssid, ref b);
-                            if (!b)
+                            Boolean hidden = false;
+                            networkDict["name"] = WlanTools.ToDisplayName(network.dot11Ssid, ref hidden);
+                            if (!hidden)
                             {
                                 networkDict["strength"] = network.wlanSignalQuality.ToString() ?? "";
-                                networkDict["connected"] = (((int)network.flags & 1) > 0).ToString() ?? "";
-                                networkDict["cipher"] = ((Wlan.Dot11CipherAlgorithm)network.dot11DefaultCipherAlgorithm).ToString();
-                                networkDict["auth"] = ((Wlan.Dot11AuthAlgorithm)network.dot11DefaultAuthAlgorithm).ToString();
+                                networkDict["connected"] = (((int)network.flags & (int)Wlan.WlanAvailableNetworkFlags.Connected) > 0).ToString() ?? "";
+                                networkDict["cipher"] = network.dot11DefaultCipherAlgorithm.ToString();
+                                networkDict["auth"] = network.dot11DefaultAuthAlgorithm.ToString();
 
                                 networkDict["iface"] = wlanIface.InterfaceName;
 
