@@ -147,7 +147,7 @@ namespace ManikinUpdateClient
                         // if outside user memory, fill with 0xff
                         if (Address > UserProgEndAddrRow)
                         {
-                            for (uint hax = 0; hax < RowHexLines; hax++)
+                            for (uint byteIndex = 0; byteIndex < RowHexLines; byteIndex++)
                             {
                                 rowBuf[j] = 0xff;
                                 j++;
@@ -155,16 +155,16 @@ namespace ManikinUpdateClient
                         }
                         else
                         {
-                            for (uint hax = 0; hax < RowHexLines; hax++)
+                            for (uint byteIndex = 0; byteIndex < RowHexLines; byteIndex++)
                             {
-                                rowBuf[j] = dataHexLine[hax];
+                                rowBuf[j] = dataHexLine[byteIndex];
                                 j++;
                             }
                         }
                     }
                     else
                     {
-                        for (uint hax = 0; hax < RowHexLines; hax++)
+                        for (uint byteIndex = 0; byteIndex < RowHexLines; byteIndex++)
                         {
                             rowBuf[j] = 0xff;
                             j++;
@@ -308,7 +308,7 @@ namespace ManikinUpdateClient
             ArrayList dataRows = new ArrayList();
             uint currType = 255;
             byte Dlen;
-            byte[] dataDataRow = new byte[2 * 256];
+            byte[] lineData = new byte[2 * 256];
             bool done = false;
 
             dataRow.Initialize();
@@ -366,11 +366,11 @@ namespace ManikinUpdateClient
                             }
                             break;
                         }
-                        dataDataRow = getDataFromHexLine(fileData[currLine]);
+                        lineData = getDataFromHexLine(fileData[currLine]);
                         ushort rw;
                         for (rw = 0; rw < Dlen; rw++)
                         {
-                            dataRow[index++] = dataDataRow[rw];
+                            dataRow[index++] = lineData[rw];
                         }
                         if (index >= dataRow.Length)
                         {
