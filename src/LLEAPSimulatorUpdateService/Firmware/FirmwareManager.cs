@@ -211,7 +211,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                     try
                                     {
                                         var timeoutMs = board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3 ? enterboot_newcard_timeout : enterboot_oldcard_timeout;
-                                        SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enterboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enterboot_response, timeoutMs, true);
+                                        SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.enterboot_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.enterboot_response, timeoutMs, true);
                                         Thread.Sleep(1000);
                                     }
                                     catch (Exception ex)
@@ -224,7 +224,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                 try
                                 {
                                     var timeoutMs = GetConfigInt("bootver_response_timeout", 750);
-                                    src = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.bootver_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.bootver_response, timeoutMs, false, new byte[0]);
+                                    src = SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.bootver_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.bootver_response, timeoutMs, false, new byte[0]);
                                     if (src == null)
                                     {
                                         Log.Info("Null packet");
@@ -288,7 +288,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                     // Skip for baseboard
                                     try
                                     {
-                                        SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_response, 200, false);
+                                        SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.exitboot_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.exitboot_response, 200, false);
                                         Thread.Sleep(1500);
                                     }
                                     catch
@@ -902,7 +902,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                 try
                                 {
                                     var enterboot_timeout = board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3 ? enterboot_newcard_timeout : enterboot_oldcard_timeout;
-                                    var resp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enterboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enterboot_response, enterboot_timeout, true);
+                                    var resp = SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.enterboot_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.enterboot_response, enterboot_timeout, true);
                                     if (resp != null)
                                     {
                                         inBoot = true;
@@ -944,7 +944,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             if (board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3)
                             {
                                 Log.Info("Erase flash");
-                                var resp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.eraseflash_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.eraseflash_response, 500, false);
+                                var resp = SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.eraseflash_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.eraseflash_response, 500, false);
                                 if (resp == null)
                                 {
                                     throw new Exception("Erase flash denied");
@@ -967,7 +967,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             prgUpdateValue++;
                             statusManager.UpdateStatus(idmodule,
                                 status => { status.action_progress_percent = (prgUpdateValue * 100) / prgUpdateMaximum; });
-                            var bootver = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.bootver_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.bootver_response, 500, false);
+                            var bootver = SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.bootver_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.bootver_response, 500, false);
                             if (bootver == null)
                             {
                                 throw new Exception("Reading boot version denied");
@@ -990,7 +990,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                                 {
                                     try
                                     {
-                                        var resp = SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.progrow_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.progrow_response, 500, true, frameData);
+                                        var resp = SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.progrow_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.progrow_response, 500, true, frameData);
                                         if (resp != null)
                                         {
                                             progressed = true;
@@ -1020,7 +1020,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             checkSumPayload[0] = Convert.ToByte(checksum >> 8);
                             checkSumPayload[1] = Convert.ToByte(checksum & 0x00ff);
                             Log.Info("Enable user prog");
-                            if (SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enableuserprog_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.enableuserprog_response, 1000, true, checkSumPayload) == null)
+                            if (SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.enableuserprog_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.enableuserprog_response, 1000, true, checkSumPayload) == null)
                             {
                                 throw new System.TimeoutException("Timeout while entering user prog");
                             }
@@ -1029,7 +1029,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                             {
                                 Log.Info("Exit boot");
                                 var exitboot_timeout = board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3 ? enterboot_newcard_timeout : enterboot_oldcard_timeout;
-                                if (SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_response, exitboot_timeout, true) == null)
+                                if (SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.exitboot_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.exitboot_response, exitboot_timeout, true) == null)
                                 {
                                     throw new System.TimeoutException("Timeout while exiting boot");
                                 }
@@ -1047,7 +1047,7 @@ namespace LLEAPSimulatorUpdateService.Firmware
                         {
                             Log.Info("Exit boot");
                             var exitboot_timeout = board.gen == FirmwareDefines.FirmwareBoardGeneration.Gen3 ? enterboot_newcard_timeout : enterboot_oldcard_timeout;
-                            SendAndWaitForResponse((byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_command, (byte)UnifiedTools_CS.T_SIGNAL.C_BOOT, (byte)board.exitboot_response, exitboot_timeout, true);
+                            SendAndWaitForResponse((byte)T_COMMANDS.BaseSimSignaling, (byte)board.exitboot_command, (byte)T_COMMANDS.BaseSimSignaling, (byte)board.exitboot_response, exitboot_timeout, true);
                             inBoot = false;
                         }
                     }
